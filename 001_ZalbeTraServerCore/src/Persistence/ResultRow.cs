@@ -1,0 +1,5 @@
+namespace ZalbeTra.Server.Core.Persistence;
+
+/// <summary>One projected result row.</summary>
+public sealed record ResultRow(string Sbd, string FullName, string SubjectTitle, double? Score,
+    string Status);

@@ -1,0 +1,14 @@
+using System.Net.NetworkInformation;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using ZalbeTra.Local;
+using ZalbeTra.Server.App.Reports;
+using ZalbeTra.Server.Core;
+
+namespace ZalbeTra.Server.App.ViewModels;
+
+/// <summary>
+/// As a record, two options with the same Ip and Label are equal.
+/// </summary>
+public sealed record IpOption(string Ip, string Label);

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace ZalbeTra.Client.App.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject
+{
+}
