@@ -355,7 +355,7 @@ public sealed class ExamHub : Hub
     private static string? DescribeAnswer(ZalbeTra.Server.Core.Content.QuestionRecord q, string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        if (q.Type == QuestionType.Fill)
+        if (q.Type == QuestionType.FillText)
             return ScoringService.FillAnswerText(q, text);
         var ids = text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(s => int.TryParse(s, out var v) ? v : -1).ToHashSet();
@@ -364,7 +364,7 @@ public sealed class ExamHub : Hub
 
     private static string DescribeCorrect(ZalbeTra.Server.Core.Content.QuestionRecord q)
     {
-        return string.Join(q.Type == QuestionType.Fill ? "; " : ", ",
+        return string.Join(q.Type == QuestionType.FillText ? "; " : ", ",
             q.Answers.Where(a => a.IsCorrected).Select(a => StripHtml(a.Html)));
     }
 
@@ -565,7 +565,7 @@ public sealed class ExamHub : Hub
         var number = ++leafCount;
         answers.TryGetValue(q.Id, out var myAnswer);
         if (!string.IsNullOrWhiteSpace(myAnswer)) answered++;
-        var isAutoGraded = q.Type <= QuestionType.Fill || q.Type == QuestionType.True;
+        var isAutoGraded = q.Type <= QuestionType.FillText || q.Type == QuestionType.Choices;
         var s = ScoringService.Grade(q, myAnswer, partScore, _catalog.ManualScore(c.Id, q.Id));
         total += s;
         var maxScore = ScoringService.MaxScore(q, partScore);

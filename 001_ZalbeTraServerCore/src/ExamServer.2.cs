@@ -130,7 +130,7 @@ public sealed partial class ExamServer : IAsyncDisposable
 			if (State.TryFinalize(() => c, x =>
 				{
 					x.Score = score; x.RawScore = raw; x.RawMax = rawMax; x.Percent = percent;
-					x.FinishedUtc = finishedUtc; x.RemainingSeconds = 0;
+					x.FinishedUtc = finishedUtc;
 					x.Status = "Finished";
 				}))
 				State.NotifyFinalized(candidateId);

@@ -54,7 +54,7 @@ public sealed partial class ExamServer : IAsyncDisposable
         var import = new ImportTest { AssetScope = scope };
         import.Questions.Add(new ImportQuestion { QuestionType = 4, DisplayType = 5, Score = 10,
             HtmlContent = html.ToString() });
-        var (testId, _) = await _repo.ImportSubjectTestAsync(subjectId, import, title, destRoot: ExamDir);
+        var (testId, _) = await _repo.ImportSubjectTestAsync(subjectId, import, title, examDir: ExamDir);
         // Reloaded so the catalog includes the new test.
         await ReloadAsync();
         State.Log($"Tạo tiết thực hành '{title}': {filePaths.Count} tệp đề.");
@@ -203,7 +203,7 @@ public sealed partial class ExamServer : IAsyncDisposable
                     {
                         // Conversion runs before the entry is created, so a conversion failure
                         // leaves no partial .docx in the archive.
-                        var docx = Export.HtmlToWordHelper.ToDocx(doc, colorText: false, colorBackground: false);
+                        var docx = Export.HtmlToWordHelper.ToDocx(doc, false, false);
                         using var es = archive.CreateEntry(entryName + ".docx", CompressionLevel.Optimal).Open();
                         es.Write(docx, 0, docx.Length);
                     }

@@ -142,10 +142,7 @@ public sealed partial class ExamServer : IAsyncDisposable
         {
             if (qset.TryGetValue(testId, out var cached)) return cached;
             var set = new HashSet<int>();
-            if (cat.ExamsById.TryGetValue(testId, out var exam))
-                foreach (var t in exam.Tests)
-                    if (t.QuestionGroupId == testId)
-                        foreach (int qid in t.QuestionIds) set.Add(qid);
+            foreach (var q in cat.QuestionsOf(testId)) set.Add(q.Id);
             qset[testId] = set;
             return set;
         }
@@ -299,7 +296,7 @@ public sealed partial class ExamServer : IAsyncDisposable
     static string? DescribeAns(ZalbeTra.Server.Core.Content.QuestionRecord q, string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        if (q.Type == ZalbeTra.Shared.Exam.QuestionType.Blank) return ZalbeTra.Server.Core.Scoring.ScoringService.FillAnswerText(q, text);
+        if (q.Type == ZalbeTra.Shared.Exam.QuestionType.FillText) return ZalbeTra.Server.Core.Scoring.ScoringService.FillAnswerText(q, text);
         if (IsArrange(q)) return DescribeArranged(q, text);
         // Pieces that are not numbers are ignored. Duplicates collapse, and the output follows the
         // question's answer order, not the order the answers were chosen.
@@ -312,7 +309,7 @@ public sealed partial class ExamServer : IAsyncDisposable
         : string.Join(", ", q.Answers.Where(a => a.IsCorrected).Select(a => Strip(a.Html)));
 
     static bool IsArrange(ZalbeTra.Server.Core.Content.QuestionRecord q) =>
-        q.Type == ZalbeTra.Shared.Exam.QuestionType.Group && q.DisplayType == 7;
+        q.Type == ZalbeTra.Shared.Exam.QuestionType.MultipleChoices && q.DisplayType == 7;
     static string DescribeArranged(ZalbeTra.Server.Core.Content.QuestionRecord q, string text)
     {
         // Grouping by id first keeps ToDictionary from throwing on a repeated answer id.

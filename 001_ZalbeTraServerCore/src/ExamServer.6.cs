@@ -5,23 +5,14 @@ using System.Collections.Concurrent;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using ZalbeTra.Server.Core.Assignment;
-using ZalbeTra.Server.Core.Librarian;
 using ZalbeTra.Server.Core.Operate;
 using ZalbeTra.Server.Core.Persistence;
 using ZalbeTra.Server.Core.Discovery;
-using ZalbeTra.Server.Core.Http;
-using ZalbeTra.Server.Core.Import;
-using ZalbeTra.Server.Core.Monitoring;
 using ZalbeTra.Server.Core.Practical;
 using ZalbeTra.Server.Core.Prefetch;
 using ZalbeTra.Server.Core.Content;
-using ZalbeTra.Server.Core.Security;
-using ZalbeTra.Server.Core.Serving;
 using System.Threading.Channels;
-using ZalbeTra.Server.Core.Tracking;
 using ZalbeTra.Shared.Prefetch;
-using ZalbeTra.Shared.Practical;
 using System.Net.Http;
 using System.Net.Mail;
 using System.Net.NetworkInformation;
@@ -32,10 +23,7 @@ using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Hosting;
 using ZalbeTra.Shared.Exam;
-using ZalbeTra.Shared.Protocol;
-using ZalbeTra.Shared.Security;
 using ZalbeTra.Telemetry;
-using TestMix.Legacy;
 using ZalbeTra.Server.Core.Scoring;
 // server-side scoring helpers
 
@@ -45,7 +33,7 @@ public sealed partial class ExamServer : IAsyncDisposable
 {
     static IReadOnlyList<CandidateDetailOption>? BuildDetailOptions(QuestionRecord q, string? your)
     {
-        if (q.Type is QuestionType.Essay or QuestionType.FileUpload || q.Answers.Count == 0) return null;
+        if (q.Type is QuestionType.Essay || q.Answers.Count == 0) return null;
         var ordered = q.Answers.OrderBy(a => a.DisplayIndex).ToList();
         var map = string.IsNullOrWhiteSpace(your) ? null : ScoringService.ParseAnswerMap(your, q);
         // A parsed map and a comma list of answer Ids are used one at a time, never together.
@@ -59,16 +47,16 @@ public sealed partial class ExamServer : IAsyncDisposable
             var a = ordered[i];
             // Labels follow display order, not answer Id. True/false items use lowercase letters.
             // Positions past 25 all read 'Z'.
-            var label = ((char)((q.Type == QuestionType.TrueFalse ? 'a' : 'A') + Math.Min(i, 25))).ToString();
+            var label = ((char)((q.Type == QuestionType.YesNo ? 'a' : 'A') + Math.Min(i, 25))).ToString();
             string? value = null;
             bool selected;
-            if (q.Type == QuestionType.FillIn)
+            if (q.Type == QuestionType.FillText)
             {
                 // Without a parsed map, the whole raw text is shown under the first blank only.
                 value = map is null ? (i == 0 ? your : null) : map.TryGetValue(a.Id, out var v) ? v : null;
                 selected = !string.IsNullOrWhiteSpace(value);
             }
-            else if (q.Type == QuestionType.TrueFalse && map is not null)
+            else if (q.Type == QuestionType.YesNo && map is not null)
             {
                 value = map.TryGetValue(a.Id, out var v) ? v : null;
                 // A statement counts as answered when it is marked either true ("1") or false
@@ -86,12 +74,12 @@ public sealed partial class ExamServer : IAsyncDisposable
     static string? DescribeAnsShort(QuestionRecord q, string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        if (q.Type == QuestionType.FillIn) return DescribeFillShort(q, text);
-        if (q.Type is QuestionType.Essay or QuestionType.FileUpload) return "Đã trả lời";
+        if (q.Type == QuestionType.FillText) return DescribeFillShort(q, text);
+        if (q.Type is QuestionType.Essay) return "Đã trả lời";
         if (IsArrange(q)) return DescribeArranged(q, text);
         var ordered = q.Answers.OrderBy(a => a.DisplayIndex).ToList();
         static string Letter(int idx) => ((char)('A' + Math.Min(idx, 25))).ToString();
-        if (q.Type == QuestionType.TrueFalse)
+        if (q.Type == QuestionType.YesNo)
         {
             var map = ScoringService.ParseAnswerMap(text, q);
             // If the map cannot be parsed, the text falls through to the Id-list handling below.
@@ -177,8 +165,6 @@ public sealed partial class ExamServer : IAsyncDisposable
         return $"{(int)t.TotalHours}h{t.Minutes:00}m";
     }
 
-    readonly CatalogHolder _catalogHolder = new();
-
     public string ExamName { get; set; } = "ZalbeTra Exam";
     public ServerState State { get; } = new();
     public WriteStats WriteStats { get; } = new();
@@ -192,8 +178,6 @@ public sealed partial class ExamServer : IAsyncDisposable
     readonly ConcurrentDictionary<(long Exam, int Vec), long> _manifestSeq = new();
     readonly AssetHashCache _assetHashes = new();
     readonly AssetManifestHolder _manifestHolder = new();
-
-    static readonly IReadOnlyDictionary<int, string> EmptyAnswers = new Dictionary<int, string>();
 
     internal static PaperPreviewQuestion YourAnswerPreview(ImportQuestion q, int number, string? partScore)
     {
@@ -248,8 +232,5 @@ public sealed partial class ExamServer : IAsyncDisposable
         public readonly Dictionary<int, int> OptionCounts = new();
     }
 
-    sealed record CandItem(int Qid, double Score, bool Correct, IReadOnlySet<int> Selected);
-
-    public sealed partial record PracticalEntry(long CandidateId, string Sbd, string FullName, int QuestionId,
-        string FolderName, int FileCount, long TotalBytes);
+    sealed record CandItem(int Qid, double Score, bool Correct, double PartFrac, IReadOnlySet<int> Chosen);
 }

@@ -8,9 +8,7 @@
  * candidate, queues a CandidatePenaltyUpdated record, then notifies the candidate and logs.
  */
 using ZalbeTra.Server.Core.Content;
-using ZalbeTra.Server.Core.Grading;
 using ZalbeTra.Server.Core.Persistence;
-using ZalbeTra.Server.Core.Maintenance;
 using ZalbeTra.Server.Core.Scoring;
 using ZalbeTra.Shared.Offline;
 
@@ -48,7 +46,7 @@ public sealed partial class ExamServer : IAsyncDisposable
             // The key depends on the manifest's candidate, subject and attempt; any exception from
             // deriving the key or from Unpack becomes a decryption-failure result.
             var key = _exportKeys.DeriveKey(mf.CandidateId, mf.SubjectId, mf.Attempt);
-            payload = OfflineSubmissionCodec.Unpack(data, key, ref secMeta);
+            payload = OfflineSubmissionCodec.Unpack(data, key, out secMeta);
         }
         catch (Exception ex) { return new OfflineImportResult(false, "Giải mã thất bại — file không thuộc máy chủ/kỳ thi này hoặc đã bị sửa (" + ex.Message + ").", cand.Sbd, cand.FullName, "", 0, 0, 0, 0, 0); }
         var subject = _catalog.SubjectFor(cand);

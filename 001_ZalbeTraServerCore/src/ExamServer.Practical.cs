@@ -24,7 +24,7 @@ public sealed partial class ExamServer
 
     private void MapPracticalEndpoints(IEndpointRouteBuilder app)
     {
-        app.MapGet("/practical/config", HandlePracticalConfig);
+        app.MapGet("/practical/config", PracticalSettings);
 
         // Tải một file mẫu đề của câu thực hành theo chỉ số.
         app.MapGet("/practical/template", (HttpContext ctx) =>
@@ -53,35 +53,8 @@ public sealed partial class ExamServer
             return Results.File(path, "application/octet-stream", templates[index].Name);
         });
 
-        // File thí sinh vừa nộp.
-        app.MapPost("/practical/file", async (HttpContext ctx) =>
-        {
-            // The subject id also comes from authentication, so uploads always land under the
-            // candidate's own subject folder.
-            if (!TryAuth(ctx, out var candidateId, out var subjectId))
-                return Results.Unauthorized();
-            if (!int.TryParse(ctx.Request.Query["qid"], out var questionId))
-                return Results.BadRequest("Thiếu qid.");
-            if (!IsFileQuestionOf(candidateId, questionId))
-                return Results.StatusCode(StatusCodes.Status403Forbidden);
-            var relPath = SanitizeRelPath(ctx.Request.Query["path"]);
-            // A rejected path stops the request before the body is read.
-            if (relPath == null) return Results.BadRequest("Đường dẫn không hợp lệ.");
-            byte[] data;
-            using (var buffer = new MemoryStream())
-            {
-                // The whole body is buffered before writing, so SafeReplaceFile receives the
-                // complete content in one call.
-                await ctx.Request.Body.CopyToAsync(buffer);
-                data = buffer.ToArray();
-            }
-            var file = Path.Combine(QuestionDir(subjectId, candidateId, questionId), relPath);
-            if (!SafeReplaceFile(file, data)) return Results.BadRequest("Tên file không hợp lệ.");
-            // The manifest is rewritten after every successful write.
-            PersistManifest(candidateId, subjectId, questionId);
-            State.Log($"[Thực hành] SBD {candidateId} gửi {relPath} ({data.Length} bytes) cho câu {questionId}.");
-            return Results.Ok();
-        });
+        // File thí sinh vừa nộp (ghi theo luồng, giới hạn cỡ, bỏ qua mẫu loại trừ).
+        app.MapPost("/practical/file", SubmitPractical);
 
         app.MapDelete("/practical/file", (HttpContext ctx) =>
         {

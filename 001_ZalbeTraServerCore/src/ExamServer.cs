@@ -6,7 +6,6 @@ using ZalbeTra.Server.Core.Persistence;
 using ZalbeTra.Server.Core.Practical;
 using ZalbeTra.Server.Core.Scoring;
 using ZalbeTra.Shared.Exam;
-using ZalbeTra.Shared.Scoring;
 using ZalbeTra.Shared.Time;
 using Telemetry = ZalbeTra.Telemetry.Track;
 
@@ -137,10 +136,10 @@ public sealed partial class ExamServer : IAsyncDisposable
     private static readonly IReadOnlyDictionary<int, string> EmptyAnswers = new Dictionary<int, string>();
 
     /// <summary>The question kinds the objective grader works (auto-marked).</summary>
-    private static bool IsChoice(QuestionType t) => t is QuestionType.TrueFalse or QuestionType.Single
-        or QuestionType.Multiple or QuestionType.Listening;
+    private static bool IsChoice(QuestionType t) => t is QuestionType.YesNo or QuestionType.SingleChoice
+        or QuestionType.MultipleChoices;
     /// <summary>Choice and fill questions are auto-graded.</summary>
-    private static bool IsGraded(QuestionType t) => IsChoice(t) || t == QuestionType.Fill;
+    private static bool IsGraded(QuestionType t) => IsChoice(t) || t == QuestionType.FillText;
 
     /// <summary>The student's SAVED answers for the analysis (live candidate first, else the DB).</summary>
     private async Task<IReadOnlyDictionary<long, IReadOnlyDictionary<int, string>>> AnswersForReportAsync(
@@ -166,13 +165,13 @@ public sealed partial class ExamServer : IAsyncDisposable
 
     private static string TypeText(QuestionType t) => t switch
     {
-        QuestionType.TrueFalse => "Đúng/Sai",
-        QuestionType.Single or QuestionType.Listening => "Chọn 1",
-        QuestionType.Multiple => "Chọn nhiều",
-        QuestionType.Fill => "Điền",
+        QuestionType.YesNo => "Đúng/Sai",
+        QuestionType.SingleChoice => "Chọn 1",
+        QuestionType.MultipleChoices => "Chọn nhiều",
+        QuestionType.FillText => "Điền",
         QuestionType.Essay => "Tự luận",
         QuestionType.Matching => "Ghép",
-        QuestionType.Passage => "Đoạn văn",
+        QuestionType.Paragraph => "Đoạn văn",
         _ => "?"
     };
 
@@ -284,7 +283,7 @@ public sealed partial class ExamServer : IAsyncDisposable
                     var optBot = FractionWhere(bottom, rid, it => it.Chosen.Contains(o.Id)) * 100.0;
                     double? optR = a.Scored ? CttStatistics.Pearson(cand.Select(c => perCand[c.Id][rid].Chosen.Contains(o.Id) ? 1.0 : 0.0).ToList(), totalScores) : (double?)null;
                     // Unscored items and true/false items never get an option issue.
-                    var issue = a.Scored && q.Type != QuestionType.TrueFalse ? CttStatistics.OptionIssue(o.IsCorrected, optPct, optR, a.Examinees) : null;
+                    var issue = a.Scored && q.Type != QuestionType.YesNo ? CttStatistics.OptionIssue(o.IsCorrected, optPct, optR, a.Examinees) : null;
                     // Letters follow display order, not option id.
                     options.Add(new ItemOptionDto(((char)('A' + idxO++)).ToString(), Strip(o.Html), count, optPct, o.IsCorrected,
                         optTop, optBot, (optTop - optBot) / 100.0, optR, issue));
@@ -334,10 +333,10 @@ public sealed partial class ExamServer : IAsyncDisposable
             // A question shared by several tests is added once.
             if (agg.ContainsKey(q.Id)) return;
             order.Add(q.Id);
-            agg[q.Id] = new ItemAgg { Q = q, Scored = IsGraded(q.Type), Max = cat.PartScoreFor(testId, q.Group) };
+            agg[q.Id] = new ItemAgg { Q = q, Scored = IsGraded(q.Type), Max = ScoringService.MaxScore(q, cat.PartScoreFor(testId, q.Group)) };
         }
 
-        void ScoreItem(QuestionRecord q, IReadOnlyDictionary<int, string> ans, Dictionary<int, CandItem> dict, double? partScore)
+        void ScoreItem(QuestionRecord q, IReadOnlyDictionary<int, string> ans, Dictionary<int, CandItem> dict, string? partScore)
         {
             // Questions that AddItem did not register count in neither the tallies nor the totals.
             if (!agg.TryGetValue(q.Id, out var a)) return;
@@ -389,7 +388,7 @@ public sealed partial class ExamServer : IAsyncDisposable
     }
 
     /// <summary>Whether a subject may be started now, and the reason when it may not.</summary>
-    public (bool CanStart, string Reason) CanStartSubject(int subjectId)
+    public (bool Ok, string Reason) CanStartSubject(int subjectId)
     {
         // Without a catalog the subject can never start.
         return _catalog is { } cat ? SubjectStartGate.Evaluate(cat, subjectId) : (false, "Chưa mở kỳ thi.");
@@ -416,7 +415,7 @@ public sealed partial class ExamServer : IAsyncDisposable
         {
             // A telemetry failure is swallowed so it cannot undo a start that has already been
             // persisted and broadcast.
-            try { Telemetry.ExamStarted(CandidatesOf(subjectId).Count, 1); } catch { }
+            try { Telemetry.Track.ExamStarted(CandidatesOf(subjectId).Count, 1); } catch { }
         }
     }
 }

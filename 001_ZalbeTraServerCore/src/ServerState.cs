@@ -50,7 +50,14 @@ public sealed class ServerState
     private readonly ConcurrentDictionary<long, int> _prefetchPercent = new();
 
     /// <summary>Định danh máy đang chiếm phiên active của một thí sinh.</summary>
-    public readonly record struct ActiveIdentity(string ClientId, string MachineName);
+    public readonly record struct ActiveIdentity(string ClientId, string MachineName)
+    {
+        /// <summary>Cùng máy: cùng mã client khi cả hai bên có, không thì cùng tên máy.</summary>
+        public bool IsSameMachine(string clientId, string machineName) =>
+            !string.IsNullOrEmpty(ClientId) && !string.IsNullOrEmpty(clientId)
+                ? string.Equals(ClientId, clientId, StringComparison.Ordinal)
+                : string.Equals(MachineName, machineName, StringComparison.OrdinalIgnoreCase);
+    }
 
     /// <summary>Một ô đáp án kèm seq phía client.</summary>
     public readonly record struct AnswerEntry(string AnswersText, long ClientSeq);
@@ -120,6 +127,22 @@ public sealed class ServerState
             {
                 _identity.TryRemove(candidateId, out _);
             }
+        }
+    }
+
+    /// <summary>Thí sinh không còn kết nối → bỏ ràng buộc máy: lần vào sau ở máy nào cũng không cần duyệt đổi máy.</summary>
+    public void ReleaseMachineIfOffline(long candidateId)
+    {
+        if (!IsOnline(candidateId)) _identity.TryRemove(candidateId, out _);
+    }
+
+    /// <summary>Quên ràng buộc máy và yêu cầu đổi máy của các thí sinh (vd. khi xóa môn).</summary>
+    public void ForgetMachines(IEnumerable<long> candidateIds)
+    {
+        foreach (var id in candidateIds)
+        {
+            _identity.TryRemove(id, out _);
+            _switchRequests.TryRemove(id, out _);
         }
     }
 

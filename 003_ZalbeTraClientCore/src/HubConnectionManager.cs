@@ -81,7 +81,7 @@ public sealed class HubConnectionManager : IAsyncDisposable
         // Each handler is invoked separately so every returned Task is awaited. Invoking the
         // multicast delegate directly would only await the last one. Handlers run in subscription
         // order, and a throw skips the ones after it.
-        conn.Reconnected += async _ =>
+        conn.Reconnected += async connectionId =>
         {
             Status?.Invoke("Đã kết nối lại.");
             // Báo lại máy+IP (LAN/VPN có thể đổi IP giữa ca) — fire-forget.

@@ -77,9 +77,13 @@ public sealed class ServerDiscoveryClient
         return found.Values.ToList();
     }
 
+    /// <summary>Biến môi trường: địa chỉ duy nhất gửi gói tìm máy chấm (vd 127.0.0.1) thay cho broadcast.</summary>
+    public const string AddressEnv = "ZALBETRA_DISCOVERY_ADDRESS";
+
     /// <summary>Broadcast trực tiếp của từng interface IPv4 đang lên + 255.255.255.255.</summary>
     private static IEnumerable<IPAddress> BroadcastAddresses()
     {
+        if (IPAddress.TryParse(Environment.GetEnvironmentVariable(AddressEnv), out var configured)) return new[] { configured };
         var list = new List<IPAddress> { IPAddress.Broadcast }; // 255.255.255.255
         try
         {

@@ -4,7 +4,7 @@ using ZalbeTra.Shared.Exam;
 namespace ZalbeTra.Paper;
 
 /// <summary>
-/// Arrange-paragraphs question (MultipleChoice + DisplayType 7).
+/// Arrange-paragraphs question (MultipleChoices + DisplayType 7).
 ///
 /// The student reorders the clientset's paragraphs to form a coherent
 /// passage. The persisted answer is the order string as it stands.

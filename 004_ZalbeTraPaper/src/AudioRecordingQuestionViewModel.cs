@@ -3,7 +3,7 @@ using ZalbeTra.Shared.Exam;
 namespace ZalbeTra.Paper;
 
 /// <summary>
-/// TextInput + DisplayType 2 (audio recording).
+/// Essay + DisplayType 2 (audio recording).
 ///
 /// Functionally the same as file submission, but exposed as its own
 /// VM so the shell can mount a different pane.

@@ -5,7 +5,7 @@ using ZalbeTra.Shared.Exam;
 namespace ZalbeTra.Paper;
 
 /// <summary>
-/// TextInput + DisplayType 5 (file submission).
+/// Essay + DisplayType 5 (file submission).
 ///
 /// The user attaches files via the upload dialog; the ViewModel doesn't
 /// manage file content directly — just whether there are any.

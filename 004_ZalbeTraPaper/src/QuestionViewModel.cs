@@ -113,13 +113,13 @@ public abstract partial class QuestionViewModel : ObservableObject
 
         // File submission, audio recording and paragraph arranging have
         // their own VMs.
-        if (q.Type == QuestionType.TextInput && q.DisplayType == 5)
+        if (q.Type == QuestionType.Essay && q.DisplayType == 5)
             return new FileSubmissionQuestionViewModel(number, q);
         // DisplayType checks must come before the Type switch, otherwise these cases would fall
         // into FillText or MultipleChoice.
-        if (q.Type == QuestionType.TextInput && q.DisplayType == 2)
+        if (q.Type == QuestionType.Essay && q.DisplayType == 2)
             return new AudioRecordingQuestionViewModel(number, q);
-        if (q.Type == QuestionType.MultipleChoice
+        if (q.Type == QuestionType.MultipleChoices
             && q.DisplayType == 7)
             return new ArrangeQuestionViewModel(number, q);
 
@@ -127,8 +127,8 @@ public abstract partial class QuestionViewModel : ObservableObject
         return q.Type switch
         {
             QuestionType.YesNo => new YesNoQuestionViewModel(number, q),
-            QuestionType.MultipleChoice => new MultipleChoiceQuestionViewModel(number, q),
-            QuestionType.TextInput or QuestionType.EssayText or QuestionType.EssayTextFormula or QuestionType.EssayTextGraph
+            QuestionType.MultipleChoices => new MultipleChoiceQuestionViewModel(number, q),
+            QuestionType.FillText or QuestionType.Essay
                 => new FillTextQuestionViewModel(number, q),
             _ => new SingleChoiceQuestionViewModel(number, q),
         };

@@ -158,6 +158,9 @@ public sealed class WebHost : Border, IWebHost
     public WebHost()
     {
         Child = _web;
+        // The GTK view is a native child window drawn over every Avalonia overlay; offscreen mode
+        // draws it inside the Avalonia scene so dialogs over a page stay visible.
+        _web.EnvironmentRequested += (_, e) => { if (e is GtkWebViewEnvironmentRequestedEventArgs gtk) gtk.ExperimentalOffscreen = true; };
         _web.WebMessageReceived += (_, e) => WebMessageReceived?.Invoke(this, new WebHostMessageEventArgs(e.Body));
         _web.NavigationCompleted += (_, _) => NavigationCompleted?.Invoke(this, EventArgs.Empty);
         _web.AdapterCreated += (_, e) =>

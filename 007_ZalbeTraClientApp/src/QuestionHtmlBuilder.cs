@@ -6,6 +6,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using ZalbeTra.Client.App.ViewModels;
+using ZalbeTra.Paper;
 using ZalbeTra.Shared.Exam;
 
 namespace ZalbeTra.Client.App;
@@ -17,7 +18,7 @@ public static class QuestionHtmlBuilder
     /// The base URL is HTML-encoded into the href; a null or empty value leaves no base tag, so
     /// relative paths resolve against the document's own location.
     /// </summary>
-    private static string BaseTag(string? baseUrl) => string.IsNullOrEmpty(baseUrl) ? "" : "<base href=\"" + WebUtility.HtmlEncode(baseUrl!) + "\">";
+    internal static string BaseTag(string? baseUrl) => string.IsNullOrEmpty(baseUrl) ? "" : "<base href=\"" + WebUtility.HtmlEncode(baseUrl!) + "\">";
 
     public static string Build(QuestionViewModel q, double fontSize, string? baseUrl = null)
         => BuildMany(new[] { q }, fontSize, baseUrl, false);
@@ -57,7 +58,7 @@ public static class QuestionHtmlBuilder
            (floatRight ? " style=\"float:right\"" : "") + " data-flag=\"" + q.Id + "\" title=\"Đánh dấu xem lại\">⚑</button>";
 
     private static bool IsEssayEditor(QuestionViewModel q)
-        => q is FillTextQuestionViewModel && q.Type == QuestionType.EssayQuestion;
+        => q is FillTextQuestionViewModel && q.Type == QuestionType.Essay;
 
     private static bool PageHasEditor(IReadOnlyList<QuestionViewModel> qs)
     {
@@ -217,7 +218,7 @@ public static class QuestionHtmlBuilder
                 if (!string.IsNullOrEmpty(p.Html)) sb.Append("<div class=\"stem\">").Append(p.Html).Append("</div>");
                 RenderGrid(sb, p);                              // lưới (các ý × phương án)
             }
-            else if (p.Type == QuestionType.MatchTheFollowing)
+            else if (p.Type == QuestionType.Matching)
             {
                 if (!string.IsNullOrEmpty(p.Html)) sb.Append("<div class=\"stem\">").Append(p.Html).Append("</div>");
                 RenderMatching(sb, p);                          // ghép nối / kéo-thả
@@ -290,7 +291,7 @@ public static class QuestionHtmlBuilder
             // back to the standard layout.
             if (string.IsNullOrEmpty(ch.Code)) return false;
             // Yes/no and essay children keep their own answer layout and never inline.
-            if (ch.Type is QuestionType.YesNoQuestion or QuestionType.EssayQuestion) return false;
+            if (ch.Type is QuestionType.YesNo or QuestionType.Essay) return false;
             // A child with its own stem text is not a bare blank.
             if (!string.IsNullOrWhiteSpace(StripTags(ch.Html ?? ""))) return false;
             // Every child must have a "(code)" blank in the passage; if even one is missing the
@@ -756,7 +757,7 @@ public static class QuestionHtmlBuilder
                   .Append("Mọi tệp trong thư mục sẽ <b>tự động đồng bộ</b> lên hệ thống khi bạn lưu — không cần nộp thủ công.</div></div>");
                 break;
             // Tự luận phải đứng trước case FillText chung, nếu không sẽ ra textarea thay vì essay-ed.
-            case FillTextQuestionViewModel f when f.Type == QuestionType.EssayQuestion:
+            case FillTextQuestionViewModel f when f.Type == QuestionType.Essay:
                 // Tự luận: ô biên soạn, gắn trình soạn ở script cuối (data-q → post html).
                 sb.Append("<div class=\"essay-ed\" data-q=\"").Append(f.Id).Append("\">").Append(f.Text ?? "").Append("</div>");
                 break;

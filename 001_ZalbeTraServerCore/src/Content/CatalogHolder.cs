@@ -1,5 +1,3 @@
-using ZalbeTra.Server.Core.Exams;
-
 namespace ZalbeTra.Server.Core.Content;
 
 /// <summary>

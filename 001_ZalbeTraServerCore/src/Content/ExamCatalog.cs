@@ -238,7 +238,7 @@ public sealed class ExamCatalog
     private static List<Shared.Exam.AnswerOptionDto> OptionsOf(QuestionRecord q) =>
         ShownAnswers(q).Select(a => new Shared.Exam.AnswerOptionDto(
             a.Id,
-            q.Type == Shared.Exam.QuestionType.FillInBlank ? null : Shared.Exam.AnswerHtml.RemoveBackgrounds(a.Html),
+            q.Type == Shared.Exam.QuestionType.FillText ? null : Shared.Exam.AnswerHtml.RemoveBackgrounds(a.Html),
             a.DisplayIndex)).ToList();
 
     /// <summary>The answers of a question in display order. Fill-in-blank answers follow OrderInKey (then id); all
@@ -247,14 +247,14 @@ public sealed class ExamCatalog
     /// repeated (up to 20 times) until it no longer does.</summary>
     public static List<AnswerRecord> ShownAnswers(QuestionRecord q)
     {
-        if (q.Type == Shared.Exam.QuestionType.FillInBlank)
+        if (q.Type == Shared.Exam.QuestionType.FillText)
             return q.Answers.OrderBy(a => a.OrderInKey).ThenBy(a => a.Id).ToList();
         var list = q.Answers.OrderBy(a => a.DisplayIndex).ToList();
         string Text(List<AnswerRecord> list) => Scoring.ScoringService.ArrangeAnsweredText(
             q, string.Join(",", list.Select(b => b.Id)));
         // The Text helper above needs the final list, so it is declared before this early return.
         // Nothing is computed for question types that return here.
-        if (q.Type != Shared.Exam.QuestionType.MultipleChoice || q.DisplayType != 7 || list.Count < 2) return list;
+        if (q.Type != Shared.Exam.QuestionType.MultipleChoices || q.DisplayType != 7 || list.Count < 2) return list;
         var expected = Scoring.ScoringService.ArrangeCorrectText(q);
         // Only an order that would already score as the correct arrangement is shuffled. Any other
         // DisplayIndex order is returned untouched.
@@ -368,18 +368,18 @@ public sealed class ExamCatalog
     }
 
     /// <summary>
-    /// A timing scope of 1 or 2 overrides the subject layout. Any other scope falls back to the
-    /// layout, and an unknown layout means Element.
+    /// A timing scope of 1 (part times) or 2 (seconds per question) overrides the subject layout.
+    /// Any other scope falls back to the layout, and an unknown layout means one question at a time.
     /// </summary>
     public static Shared.Exam.ExamDisplayMode EffectiveMode(int layout, int timingScope) => timingScope switch
     {
-        1 => Shared.Exam.ExamDisplayMode.Elements,
-        2 => Shared.Exam.ExamDisplayMode.Questions,
+        1 => Shared.Exam.ExamDisplayMode.ByPartTimed,
+        2 => Shared.Exam.ExamDisplayMode.ByQuestionTimed,
         _ => layout switch
         {
-            1 => Shared.Exam.ExamDisplayMode.Part,
-            2 => Shared.Exam.ExamDisplayMode.Both,
-            _ => Shared.Exam.ExamDisplayMode.Element,
+            1 => Shared.Exam.ExamDisplayMode.ByPart,
+            2 => Shared.Exam.ExamDisplayMode.All,
+            _ => Shared.Exam.ExamDisplayMode.ByQuestion,
         },
     };
 

@@ -50,7 +50,11 @@ public sealed record QuestionRecord(
     string? Note = null,
     int? SourceQuestionId = null,
     bool MixChildren = false,
-    bool Mixable = true);
+    bool Mixable = true)
+{
+    /// <summary>A practical question: an essay answered with files or audio (<see cref="QDisplay.IsPracticalFile"/>).</summary>
+    public bool IsPracticalQuestion => QDisplay.IsPracticalFile(Type, DisplayType);
+}
 /// <summary>Content model for an answer (used by multiple choice, fill-in-the-blank, and matching questions).</summary>
 /// <param name="Id">ID of the answer</param>
 /// <param name="Html">An HTML fragment describing the answer's content</param>
@@ -162,6 +166,12 @@ public sealed class SubjectRecord
     /// Defaults to true, so a subject built without setting this flag runs in kiosk mode.
     /// </summary>
     public bool KioskMode { get; set; } = true;
+    /// <summary>Wrong-answer penalty for single-choice questions: every N wrong answers cancel one correct answer (0 = off).</summary>
+    public int WrongPenaltyEvery { get; set; }
+    /// <summary>true = only whole groups of N wrong answers are deducted; false = pro rata.</summary>
+    public bool WrongPenaltyGrouped { get; set; }
+    /// <summary>Lockdown checks the client runs during this subject.</summary>
+    public LockdownChecks LockdownChecks { get; set; } = LockdownChecks.All;
 }
 
 /// <summary>Timing policy within a Test.</summary>

@@ -4,35 +4,45 @@ namespace ZalbeTra.Server.Core.Dashboard;
 /// Màn theo dõi thi: mỗi dòng = 1 môn với số thí sinh theo trạng thái, online và thông tin giờ thi.
 /// </summary>
 public sealed record DashboardSubject(
-    int SubjectId, string SubjectName,
-    int Total, int NotLogin, int Testing, int Finished, int OnlineCount, int OfflineTesting,
-    string State,
-    int DurationMinutes, string Mode, int ExtraMinutes,
-    bool ExamReady, bool Startable, string StartNote,
-    int PrefetchReady);
+    int Id,
+    string Title,
+    int Total,
+    int NotStarted,
+    int Testing,
+    int Finished,
+    int Online,
+    int Disconnected,
+    string Status,
+    int DurationMin,
+    string ModeText,
+    int ExtraMin,
+    bool HasTest,
+    bool ReadyToStart,
+    string StartBlockReason,
+    int PrefetchReady = 0);
 
-/// <param name="StudentCode">Mã học sinh của thí sinh (nếu có).</param>
-/// <param name="PasswordSet">Có đặt mật khẩu thi online.</param>
+/// <param name="Code">Mã học sinh của thí sinh (nếu có).</param>
+/// <param name="HasPassword">Có đặt mật khẩu thi online.</param>
 /// <param name="Password">Mật khẩu thi online — "" khi chưa đặt,
 /// <see cref="DashboardBuilder.OnlinePasswordText"/> khi chỉ còn bản băm.</param>
 public sealed record DashboardCandidate(
-    long CandidateId, string Sbd, string Name,
+    long Id, string Sbd, string FullName,
     int SubjectId, string SubjectName,
-    string Status, int Answered, int Total,
+    string Status, int AnsweredCount, int QuestionCount,
     bool Online,
     double? Score,
-    int? RoomId, string Room,
+    int? RoomId, string RoomName,
     int ExtraSeconds,
-    int? SlotId, string Slot,
-    string SeatLabel, string TestName,
-    string? StudentCode,
-    bool PasswordSet,
+    int? SlotId, string SlotName,
+    string SeatNo, string TestName,
+    string? Code,
+    bool HasPassword,
     string Password,
     string Birthday,
     string Gender,
     int DurationMinutes,        // thời gian làm thực tế (0 = chưa hoàn thành/chưa vào thi)
     int ScoreDigits,            // số chữ sau phẩy (theo rule làm tròn của môn)
-    int PenaltyPercent,         // % trừ điểm
+    int Penalty,                // % trừ điểm
     double? FinalScore);        // điểm hiển thị (score − penalty), đã làm tròn theo rule
 
 public sealed record DashboardSnapshot(
@@ -71,7 +81,7 @@ public static class DashboardBuilder
             if (c.StudentId is int stId && catalog.Students.TryGetValue(stId, out var stu))
             {
                 // A hashed password cannot be shown, so the fixed placeholder text is used;
-                // PasswordSet below is then still true because the text is non-empty.
+                // HasPassword below is then still true because the text is non-empty.
                 pwd = ZalbeTra.Server.Core.Accounts.StudentPasswords.IsHash(stu.Password)
                     ? OnlinePasswordText
                     : (stu.Password ?? "");
@@ -108,9 +118,6 @@ public static class DashboardBuilder
                 finalScore));
         }
 
-        // ExamReady is the same for every subject: true once the catalog holds any question at
-        // all.
-        bool examReady = catalog.Questions.Count > 0;
         var overview = new List<DashboardSubject>();
         foreach (var s in catalog.Subjects.Values.OrderBy(s => s.Id))
         {
@@ -121,18 +128,18 @@ public static class DashboardBuilder
             overview.Add(new DashboardSubject(
                 s.Id, s.Title,
                 Total: mine.Count,
-                NotLogin: mine.Count(c => c.Status == "NotLogin"),
+                NotStarted: mine.Count(c => c.Status == "NotLogin"),
                 Testing: mine.Count(c => c.Status == "Testing"),
                 Finished: mine.Count(c => c.Status == "Finished"),
-                OnlineCount: mine.Count(c => c.Online),
-                OfflineTesting: mine.Count(c => c.Status == "Testing" && !c.Online),
-                State: s.Status,
-                DurationMinutes: s.Time.DurationSec / 60,
-                Mode: ModeText(s.Time.Mode),
-                ExtraMinutes: s.Time.ExtraSeconds / 60,
-                ExamReady: examReady,
-                Startable: ok, StartNote: note,
-                PrefetchReady: 0));
+                Online: mine.Count(c => c.Online),
+                Disconnected: mine.Count(c => c.Status == "Testing" && !c.Online),
+                Status: s.Status,
+                DurationMin: s.Time.DurationSec / 60,
+                ModeText: ModeText(s.Time.Mode),
+                ExtraMin: s.Time.ExtraSeconds / 60,
+                HasTest: HasTest(catalog, s.Id),
+                ReadyToStart: ok, StartBlockReason: note,
+                PrefetchReady: state.CountPrefetchReady(mine.Select(c => c.Id))));
         }
         return new DashboardSnapshot(overview, candidates);
     }
@@ -174,7 +181,6 @@ public static class DashboardBuilder
             }
         }
 
-        bool examReady = catalog.Questions.Count > 0;
         var subjects = new List<DashboardSubject>();
         foreach (var s in catalog.Subjects.Values.OrderBy(s => s.Id))
         {
@@ -185,12 +191,17 @@ public static class DashboardBuilder
                 testing.GetValueOrDefault(s.Id), finished.GetValueOrDefault(s.Id),
                 onlineBy.GetValueOrDefault(s.Id), offlineBy.GetValueOrDefault(s.Id),
                 s.Status, s.Time.DurationSec / 60, ModeText(s.Time.Mode), s.Time.ExtraSeconds / 60,
-                examReady, ok, note,
+                HasTest(catalog, s.Id), ok, note,
                 PrefetchReady: state.CountPrefetchReady(
                     catalog.CandidatesById.Values.Where(c => c.SubjectId == s.Id).Select(c => c.Id))));
         }
         return new SubjectsOverview(subjects, all, onlineAll, unassigned, offlineTestingAll);
     }
+
+    /// <summary>The subject has a test with at least one question.</summary>
+    private static bool HasTest(Content.ExamCatalog catalog, int subjectId)
+        => catalog.TestsBySubject.TryGetValue(subjectId, out var ids)
+            && ids.Any(id => catalog.Tests.TryGetValue(id, out var t) && t.QuestionIds.Count > 0);
 
     private static string ModeText(ZalbeTra.Shared.Time.TimeMode m) => m switch
     {

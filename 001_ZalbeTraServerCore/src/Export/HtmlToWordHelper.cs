@@ -18,6 +18,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using OMath = DocumentFormat.OpenXml.Math.OfficeMath;
+using Document = DocumentFormat.OpenXml.Wordprocessing.Document;
 
 namespace ZalbeTra.Server.Core.Export;
 

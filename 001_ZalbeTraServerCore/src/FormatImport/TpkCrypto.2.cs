@@ -171,7 +171,8 @@ public static class TpkCrypto
                 BinaryPrimitives.WriteUInt64BigEndian(fullAad.AsSpan(GcmHeaderLen, 8), idx);
                 // Throws on a wrong password or tampered chunk; plaintext from earlier chunks has
                 // already been written to outFile by then.
-                aes.Decrypt(curNonce, encBuf.AsSpan(0, len), tag, plBuf.AsSpan(0, len), fullAad);
+                try { aes.Decrypt(curNonce, encBuf.AsSpan(0, len), tag, plBuf.AsSpan(0, len), fullAad); }
+                catch (AuthenticationTagMismatchException) { throw new InvalidDataException("Sai mật khẩu hoặc tệp .tpk hỏng."); }
                 outFs.Write(plBuf, 0, len);
                 remaining -= len;
                 idx++;

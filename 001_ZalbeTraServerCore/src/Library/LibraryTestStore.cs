@@ -17,6 +17,7 @@ public record LibTest(int Id, string Name, string? SubjectLabel, int QuestionCou
 public sealed class LibraryTestStore
 {
     private readonly string _cs;
+    private bool _schemaReady;
     public string LibRoot { get; }
 
     public LibraryTestStore(string appDbPath)
@@ -36,12 +37,25 @@ public sealed class LibraryTestStore
     {
         var c = new SqliteConnection(_cs);
         await c.OpenAsync(ct);
+        if (!_schemaReady)
+        {
+            await c.ExecuteAsync(
+                """
+                CREATE TABLE IF NOT EXISTS lib_test(id INTEGER PRIMARY KEY, name TEXT NOT NULL, subject_label TEXT,
+                    question_count INTEGER NOT NULL DEFAULT 0, max_score REAL NOT NULL DEFAULT 0,
+                    created_utc TEXT NOT NULL, content_json TEXT NOT NULL);
+                """);
+            _schemaReady = true;
+        }
         return c;
     }
 
     // ---------------- 题库（lib_test） ----------------
 
     private static string ScopeOf(int libTestId) => "lib" + libTestId;
+
+    /// <summary>Tên thư mục tài nguyên của một đề trong thư viện (dưới <see cref="LibRoot"/>).</summary>
+    public static string AssetScopeOf(int libTestId) => ScopeOf(libTestId);
 
     public async Task<IReadOnlyList<LibTest>> ListAsync(string? keyword = null, CancellationToken ct = default)
     {
@@ -108,6 +122,18 @@ public sealed class LibraryTestStore
         await using var c = await OpenAsync(ct);
         await c.ExecuteAsync("UPDATE lib_test SET name=@n, subject_label=@l WHERE id=@id;",
             new { id = libTestId, n = name, l = string.IsNullOrWhiteSpace(subjectLabel) ? null : subjectLabel.Trim() });
+    }
+
+    /// <summary>Ghi lại nội dung đề đã sửa (giữ nguyên id và thư mục tài nguyên).</summary>
+    public async Task UpdateContentAsync(int libTestId, ImportTest model, string name, CancellationToken ct = default)
+    {
+        await using var c = await OpenAsync(ct);
+        model.AssetScope = ScopeOf(libTestId);
+        model.Name = name;
+        await c.ExecuteAsync(
+            "UPDATE lib_test SET name=@name, question_count=@qc, max_score=@max, content_json=@json WHERE id=@id;",
+            new { id = libTestId, name, qc = CountQuestions(model), max = TotalScore(model),
+                  json = JsonSerializer.Serialize(model, JsonOpts) });
     }
 
     public async Task DeleteAsync(int libTestId, CancellationToken ct = default)

@@ -1,16 +1,19 @@
 namespace ZalbeTra.Server.Core.Operate;
 
+/// <summary>Vai trò giám thị: Chief = điều hành chung, Room = giám thị một phòng thi.</summary>
+public enum OperatorRole { Chief, Room }
+
 /// <summary>
-/// Danh tính một giám thị. <paramref name="Role"/> = Overview là điều hành chung,
+/// Danh tính một giám thị. <paramref name="Role"/> = Chief là điều hành chung,
 /// Room là giám thị một phòng thi.
 /// </summary>
 public sealed record OperatorIdentity(OperatorRole Role, int? RoomId, string? RoomName, string Name)
 {
     /// <summary>
-    /// Every role other than Overview gets the room format, and a null RoomName prints as empty
+    /// Every role other than Chief gets the room format, and a null RoomName prints as empty
     /// text.
     /// </summary>
-    public string Label => Role == OperatorRole.Overview
+    public string Label => Role == OperatorRole.Chief
         ? $"Điều hành chung · {Name}"
         : $"Giám thị {RoomName} · {Name}";
 }

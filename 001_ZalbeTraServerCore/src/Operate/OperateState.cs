@@ -1,5 +1,3 @@
-using ZalbeTra.Telemetry;
-
 namespace ZalbeTra.Server.Core.Operate;
 
 /// <summary>State of one subject in operate mode, as shown to the remote.</summary>

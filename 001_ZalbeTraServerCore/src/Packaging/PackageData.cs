@@ -23,5 +23,4 @@ public sealed record PkgTest(int Id, List<int> QuestionIds);
 /// </summary>
 public sealed record PkgQuestion(int Id, byte Type, string Html, double Score, int AllowedChoices, int? ParentId, List<PkgAnswer> Answers);
 public sealed record PkgAnswer(int Id, string Html, int DisplayIndex, bool IsCorrected, bool IsFixed);
-public sealed record PkgCandidate(int Id, string Sbd, string FullName, int SubjectId, int TestId, int RoomId, int? StudentId = null, int? SlotId = null);
 public sealed record PkgStudent(int Id, string? Code, string FullName, string Password, string? Birthday, string? Gender);

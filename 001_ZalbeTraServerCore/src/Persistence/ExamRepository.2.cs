@@ -1,7 +1,5 @@
 using Dapper;
 using Microsoft.Data.Sqlite;
-using ZalbeTra.Server.Core.Models;
-using ZalbeTra.Shared.Enums;
 
 namespace ZalbeTra.Server.Core.Persistence;
 

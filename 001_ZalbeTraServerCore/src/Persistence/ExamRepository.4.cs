@@ -1,7 +1,6 @@
 using System.Xml.Linq;
 using Microsoft.Data.Sqlite;
 using Dapper;
-using ZalbeTra.Shared.Protocol;
 
 namespace ZalbeTra.Server.Core.Persistence;
 

@@ -165,7 +165,7 @@ namespace ZalbeTra.Server.Core.Persistence
 
         public async Task<int> ApplyPasswordModeAsync(
             PasswordMode mode, string? fixedValue, int randomLength, bool overwrite,
-            IReadOnlyList<int>? studentIds, IReadOnlyList<long>? candidateIds, CancellationToken ct = default)
+            IReadOnlyList<int>? studentIds = null, IReadOnlyList<long>? candidateIds = null, CancellationToken ct = default)
         {
             using (await WriteLockAsync(ct)) {
             await using var c = await OpenAsync(ct);

@@ -3,8 +3,6 @@ using Dapper;
 using System.Text.Json;
 using System.Data.Common;
 using ZalbeTra.Shared;
-using ZalbeTra.Shared.Models;
-using ZalbeTra.Server.Core.Analysis;
 
 namespace ZalbeTra.Server.Core.Persistence;
 
@@ -19,7 +17,7 @@ public sealed partial class ExamRepository : IDisposable
         using (await WriteLockAsync(ct))
         {
             await using var c = await OpenAsync(ct);
-            await using var tx = await c.BeginTransactionAsync(ct);
+            await using var tx = (SqliteTransaction)await c.BeginTransactionAsync(ct);
             var variantTestIds = (await c.QueryAsync<long>("SELECT id FROM test WHERE parent_id=@r;", new { r = rootTestId }, tx)).Select(x => (int)x).ToList();
             if (variantTestIds.Count == 0) { await tx.CommitAsync(ct); return; }
             var rootTop = (await c.QueryAsync(

@@ -2,7 +2,6 @@ using Microsoft.Data.Sqlite;
 using Dapper;
 using System.Data;
 using ZalbeTra.Shared;
-using TestMix.Legacy;
 
 namespace ZalbeTra.Server.Core.Persistence;
 

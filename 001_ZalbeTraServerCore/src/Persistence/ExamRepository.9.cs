@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Runtime.CompilerServices;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using ZalbeTra.Shared.Models;
 
 namespace ZalbeTra.Server.Core.Persistence;
 

@@ -39,11 +39,11 @@ INSERT INTO answer (id, question_id, html, display_index, is_corrected) VALUES
   (10,4,'15',0,1),(11,4,'mười lăm',1,1),
   (12,5,'Xanh',0,1),(13,5,'Đỏ',1,0);
 INSERT INTO test_question (test_id, question_id, display_index) VALUES
-  (1,1,0),(1,2,1),(1,3,2),(1,4,3),(1,5,4);", tx);
+  (1,1,0),(1,2,1),(1,3,2),(1,4,3),(1,5,4);", transaction: tx);
                 // Phòng + suất.
                 await _writeConn.ExecuteAsync(
                     @"INSERT INTO room (id,name,capacity,password) VALUES (1,'Phòng A1',40,'A1-2601'),(2,'Phòng A2',40,'A2-2602');
-INSERT INTO slot (id,name,slot_date,slot_time) VALUES (1,'Ca sáng',NULL,'08:00');", tx);
+INSERT INTO slot (id,name,slot_date,slot_time) VALUES (1,'Ca sáng',NULL,'08:00');", transaction: tx);
                 // Học sinh + ghi danh: mỗi HS thi đủ K môn (thí sinh K × perSubject).
                 var stuCount = perSubject;
                 await _writeConn.ExecuteAsync(
@@ -80,7 +80,7 @@ INSERT INTO slot (id,name,slot_date,slot_time) VALUES (1,'Ca sáng',NULL,'08:00'
             try
             {
                 await _writeConn.ExecuteAsync(
-                    @"INSERT INTO subject (id,title,time_mode,duration_sec,scheduled_start_utc,scheduled_end_utc,status,extra_seconds,latest_join_utc) VALUES (@Id,@Title,@TimeMode,@DurationSec,@SchedStart,@SchedEnd,@Status,@ExtraSeconds,@LatestJoin);",
+                    @"INSERT INTO subject (id,title,time_mode,duration_sec,scheduled_start_utc,scheduled_end_utc,status,extra_seconds,latest_join_utc) VALUES (@Id,@Title,@TimeMode,@DurationSec,@Start,@End,@Status,@ExtraSec,@LatestJoin);",
                     data.Subjects, tx);
                 await _writeConn.ExecuteAsync(
                     "INSERT INTO room (id,name,capacity,password) VALUES (@Id,@Name,@Capacity,@Password);", data.Rooms, tx);
@@ -91,7 +91,7 @@ INSERT INTO slot (id,name,slot_date,slot_time) VALUES (1,'Ca sáng',NULL,'08:00'
                 await _writeConn.ExecuteAsync(
                     "INSERT INTO test_question (test_id,question_id,display_index) VALUES (@TestId,@QuestionId,@DisplayIndex);", tqRows, tx);
                 await _writeConn.ExecuteAsync(
-                    "INSERT INTO question (id,type,html,score,allowed_choices,parent_id) VALUES (@Id,@Type,@Html,@Score,@Allowed,@ParentId);", data.Questions, tx);
+                    "INSERT INTO question (id,type,html,score,allowed_choices,parent_id) VALUES (@Id,@Type,@Html,@Score,@AllowedChoices,@ParentId);", data.Questions, tx);
                 var ansRows = data.Questions.SelectMany(q => q.Answers.Select(a => new { a.Id, QuestionId = q.Id, a.Html, a.DisplayIndex, IsCorrected = a.IsCorrected ? 1 : 0, IsFixed = a.IsFixed ? 1 : 0 })).ToList();
                 await _writeConn.ExecuteAsync(
                     "INSERT INTO answer (id,question_id,html,display_index,is_corrected,is_fixed) VALUES (@Id,@QuestionId,@Html,@DisplayIndex,@IsCorrected,@IsFixed);", ansRows, tx);

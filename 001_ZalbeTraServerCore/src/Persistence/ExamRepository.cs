@@ -277,6 +277,11 @@ public sealed partial class ExamRepository : IDisposable
         await TryAddColumnAsync(_writeConn, "subject", "max_file_mb", "INTEGER NOT NULL DEFAULT 50");
         await TryAddColumnAsync(_writeConn, "subject", "allowed_apps", "TEXT");
         await TryAddColumnAsync(_writeConn, "subject", "auto_print", "INTEGER");
+        // Trừ điểm câu sai: cứ N câu sai trừ 1 câu đúng (0 = tắt); grouped = chỉ trừ khi đủ nhóm.
+        await TryAddColumnAsync(_writeConn, "subject", "wrong_penalty_every", "INTEGER NOT NULL DEFAULT 0");
+        await TryAddColumnAsync(_writeConn, "subject", "wrong_penalty_grouped", "INTEGER NOT NULL DEFAULT 0");
+        // Các kiểm tra khoá máy khi thi (cờ LockdownChecks; 15 = tất cả).
+        await TryAddColumnAsync(_writeConn, "subject", "lockdown_checks", "INTEGER NOT NULL DEFAULT 15");
         await TryAddColumnAsync(_writeConn, "test", "asset_scope", "TEXT");
         await TryAddColumnAsync(_writeConn, "test", "timing_scope", "INTEGER NOT NULL DEFAULT 0");
         await TryAddColumnAsync(_writeConn, "test", "part_times", "TEXT");

@@ -240,7 +240,7 @@ public static class ExcelHelper
     private static List<string> ScoreEntryHeaders(ScoreEntryExport entry)
     {
         var result = new List<string> { "Máy chấm" };
-        result.AddRange(entry.Questions.Select(q => $"{q.title} (tối đa {Plain(q.max)})"));
+        result.AddRange(entry.Questions.Select(q => $"{q.Label} (tối đa {Plain(q.MaxScore)})"));
         result.Add("Tổng điểm");
         result.Add(entry.MaxScore > 0 ? $"Điểm (thang {Plain(entry.MaxScore)})" : "Điểm");
         if (HasPenalty(entry))
@@ -290,8 +290,8 @@ public static class ExcelHelper
             var validation = input.CreateDataValidation();
             // Each question cell accepts only decimals from 0 to that question's maximum. The
             // yellow fill marks cells meant for typing.
-            validation.Decimal.Between(0, entry.Questions[i].max);
-            validation.ErrorMessage = $"Điểm phải từ 0 đến {N(entry.Questions[i].max)}.";
+            validation.Decimal.Between(0, entry.Questions[i].MaxScore);
+            validation.ErrorMessage = $"Điểm phải từ 0 đến {N(entry.Questions[i].MaxScore)}.";
             c++;
         }
         var rawRange = entry.Questions.Count > 0 ? $"{A(rawStart)}:{A(c - 1)}" : "";

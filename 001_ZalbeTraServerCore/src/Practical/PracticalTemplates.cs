@@ -56,7 +56,7 @@ public static class PracticalTemplates {
         // part of the name.
         var asset = Uri.UnescapeDataString(m.Groups["ref"].Value.Split('?', '#')[0]);
         if (!AssetManifestBuilder.IsSafeRelative(asset)
-            || AssetManifestBuilder.TierOf(asset) != AssetTier.Attachment
+            || AssetManifestBuilder.TierOf(asset) != AssetTier.Other
             || !seenAssets.Add(asset)) continue;
         var entry = cache.Describe(assetDir, asset);
         // Links to files the cache cannot describe are dropped without taking a name or an index.

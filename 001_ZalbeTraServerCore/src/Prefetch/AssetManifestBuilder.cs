@@ -147,10 +147,10 @@ public static class AssetManifestBuilder {
     internal static AssetTier TierOf(string name) {
         string ext = Path.GetExtension(name);
         // Extensions compare case-insensitively, so ".PNG" counts as an image; anything unknown is
-        // a Document.
+        // Other.
         if (ImageExt.Contains(ext)) return AssetTier.Image;
         if (MediaExt.Contains(ext)) return AssetTier.Media;
-        return AssetTier.Document;
+        return AssetTier.Other;
     }
 
     private static readonly HashSet<string> ImageExt = new(StringComparer.OrdinalIgnoreCase) {

@@ -25,7 +25,7 @@ public static class PartScoreHint
 
             // This is a synthetic true/false question with n items: odd ids are true and even ids
             // are false. Real grading runs on it, so the hints follow the partScore rule.
-            var q = new QuestionRecord(1, ZalbeTra.Shared.Exam.QuestionType.TrueFalse, null, score, 0, null,
+            var q = new QuestionRecord(1, ZalbeTra.Shared.Exam.QuestionType.YesNo, null, score, 0, null,
                 Enumerable.Range(1, n).Select(id => new AnswerRecord(id, null, id - 1, id % 2 == 1, false, 0,
                     null, null, null, null)).ToList(),
                 null, 0, 0, null, null, null, false, true);

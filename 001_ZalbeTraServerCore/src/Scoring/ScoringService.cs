@@ -116,7 +116,7 @@ public static class ScoringService
         }
         // Questions with a negative-score answer already deduct for wrong picks, so they are left
         // out here.
-        if (q.Type != QuestionType.MultiChoice || q.Answers.Any(a => a.Score < 0)) return; // thang điểm riêng (đáp án điểm âm)
+        if (q.Type != QuestionType.SingleChoice || q.Answers.Any(a => a.Score < 0)) return; // thang điểm riêng (đáp án điểm âm)
         var full = MaxScore(q, partScore);
         if (full <= 0) return;                               // câu không có điểm
         counted++; countedMax += full;
@@ -149,8 +149,8 @@ public static class ScoringService
             foreach (var child in children) TallyAnswerCounts(child, partScore, ref correct, ref wrong, answers, catalog);
             return;
         }
-        if (q.Type is not (QuestionType.YesNo or QuestionType.MultiChoice or QuestionType.Arrange
-            or QuestionType.Fill or QuestionType.MultiSelect)) return;
+        if (q.Type is not (QuestionType.YesNo or QuestionType.SingleChoice or QuestionType.MultipleChoices
+            or QuestionType.FillText or QuestionType.Choices)) return;
         var full = MaxScore(q, partScore);
         if (full <= 0) return;
         answers.TryGetValue(q.Id, out var text);
@@ -178,10 +178,10 @@ public static class ScoringService
         if (q.Type == QuestionType.YesNo) return GradeYesNo(q, answersText, partScore);
         double raw = q.Type switch
         {
-            QuestionType.Arrange when q.DisplayType == 7
+            QuestionType.MultipleChoices when q.DisplayType == QDisplay.Arrange
                 => GradeArrange(q, answersText), // ghép từ
-            QuestionType.MultiChoice or QuestionType.Arrange or QuestionType.MultiSelect => GradeChoices(q, answersText), // trắc nghiệm
-            QuestionType.Fill => GradeFill(q, answersText),                 // điền từ
+            QuestionType.SingleChoice or QuestionType.MultipleChoices or QuestionType.Choices => GradeChoices(q, answersText), // trắc nghiệm
+            QuestionType.FillText => GradeFill(q, answersText),                 // điền từ
             _ => 0,
         };
         return raw * PartRatio(partScore);

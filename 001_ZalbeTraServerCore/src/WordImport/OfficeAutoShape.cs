@@ -1261,7 +1261,7 @@ namespace ZalbeTra.Server.Core.WordImport
             Gdi.PointF offset = new Gdi.PointF(rect.Right - rect.CenterX(), rect.Bottom - rect.CenterY());
             // The offset direction is the diagonal turned 90°, so the two parallel lines sit on
             // either side of it.
-            offset = Gdi.MathUtils.RotatePoint(offset.X, offset.Y, 0, 0, 90);//这里通过坐标变换实现圆点与连线对称
+            offset = Gdi.MathUtils.RotatePoint(offset.X, offset.Y, 0, 0, (float)(Math.PI / 2));//这里通过坐标变换实现圆点与连线对称
             var r2 = (float)Math.Sqrt(offset.X * offset.X + offset.Y * offset.Y);
             offset.X = r * offset.X / (2 * r2);
             offset.Y = r * offset.Y / (2 * r2);

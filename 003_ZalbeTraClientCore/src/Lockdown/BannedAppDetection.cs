@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZalbeTra.Models;
 
 namespace ZalbeTra.Client.Core.Lockdown
 {

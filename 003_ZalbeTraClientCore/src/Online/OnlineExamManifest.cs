@@ -3,9 +3,10 @@ using System.Text.Json;
 namespace ZalbeTra.Client.Core.Online;
 
 /// <summary>
-/// Manifest thi trực tuyến: trang, các đường dẫn bài thi và các host được phép.
+/// Manifest thi trực tuyến: trang, các đường dẫn bài thi, các host được phép và verifier PBKDF2
+/// của mã thoát (salt:iterations:hash, xem OnlineExamProtocol.VerifyExitCode).
 /// </summary>
-public sealed record OnlineExamManifest(string Site, IReadOnlyList<string> ExamPaths, IReadOnlyList<string> AllowedHosts)
+public sealed record OnlineExamManifest(string Site, IReadOnlyList<string> ExamPaths, IReadOnlyList<string> AllowedHosts, string? ExitCodeVerifier = null)
 {
     public static OnlineExamManifest? Parse(string json)
     {
@@ -15,7 +16,7 @@ public sealed record OnlineExamManifest(string Site, IReadOnlyList<string> ExamP
             // Without exam paths the manifest is useless, so it is rejected outright; a missing
             // site or host list is allowed.
             if (w?.ExamPaths is not { Length: > 0 } paths) return null;      // examPaths rỗng -> null
-            return new OnlineExamManifest(w.Site ?? "", paths, w.AllowedHosts ?? Array.Empty<string>());
+            return new OnlineExamManifest(w.Site ?? "", paths, w.AllowedHosts ?? Array.Empty<string>(), w.ExitCodeVerifier);
         }
         catch (JsonException) { return null; }   // JSON lỗi -> null
     }
@@ -25,5 +26,5 @@ public sealed record OnlineExamManifest(string Site, IReadOnlyList<string> ExamP
     /// </summary>
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
-    private sealed record Wire(string? Site, string[]? ExamPaths, string[]? AllowedHosts);
+    private sealed record Wire(string? Site, string[]? ExamPaths, string[]? AllowedHosts, string? ExitCodeVerifier);
 }

@@ -24,8 +24,8 @@ namespace ZalbeTra.Client.Core.Online
         /// <summary>The HTTP site's manifest path — every gateway site serves one.</summary>
         public const string ManifestPath = "/.well-known/zalbetra-exam.json";
 
-        /// <summary>The default web service a code-only entry resolves against.</summary>
-        public const string DefaultSite = "https://exam.example";
+        /// <summary>The default web service a code-only entry resolves against (setting: environment variable ZALBETRA_ONLINE_SITE).</summary>
+        public static readonly string DefaultSite = Environment.GetEnvironmentVariable("ZALBETRA_ONLINE_SITE") is { Length: > 0 } site ? site : "https://exam.example";
 
         /// <summary>The reserved lock meta the web page carries.</summary>
         public const string LockMetaName = "zalbetra-exam-lock";

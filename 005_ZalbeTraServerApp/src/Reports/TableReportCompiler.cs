@@ -167,7 +167,7 @@ public static class TableReportCompiler
         IReadOnlyList<Dictionary<string, string>> rows, IReadOnlyDictionary<string, string> vars) =>
         new ReportPage(label, rows, Substitute(def.HeaderHtml, vars, org), Substitute(def.FooterHtml, vars, org));
 
-    static string Substitute(string html, IReadOnlyDictionary<string, string> vars, OrgConfig org)
+    internal static string Substitute(string html, IReadOnlyDictionary<string, string> vars, OrgConfig org)
     {
         // A null or empty template yields an empty header or footer.
         if (string.IsNullOrEmpty(html)) return "";

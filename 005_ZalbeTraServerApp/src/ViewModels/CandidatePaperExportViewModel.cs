@@ -38,6 +38,16 @@ public sealed partial class CandidatePaperExportViewModel : ViewModelBase
     [ObservableProperty] private bool _asWord;
     [ObservableProperty] private string _progressText = "";
 
+    public CandidatePaperExportViewModel(AppState state, int subjectId, IReadOnlyList<long> all, IReadOnlyList<long> selected)
+    {
+        _state = state;
+        _subjectId = subjectId;
+        _all = all;
+        _selected = selected;
+        _contentAll = true;
+        _asWord = true;
+    }
+
     public string SubjectTitle => _state.Server.Subject(_subjectId)?.Title ?? "";
 
     public string AllText => $"Tất cả thí sinh đã có bài ({_all.Count})";
@@ -112,7 +122,7 @@ public sealed partial class CandidatePaperExportViewModel : ViewModelBase
                     {
                         // PDF pages load images through the host, so they stay as links. The Word
                         // path embeds them because the .docx has no host to fetch from.
-                        var html = CandidatePaperHtml.BuildDocument(d, content, host.BaseUrl, embedImages: !pdf);
+                        var html = CandidatePaperHtml.BuildDocument(d, content, host.BaseUrl, forWord: !pdf);
                         byte[] data;
                         if (pdf)
                         {

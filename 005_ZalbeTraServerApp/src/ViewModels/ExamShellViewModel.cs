@@ -30,7 +30,8 @@ public sealed partial class ExamShellViewModel : ViewModelBase
         State = state; _backToApp = backToApp;
         Navigate("dashboard");
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        _timer.Tick += (_, _) => OnlineCount = State.SubjectsOverview().OnlineCount;
+        // HubAddress follows State.LanIp, which the overview page may change.
+        _timer.Tick += (_, _) => { OnlineCount = State.SubjectsOverview().OnlineCount; OnPropertyChanged(nameof(HubAddress)); };
         _timer.Start();
         AutoPrint = new AnswerSheetAutoPrinter(state.Server);
         AutoPrint.StatusChanged += RefreshAutoPrint;

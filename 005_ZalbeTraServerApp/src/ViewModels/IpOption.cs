@@ -2,7 +2,6 @@ using System.Net.NetworkInformation;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ZalbeTra.Local;
 using ZalbeTra.Server.App.Reports;
 using ZalbeTra.Server.Core;
 

@@ -214,6 +214,8 @@ public sealed partial class OverviewViewModel : SectionViewModel
     }
 }
 
+// Repeat copy of PartEditDialogViewModel.cs (EditorBaseHref variant), kept out of the build: PartEditDialog uses Port.
+#if PART_EDIT_COPY
 /// <summary>Sửa nội dung một phần (phần 1, 2, 3...) của đề tự luận AI.</summary>
 public sealed partial class PartEditDialogViewModel : ObservableObject
 {
@@ -264,3 +266,4 @@ public sealed partial class PartEditDialogViewModel : ObservableObject
     [RelayCommand]
     private void Save() => Saved = true;
 }
+#endif

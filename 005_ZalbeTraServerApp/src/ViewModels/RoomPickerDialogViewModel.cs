@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalbeTra.Server.Core.Seating;
+using AppContext = ZalbeTra.Server.App.Hosting.AppContext;
 
 namespace ZalbeTra.Server.App.ViewModels;
 

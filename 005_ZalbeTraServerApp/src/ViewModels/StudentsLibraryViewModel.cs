@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalbeTra.Server.Core.Library;
+using AppContext = ZalbeTra.Server.App.Hosting.AppContext;
 
 namespace ZalbeTra.Server.App.ViewModels;
 

@@ -165,10 +165,14 @@ public sealed partial class SubjectScheduleViewModel : ViewModelBase
     [RelayCommand] private async Task AddRoom()
     {
         if (string.IsNullOrWhiteSpace(NewRoomName)) return;
-        await _state.Library.AddRoomIfMissingAsync(NewRoomName.Trim(), NewRoomCapacity);
+        var name = NewRoomName.Trim();
+        await _state.Library.AddRoomIfMissingAsync(name, NewRoomCapacity);
+        // The room is also created in the exam and scheduled for this subject, so it shows in the list.
+        if (!_state.Server.Rooms().Any(r => string.Equals(r.Name, name, System.StringComparison.OrdinalIgnoreCase)))
+            await _state.Server.AddRoomAsync(name, NewRoomCapacity, null, 0, 0, null);
         // Capacity goes back to its default of 40 for the next room.
         NewRoomName = ""; NewRoomCapacity = 40;
-        await LoadAsync();
+        await AddPickedRoomsAsync([name]);
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ public sealed partial class VariantsDialogViewModel : ObservableObject
     {
         var variants = _state.Server.TestVariants(_rootTestId);
         // The root row supplies only the header name. "Đề" is the fallback when that name is null.
-        RootName = variants.FirstOrDefault(v => v.IsRoot).Name ?? "Đề";
+        RootName = variants.FirstOrDefault(v => v.IsRoot)?.Name ?? "Đề";
         Variants.Clear();
         // The root is left out of Variants, so it can never be selected, renamed or deleted from
         // this list.

@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using ZalbeTra.Server.App.ViewModels;
 
 namespace ZalbeTra.Server.App.Views;

@@ -5,7 +5,7 @@ using ZalbeTra.Server.App.ViewModels;
 
 namespace ZalbeTra.Server.App.Views;
 
-public class StudentDialog : Avalonia.Controls.Window
+public partial class StudentDialog : Avalonia.Controls.Window
 {
     public StudentDialog()
     {

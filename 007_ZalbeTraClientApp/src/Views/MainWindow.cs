@@ -388,8 +388,19 @@ public partial class MainWindow : Window
                                             Content = new ItemsControl
                                             {
                                                 [!ItemsControl.ItemsSourceProperty] = new Binding("CheckIssues"),
-                                                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_5.Build_1(serviceProvider)),
-                                                ItemTemplate = new FuncDataTemplate<QuestionViewModel>((_, _) => (Control)XamlClosure_5.Build_2(serviceProvider))
+                                                ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel()),
+                                                ItemTemplate = new FuncDataTemplate<QuestionViewModel>((_, _) => new Button
+                                                {
+                                                    Classes = { "ghost" },
+                                                    Margin = new Thickness(0, 0, 6, 6),
+                                                    Padding = new Thickness(10, 4, 10, 4),
+                                                    [!ContentControl.ContentProperty] = new Binding("DisplayLabel") { StringFormat = "Câu {0}" },
+                                                    [!Button.CommandProperty] = new Binding("DataContext.GoToIssueCommand")
+                                                    {
+                                                        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+                                                    },
+                                                    [!Button.CommandParameterProperty] = new Binding()
+                                                })
                                             }
                                         }
                                     }
