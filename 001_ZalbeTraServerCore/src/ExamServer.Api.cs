@@ -161,6 +161,16 @@ public sealed partial class ExamServer
         State.Log($"Xóa đề #{testId}.");
     }
 
+    /// <summary>Thêm đề (đã đọc/nhập) vào môn; tài nguyên của đề nằm trong thư mục kỳ thi.</summary>
+    public async Task<(int TestId, int Count)> ImportSubjectTestAsync(int subjectId, ImportTest test, string? name)
+    {
+        if (_repo is null) return (0, 0);
+        var res = await _repo.ImportSubjectTestAsync(subjectId, test, name, default, ExamDir);
+        await ReloadAsync();
+        State.Log($"Thêm đề '{name}' vào môn #{subjectId}: {res.Count} câu.");
+        return res;
+    }
+
     public Task RenameTestAsync(int testId, string name) => WriteAndReloadAsync(r => r.RenameTestAsync(testId, name));
 
     /// <summary>Tạo thêm <paramref name="count"/> mã đề hoán vị từ đề gốc; trả số mã đề đã tạo.</summary>

@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Logging;
 using ZalbeTra.Server.Core.Discovery;
 using ZalbeTra.Server.Core.Offline;
 using ZalbeTra.Server.Core.Persistence;
@@ -54,6 +55,7 @@ public sealed partial class ExamServer
 
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = ExamDir });
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Any, port));
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
         // Lô đáp án của một thí sinh có thể vượt 32 KB mặc định.
         builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 4 * 1024 * 1024);
         builder.Services.AddSingleton(this);

@@ -49,3 +49,5 @@ public sealed record PaperPreviewQuestion(int Number, QuestionType Type, string 
     string? YourAnswer, string? Code, int ChildCols);
 
 public sealed record SeatCell(int Row, int Col, string? Sbd, string? Code, bool HasMachine);
+
+public sealed record TestSaveResult(int ChangedQuestions, int VariantCount, int NotifiedClients, bool PushFailed);

@@ -152,6 +152,8 @@ public sealed class WebHost : Border, IWebHost
     /// Keeps only the latest URL asked for before the adapter exists; earlier ones are overwritten.
     /// </summary>
     private Uri? _pendingUrl;
+    // A page given as a string before the adapter exists; the native view drops it otherwise.
+    private (string Html, Uri? BaseUri)? _pendingHtml;
     private bool _adapterReady;
     private bool _examLock;          // reported by the app host.
 
@@ -243,17 +245,26 @@ public sealed class WebHost : Border, IWebHost
             _pendingUrl = null;
             _web.Navigate(url);
         }
+        if (_pendingHtml is { } page)
+        {
+            _pendingHtml = null;
+            _web.NavigateToString(page.Html, page.BaseUri);
+        }
     }
 
     /// <summary>
-    /// Not deferred like Navigate, so it goes to the view even before AdapterCreated.
+    /// Deferred like Navigate until AdapterCreated; the latest request, page or address, wins.
     /// </summary>
-    public void NavigateToString(string html, Uri? baseUri) => _web.NavigateToString(html, baseUri);
+    public void NavigateToString(string html, Uri? baseUri)
+    {
+        if (_adapterReady) _web.NavigateToString(html, baseUri);
+        else { _pendingHtml = (html, baseUri); _pendingUrl = null; }
+    }
 
     public void Navigate(Uri url)
     {
         if (_adapterReady) _web.Navigate(url);
-        else _pendingUrl = url;   // deferred until AdapterCreated.
+        else { _pendingUrl = url; _pendingHtml = null; }   // deferred until AdapterCreated.
     }
 
     public async Task<string?> InvokeScript(string script)

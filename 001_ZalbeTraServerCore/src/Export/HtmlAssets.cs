@@ -22,7 +22,7 @@ public static class HtmlAssets
             {
                 data = null;
                 var file = Path.GetFullPath(Path.Combine(assets, rel));
-                if (file.StartsWith(assets, StringComparison.OrdinalIgnoreCase) && File.Exists(file))
+                if (file.StartsWith(assets + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && File.Exists(file))
                 {
                     var mime = Mime(file);
                     if (mime is not null)

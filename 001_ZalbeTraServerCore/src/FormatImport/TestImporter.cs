@@ -277,7 +277,7 @@ public static class TestImporter
                     var mapped = responses.TryGetValue((string?)ti.Attribute("responseIdentifier") ?? "", out var rd)
                         ? rd.Descendants().Where(e => e.Name.LocalName == "mapEntry").Select(m => (string?)m.Attribute("mapKey") ?? "") : Enumerable.Empty<string>();
                     var all = values.Concat(mapped).Where(v => v.Length > 0).Distinct().ToList();
-                    q.Answers.Add(new ImportAnswer { HtmlContent = System.Net.WebUtility.HtmlEncode(string.Join("|", all)), IsCorrected = true, DisplayIndex = q.Answers.Count + 1 });
+                    q.Answers.Add(new ImportAnswer { HtmlContent = Enc(string.Join("|", all)), IsCorrected = true, DisplayIndex = q.Answers.Count + 1 });
                     ti.ReplaceWith(new XText(" ........ "));
                 }
                 q.HtmlContent = Html(body.Nodes(), media);
@@ -301,7 +301,7 @@ public static class TestImporter
             {
                 child.QuestionType = 3;
                 child.HtmlContent = "<p>........</p>";
-                child.Answers.Add(new ImportAnswer { HtmlContent = System.Net.WebUtility.HtmlEncode(string.Join("|", Correct(responses, i))), IsCorrected = true, DisplayIndex = 1 });
+                child.Answers.Add(new ImportAnswer { HtmlContent = Enc(string.Join("|", Correct(responses, i))), IsCorrected = true, DisplayIndex = 1 });
             }
             else { child.QuestionType = 4; child.HtmlContent = Html(i.Elements().Where(e => e.Name.LocalName == "prompt").SelectMany(e => e.Nodes()), media); }
             group.InverseParent.Add(child);
@@ -347,7 +347,7 @@ public static class TestImporter
         var sb = new System.Text.StringBuilder();
         foreach (var n in nodes)
         {
-            if (n is XText t) sb.Append(System.Net.WebUtility.HtmlEncode(t.Value));
+            if (n is XText t) sb.Append(Enc(t.Value));
             else if (n is XElement e)
             {
                 var name = e.Name.LocalName;
@@ -357,7 +357,7 @@ public static class TestImporter
                 {
                     var v = a.Name.LocalName is "src" or "href" or "data" ? media(a.Value) : a.Value;
                     sb.Append(' ').Append(a.Name.LocalName == "data" && name == "object" ? "src" : a.Name.LocalName)
-                      .Append("=\"").Append(System.Net.WebUtility.HtmlEncode(v)).Append('"');
+                      .Append("=\"").Append(Enc(v)).Append('"');
                 }
                 if (name is "img" or "br" or "hr") { sb.Append("/>"); continue; }
                 sb.Append('>').Append(Html(e.Nodes(), media)).Append("</").Append(name).Append('>');
@@ -365,6 +365,8 @@ public static class TestImporter
         }
         return sb.ToString().Trim();
     }
+
+    private static string Enc(string s) => s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
 
     private static string StripNs(XElement e)
     {

@@ -38,7 +38,7 @@ public static class TpkWriter
     private static void BuildZip(ImportTest test, string assetRootDir, string zipPath)
     {
         var root = TestAssetScope.AssetRoot(assetRootDir);
-        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // bare filenames inside package
+        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "questions.json", "tests.json" };   // bare filenames inside package
         var flat = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); // imported ref -> bare
         foreach (var rel in TestAssetScope.ReferencedAssets(test))
         {

@@ -114,6 +114,14 @@ public sealed class LibraryRepository
             new { code, fullName, group, birthday, gender });
     }
 
+    public async Task UpdateStudentAsync(int id, string code, string fullName, string? group, string? birthday, string? gender)
+    {
+        await using var c = await OpenAsync();
+        await c.ExecuteAsync(
+            "UPDATE students SET code=@code, full_name=@fullName, grp=@group, birthday=@birthday, gender=@gender WHERE id=@id;",
+            new { id, code, fullName, group, birthday, gender });
+    }
+
     public async Task DeleteStudentAsync(int id)
     {
         await using var c = await OpenAsync();

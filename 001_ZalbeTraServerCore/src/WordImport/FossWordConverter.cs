@@ -53,18 +53,18 @@ public static class FossWordConverter
             test = Read(doc, new HtmlWriter(doc.MainDocumentPart!, null, null, maths));
 
         var sb = new StringBuilder();
-        if (!string.IsNullOrWhiteSpace(test.Name)) sb.Append("<p><b>").Append(WebUtility.HtmlEncode(test.Name)).Append("</b></p>");
+        if (!string.IsNullOrWhiteSpace(test.Name)) sb.Append("<p><b>").Append(Enc(test.Name)).Append("</b></p>");
         int n = 0;
         void Row(StringBuilder t, string label, string? content, string? third) =>
-            t.Append("<tr><td style=\"width:80px\"><b>").Append(WebUtility.HtmlEncode(label)).Append("</b></td><td style=\"width:520px\">")
+            t.Append("<tr><td style=\"width:80px\"><b>").Append(Enc(label)).Append("</b></td><td style=\"width:520px\">")
              .Append(string.IsNullOrEmpty(content) ? "&nbsp;" : content).Append("</td><td style=\"width:60px\">")
-             .Append(WebUtility.HtmlEncode(third ?? "")).Append("</td></tr>");
+             .Append(Enc(third ?? "")).Append("</td></tr>");
         void Question(ImportQuestion q)
         {
             var t = new StringBuilder("<table border=\"1\" style=\"width:100%\">");
             Row(t, "Câu " + (++n), q.HtmlContent, q.Score.ToString("0.###", CultureInfo.InvariantCulture));
             if (q.QuestionType == 3)
-                Row(t, "Đáp án", WebUtility.HtmlEncode(string.Join("; ", q.Answers.Select(a => PlainText(a.HtmlContent)))), null);
+                Row(t, "Đáp án", Enc(string.Join("; ", q.Answers.Select(a => PlainText(a.HtmlContent)))), null);
             else
                 for (int i = 0; i < q.Answers.Count; i++)
                     Row(t, ((char)((q.QuestionType == 0 ? 'a' : 'A') + i)).ToString(), q.Answers[i].HtmlContent, q.Answers[i].IsCorrected ? "x" : "");
@@ -203,6 +203,9 @@ public static class FossWordConverter
     private static float Score(string s) =>
         float.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v > 0 ? v : 1f;
 
+    /// <summary>HTML-escapes only what must be (&amp;, &lt;, &gt;, quotes), keeping letters as they are.</summary>
+    private static string Enc(string s) => s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+
     private static string PlainText(string? html) =>
         WebUtility.HtmlDecode(Regex.Replace(html ?? "", "<[^>]+>", "")).Trim();
 
@@ -255,7 +258,7 @@ public static class FossWordConverter
             if (_q == null) return;
             _fill = true; _opt = null; _inNote = false;
             foreach (var blank in text.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
-                _q.Answers.Add(new ImportAnswer { HtmlContent = WebUtility.HtmlEncode(blank), IsCorrected = true, DisplayIndex = _q.Answers.Count + 1 });
+                _q.Answers.Add(new ImportAnswer { HtmlContent = Enc(blank), IsCorrected = true, DisplayIndex = _q.Answers.Count + 1 });
         }
 
         public void Note(string html)
@@ -361,7 +364,7 @@ public static class FossWordConverter
 
         private static string Format(Piece p, string text)
         {
-            var s = WebUtility.HtmlEncode(text).Replace("\t", "&emsp;").Replace("\n", "<br/>");
+            var s = Enc(text).Replace("\t", "&emsp;").Replace("\n", "<br/>");
             if (p.Va == "superscript") s = $"<sup>{s}</sup>";
             else if (p.Va == "subscript") s = $"<sub>{s}</sub>";
             if (p.B) s = $"<b>{s}</b>";
@@ -419,8 +422,50 @@ public static class FossWordConverter
             var jc = p.ParagraphProperties?.Justification?.Val?.Value;
             if (jc == JustificationValues.Center) para.Align = "center";
             else if (jc == JustificationValues.Right) para.Align = "right";
+            if (ListLabel(p) is { Length: > 0 } label) para.Pieces.Add(new Piece(label + "\t", null, false, false, false, false, null, null));
             Walk(p, para, null);
             return para;
+        }
+
+        private readonly Dictionary<(int Num, int Lvl), int> _counters = new();
+
+        /// <summary>The text of an automatic list number (e.g. "Câu 3:" or "B."), so numbered questions and
+        /// choices read like typed ones; bullets give nothing.</summary>
+        private string? ListLabel(Paragraph p)
+        {
+            var numPr = p.ParagraphProperties?.NumberingProperties;
+            if (numPr?.NumberingId?.Val?.Value is not int numId || numId == 0) return null;
+            int ilvl = numPr.NumberingLevelReference?.Val?.Value ?? 0;
+            var numbering = _main.NumberingDefinitionsPart?.Numbering;
+            var inst = numbering?.Elements<NumberingInstance>().FirstOrDefault(n => n.NumberID?.Value == numId);
+            var absId = inst?.AbstractNumId?.Val?.Value;
+            var abs = numbering?.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId?.Value == absId);
+            if (abs == null) return null;
+            Level? Lvl(int i) => abs.Elements<Level>().FirstOrDefault(l => l.LevelIndex?.Value == i);
+            var lvl = Lvl(ilvl);
+            var fmt = lvl?.NumberingFormat?.Val?.Value;
+            if (lvl == null || fmt == NumberFormatValues.Bullet || fmt == NumberFormatValues.None) return null;
+            int start(int i) => Lvl(i)?.StartNumberingValue?.Val?.Value ?? 1;
+            _counters[(numId, ilvl)] = _counters.TryGetValue((numId, ilvl), out var c) ? c + 1 : start(ilvl);
+            foreach (var k in _counters.Keys.Where(k => k.Num == numId && k.Lvl > ilvl).ToList()) _counters.Remove(k);
+            return Regex.Replace(lvl.LevelText?.Val?.Value ?? "", @"%(\d)", m =>
+            {
+                int i = m.Groups[1].Value[0] - '1';
+                int v = _counters.TryGetValue((numId, i), out var n) ? n : start(i);
+                var f = Lvl(i)?.NumberingFormat?.Val?.Value;
+                return f == NumberFormatValues.UpperLetter ? ((char)('A' + (v - 1) % 26)).ToString()
+                    : f == NumberFormatValues.LowerLetter ? ((char)('a' + (v - 1) % 26)).ToString()
+                    : f == NumberFormatValues.UpperRoman ? Roman(v) : f == NumberFormatValues.LowerRoman ? Roman(v).ToLowerInvariant()
+                    : v.ToString(CultureInfo.InvariantCulture);
+            });
+        }
+
+        private static string Roman(int v)
+        {
+            var sb = new StringBuilder();
+            foreach (var (n, r) in new[] { (1000, "M"), (900, "CM"), (500, "D"), (400, "CD"), (100, "C"), (90, "XC"), (50, "L"), (40, "XL"), (10, "X"), (9, "IX"), (5, "V"), (4, "IV"), (1, "I") })
+                while (v >= n) { sb.Append(r); v -= n; }
+            return sb.ToString();
         }
 
         private void Walk(OpenXmlElement parent, Para para, RunProperties? inherited)
@@ -600,7 +645,7 @@ public static class FossWordConverter
             if (_maths != null)
             {
                 _maths.Add(om.CloneNode(true));
-                return WebUtility.HtmlEncode($"⟦M{_maths.Count - 1}⟧");
+                return Enc($"⟦M{_maths.Count - 1}⟧");
             }
             var x = XElement.Parse(om.OuterXml);
             var body = OmmlToMathMl.Convert(x);

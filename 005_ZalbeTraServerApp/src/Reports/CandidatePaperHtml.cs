@@ -357,7 +357,7 @@ public static class CandidatePaperHtml
                 AppendYesNo(sb, opts, word);
                 return;
             }
-            if (it.Type == QuestionType.FillIn)
+            if (it.Type == QuestionType.FillText)
             {
                 AppendFill(sb, opts, word);
                 return;

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using ZalbeTra.Server.App.Reports;
 using ZalbeTra.Server.Core.Content;
 using ZalbeTra.Server.Core.Dashboard;
+using ZalbeTra.Shared.Time;
 
 namespace ZalbeTra.Server.App.ViewModels;
 
@@ -87,7 +88,7 @@ public sealed partial class SubjectInfoViewModel : ViewModelBase
         ModeText = subj.Time.Mode switch
         {
             TimeMode.FixedStart => "Bắt đầu cố định",
-            TimeMode.FixedBoth => "Cố định 2 đầu",
+            TimeMode.Fixed => "Cố định 2 đầu",
             TimeMode.FixedEnd => "Kết thúc cố định",
             _ => "Linh hoạt",
         };
@@ -135,7 +136,7 @@ public sealed partial class SubjectInfoViewModel : ViewModelBase
         SubmitPercent = Total > 0 ? Math.Round(Finished * 100.0 / Total) : 0;
         SubmitPercentText = $"{SubmitPercent:0}% ({Finished}/{Total})";
 
-        var scores = DashboardScores.FinalScores(cands);
+        var scores = DashboardScores.FinalScores(cands).ToList();
         HasScores = scores.Count > 0;
         if (HasScores)
         {

@@ -1,4 +1,3 @@
-using System.Net;
 
 namespace ZalbeTra.Server.App.Views;
 

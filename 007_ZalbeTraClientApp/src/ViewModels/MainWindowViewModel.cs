@@ -223,6 +223,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
         catch (Exception ex)
         {
             ConnectError = FailureText(ServerAddress.Classify(ex), address, host, ex);
+            HubStatus = "Chưa kết nối";
             return;
         }
         finally

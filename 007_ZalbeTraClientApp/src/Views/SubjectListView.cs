@@ -54,7 +54,7 @@ public sealed class SubjectListView : UserControl
                                 new TextBlock { Classes = { "h2" }, [!TextBlock.TextProperty] = new Binding("Title") },
                                 new TextBlock { Classes = { "muted" }, [!TextBlock.TextProperty] = new MultiBinding
                                 {
-                                    StringFormat = "SBD {0}  •  Phòng {1}",
+                                    StringFormat = "SBD {0}  •  {1}",
                                     Bindings = { new Binding("Sbd"), new Binding("RoomName") { FallbackValue = "—", TargetNullValue = "—" } }
                                 } },
                                 new TextBlock { [!TextBlock.TextProperty] = new Binding(".") { Converter = StateText } }

@@ -11,6 +11,9 @@ namespace WebSite.Helpers
 {
     public sealed class CfbReader
     {
+        // Ole10Native names are ANSI (code page 1252), not the UTF-8 that Encoding.Default is on .NET.
+        private static readonly Encoding Ansi = CodePagesEncodingProvider.Instance.GetEncoding(1252)!;
+
         // ---------------------------
         // Constants
         // ---------------------------
@@ -201,7 +204,7 @@ namespace WebSite.Helpers
             try
             {
                 using var ms = new MemoryStream(buf, writable: false);
-                using var br = new BinaryReader(ms, Encoding.Default); // thường là ANSI/CP1252; có thể đổi sang UTF8 nếu cần
+                using var br = new BinaryReader(ms, Ansi); // thường là ANSI/CP1252; có thể đổi sang UTF8 nếu cần
                 _ = br.ReadInt32(); // bỏ qua [total]
 
                 // Offset hợp lệ của v2 luôn ≥ 4
@@ -225,7 +228,7 @@ namespace WebSite.Helpers
                     byte b;
                     while ((b = br.ReadByte()) != 0)
                         bytes.Add(b);
-                    return Encoding.Default.GetString(bytes.ToArray());
+                    return Ansi.GetString(bytes.ToArray());
                 }
 
                 var FileName = ReadZ();
@@ -253,7 +256,7 @@ namespace WebSite.Helpers
             try
             {
                 using var ms = new MemoryStream(buf, writable: false);
-                using var br = new BinaryReader(ms, Encoding.Default);
+                using var br = new BinaryReader(ms, Ansi);
                 if (ms.Length < 28) return null;
                 ms.Position = 28;
                 string AnsiUserType()
@@ -265,7 +268,7 @@ namespace WebSite.Helpers
                         if (b == 0) break;
                         bytes.Add(b);
                     }
-                    return Encoding.Default.GetString(bytes.ToArray());
+                    return Ansi.GetString(bytes.ToArray());
                 }
                 var userType = AnsiUserType();
                 var clipFormat = AnsiUserType(); // read next c-string (actually same loop)
