@@ -87,6 +87,14 @@ public sealed partial class ExamServer
             RequestPath = "/assets",
             ServeUnknownFileTypes = true,
         });
+        // Trang web đi kèm chương trình (wwwroot cạnh tệp chạy), vd. trang điều hành /operate/.
+        var webRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot");
+        if (Directory.Exists(webRoot))
+        {
+            var pages = new PhysicalFileProvider(webRoot);
+            app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = pages });
+            app.UseStaticFiles(new StaticFileOptions { FileProvider = pages });
+        }
         app.MapHub<ExamHub>("/hub/exam");
         app.MapHub<OperateHub>(OperateHub.Path);
         MapPrefetchEndpoints(app);

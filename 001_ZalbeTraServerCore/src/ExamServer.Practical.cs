@@ -54,7 +54,7 @@ public sealed partial class ExamServer
         });
 
         // File thí sinh vừa nộp (ghi theo luồng, giới hạn cỡ, bỏ qua mẫu loại trừ).
-        app.MapPost("/practical/file", SubmitPractical);
+        app.MapPost("/practical/file", (Func<HttpContext, Task<IResult>>)SubmitPractical);
 
         app.MapDelete("/practical/file", (HttpContext ctx) =>
         {

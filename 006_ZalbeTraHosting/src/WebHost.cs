@@ -152,6 +152,7 @@ public sealed class WebHost : Border, IWebHost
     /// Keeps only the latest URL asked for before the adapter exists; earlier ones are overwritten.
     /// </summary>
     private Uri? _pendingUrl;
+    private Uri? _lastAllowed;       // locked browsing off Windows: the page to return to.
     // A page given as a string before the adapter exists; the native view drops it otherwise.
     private (string Html, Uri? BaseUri)? _pendingHtml;
     private bool _adapterReady;
@@ -209,9 +210,12 @@ public sealed class WebHost : Border, IWebHost
         {
             var uri = e.Request;
             // Unlike the Windows path, a null request is let through here rather than cancelled.
-            if (uri is null || options.AllowNavigation(uri)) return;
+            if (uri is null || options.AllowNavigation(uri)) { _lastAllowed = uri ?? _lastAllowed; return; }
             e.Cancel = true;
             options.NavigationBlocked(uri);
+            // The GTK view still loads a cancelled page: go back to the last allowed one.
+            if (OperatingSystem.IsLinux() && _lastAllowed is { } back)
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => _web.Navigate(back));
         };
         _web.NewWindowRequested += (_, e) => { e.Handled = true; if (e.Request is { } uri) _web.Navigate(uri); };
         _web.WebResourceRequested += (_, e) =>

@@ -26,7 +26,8 @@ namespace ZalbeTra.Server.Core.WordImport;
 /// single-choice question, more make a multiple-choice one.</item>
 /// <item><c>a) …</c>–<c>h) …</c> are true/false statements, the true ones marked the same way.</item>
 /// <item><c>Đáp án: x|y; z</c> makes a fill-in question: one blank per <c>;</c>, accepted variants split by
-/// <c>|</c>.</item>
+/// <c>|</c>. After choices it names the correct letters instead (<c>Đáp án: B</c>), after statements the
+/// true/false marks in order (<c>Đáp án: Đ S Đ S</c>).</item>
 /// <item>A question with none of these is an essay. <c>Lời giải: …</c> starts its note (solution).</item>
 /// </list>
 /// <para>Table form: one table per item whose first column holds the same labels (<c>Câu 1</c>,
@@ -168,8 +169,11 @@ public static class FossWordConverter
                 bool lower = o.Groups[4].Success;
                 var letterAt = o.Groups[lower ? 4 : 2].Index;
                 bool star = o.Groups[lower ? 3 : 1].Value == "*";
-                int end = i + 1 < ms.Count ? ms[i + 1].Index : text.Length;
-                b.Option(lower, star || p.Marked(letterAt), p.Html(o.Index + o.Length, end, inline: true));
+                int start = o.Index + o.Length, end = i + 1 < ms.Count ? ms[i + 1].Index : text.Length;
+                // An automatic list number comes before the text, so there the star leads the text.
+                while (start < end && text[start] == ' ') start++;
+                if (start < end && text[start] == '*') { star = true; start++; }
+                b.Option(lower, star || p.Marked(letterAt), p.Html(start, end, inline: true));
             }
         }
         else b.Content(p.Html(0, text.Length));
@@ -256,7 +260,24 @@ public static class FossWordConverter
         public void Fill(string text)
         {
             if (_q == null) return;
-            _fill = true; _opt = null; _inNote = false;
+            _opt = null; _inNote = false;
+            if (_q.Answers.Count > 0 && !_fill)
+            {
+                // After choices or statements the key names them: "Đáp án: B" / "A, C" / "Đ S Đ S".
+                if (_lower)
+                {
+                    var marks = Regex.Matches(Regex.Replace(text, @"\b[a-h]\)", " "), @"\b(Đúng|Sai|Đ|S)\b", RegexOptions.IgnoreCase);
+                    for (int i = 0; i < Math.Min(marks.Count, _q.Answers.Count); i++)
+                        _q.Answers[i].IsCorrected = marks[i].Value.StartsWith("Đ", StringComparison.OrdinalIgnoreCase);
+                }
+                else
+                {
+                    var letters = Regex.Matches(text, @"\b[A-H]\b").Select(m => m.Value[0] - 'A').Where(i => i < _q.Answers.Count).ToHashSet();
+                    if (letters.Count > 0) for (int i = 0; i < _q.Answers.Count; i++) _q.Answers[i].IsCorrected = letters.Contains(i);
+                }
+                return;
+            }
+            _fill = true;
             foreach (var blank in text.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                 _q.Answers.Add(new ImportAnswer { HtmlContent = Enc(blank), IsCorrected = true, DisplayIndex = _q.Answers.Count + 1 });
         }
@@ -515,11 +536,15 @@ public static class FossWordConverter
                     case Picture pict: if (VmlPicture(pict) is { } vimg) para.Pieces.Add(Obj(vimg)); break;
                     case EmbeddedObject eo: if (VmlPicture(eo) is { } oimg) para.Pieces.Add(Obj(oimg)); break;
                     case AlternateContent ac:
-                        var choice = ac.ChildElements.FirstOrDefault(x => x.LocalName == "Fallback") ?? ac.ChildElements.FirstOrDefault();
-                        foreach (var d2 in choice?.Descendants<Drawing>() ?? Enumerable.Empty<Drawing>())
-                            if (Picture(d2) is { } img2) para.Pieces.Add(Obj(img2));
-                        foreach (var p2 in choice?.Descendants<Picture>() ?? Enumerable.Empty<Picture>())
-                            if (VmlPicture(p2) is { } img3) para.Pieces.Add(Obj(img3));
+                        // The first branch (choice, then fallback) that gives a picture is taken.
+                        foreach (var branch in ac.ChildElements)
+                        {
+                            var imgs = branch.Descendants<Drawing>().Select(Picture)
+                                .Concat(branch.Descendants<Picture>().Select(x => VmlPicture(x))).Where(x => x != null).ToList();
+                            if (imgs.Count == 0) continue;
+                            foreach (var img2 in imgs) para.Pieces.Add(Obj(img2!));
+                            break;
+                        }
                         break;
                 }
             }
@@ -544,7 +569,7 @@ public static class FossWordConverter
             if (blip?.Embed?.Value is { } rid) return Image(rid, w, h);
             // A drawn shape (no picture): draw its preset geometry.
             var geom = d.Descendants<DocumentFormat.OpenXml.Drawing.PresetGeometry>().FirstOrDefault();
-            if (geom?.Preset?.Value is { } prst && w > 0 && h > 0) return Shape(d, prst.ToString(), w, h);
+            if (geom?.Preset?.InnerText is { Length: > 0 } prst && w > 0 && h > 0) return Shape(d, prst, w, h);
             return null;
         }
 

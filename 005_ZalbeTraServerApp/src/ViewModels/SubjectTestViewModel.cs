@@ -27,6 +27,7 @@ public sealed partial class SubjectTestViewModel : ViewModelBase
     }
 
     public TestPickerDialogViewModel BuildPicker() => new(_state, SubjectId);
+    public ImportTestDialogViewModel BuildImport(ImportSource source) => new(new ExamImportTarget(_state, SubjectId), source);
     public VariantsDialogViewModel BuildVariants(SubjectTestSummary t) => new(_state, t.TestId);
     public TestPreviewDialogViewModel BuildPreview(SubjectTestSummary t) => new(_state, t.TestId, t.TestId);
 

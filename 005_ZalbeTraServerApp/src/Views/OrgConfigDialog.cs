@@ -92,5 +92,6 @@ public sealed class OrgConfigDialog : Window
         var i = dataUri.IndexOf("base64,", StringComparison.Ordinal);
         try { _logo.Source = i < 0 ? null : new Bitmap(new MemoryStream(Convert.FromBase64String(dataUri[(i + 7)..]))); }
         catch (Exception) { _logo.Source = null; }
+        _logo.IsVisible = _logo.Source != null;
     }
 }

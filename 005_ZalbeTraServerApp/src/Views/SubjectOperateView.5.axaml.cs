@@ -364,8 +364,8 @@ public partial class SubjectOperateView : UserControl
         // Room and slot columns collapse through the BoolToColWidth converter with "80" as the
         // shown width, so hiding a column takes its space away rather than leaving a gap; the rows
         // need the same converter and parameter.
-        header.ColumnDefinitions.Add(ToggledColumn("ShowRoomColumn"));
-        header.ColumnDefinitions.Add(ToggledColumn("ShowSlotColumn"));
+        header.ColumnDefinitions.Add(ToggledColumn("ShowRoomColumn", header));
+        header.ColumnDefinitions.Add(ToggledColumn("ShowSlotColumn", header));
         header.ColumnDefinitions.Add(new ColumnDefinition(70, GridUnitType.Pixel));
         header.ColumnDefinitions.Add(new ColumnDefinition(110, GridUnitType.Pixel));
         header.ColumnDefinitions.Add(new ColumnDefinition(90, GridUnitType.Pixel));
@@ -440,16 +440,23 @@ public partial class SubjectOperateView : UserControl
     /// <summary>
     /// Builds a grid column whose width follows a boolean view-model property. The value "80" is
     /// passed to the BoolToColWidth resource as its parameter, and the header buttons for these
-    /// columns are also hidden through SortHeader's visiblePath.
+    /// columns are also hidden through SortHeader's visiblePath. A column has no DataContext of its
+    /// own, so the binding reads it from the grid given as anchor.
     /// </summary>
-    private static ColumnDefinition ToggledColumn(string visiblePath)
+    private static ColumnDefinition ToggledColumn(string visiblePath, Control anchor)
     {
         var column = new ColumnDefinition();
-        column.Bind(ColumnDefinition.WidthProperty, new Binding(visiblePath)
+        IDisposable? bound = null;
+        anchor.DataContextChanged += (_, _) =>
         {
-            Converter = Res<IValueConverter>("BoolToColWidth"),
-            ConverterParameter = "80",
-        });
+            bound?.Dispose();
+            bound = anchor.DataContext is { } source ? column.Bind(ColumnDefinition.WidthProperty, new Binding(visiblePath)
+            {
+                Source = source,
+                Converter = Res<IValueConverter>("BoolToColWidth"),
+                ConverterParameter = "80",
+            }) : null;
+        };
         return column;
     }
 

@@ -86,8 +86,8 @@ public partial class SubjectOperateView
         grid.ColumnDefinitions.Add(new ColumnDefinition(32, GridUnitType.Pixel));
         grid.ColumnDefinitions.Add(new ColumnDefinition(80, GridUnitType.Pixel));
         grid.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
-        grid.ColumnDefinitions.Add(ToggledColumn("ShowRoomColumn"));
-        grid.ColumnDefinitions.Add(ToggledColumn("ShowSlotColumn"));
+        grid.ColumnDefinitions.Add(ToggledColumn("ShowRoomColumn", grid));
+        grid.ColumnDefinitions.Add(ToggledColumn("ShowSlotColumn", grid));
         grid.ColumnDefinitions.Add(new ColumnDefinition(70, GridUnitType.Pixel));
         grid.ColumnDefinitions.Add(new ColumnDefinition(110, GridUnitType.Pixel));
         grid.ColumnDefinitions.Add(new ColumnDefinition(90, GridUnitType.Pixel));

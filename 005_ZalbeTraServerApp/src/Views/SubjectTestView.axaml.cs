@@ -18,6 +18,17 @@ public partial class SubjectTestView : UserControl
         vm.Reload();
     }
 
+    private void OnImportWord(object? sender, RoutedEventArgs e) => _ = ImportAsync(ImportSource.Word);
+    private void OnImportTpk(object? sender, RoutedEventArgs e) => _ = ImportAsync(ImportSource.Tpk);
+    private void OnImportQti(object? sender, RoutedEventArgs e) => _ = ImportAsync(ImportSource.Qti);
+
+    private async Task ImportAsync(ImportSource source)
+    {
+        if (Vm is not { } vm || TopLevel.GetTopLevel(this) is not Window w) return;
+        await new ImportTestDialog { DataContext = vm.BuildImport(source) }.ShowDialog(w);
+        vm.Reload();
+    }
+
     private async void OnVariants(object? sender, RoutedEventArgs e)
     {
         if (Vm is not { } vm || (sender as Control)?.Tag is not SubjectTestSummary t || TopLevel.GetTopLevel(this) is not Window w) return;

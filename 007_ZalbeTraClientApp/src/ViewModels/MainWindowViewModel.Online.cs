@@ -31,15 +31,11 @@ public sealed partial class MainWindowViewModel
     private bool _onlinePageLocked;
     private Screen _beforeOnline = Screen.None;
 
-    /// <summary>The site a bare exam code belongs to; a setting (ZALBETRA_ONLINE_SITE) points it elsewhere.</summary>
-    private static string OnlineSite =>
-        Environment.GetEnvironmentVariable("ZALBETRA_ONLINE_SITE") is { Length: > 0 } site ? site : OnlineExamProtocol.DefaultSite;
-
     [RelayCommand]
     private Task OpenOnline()
     {
         if (OnlineExamProtocol.TryParseDeepLink(OnlineEntry, out var link) && link != null) return OpenOnlineAsync(link);
-        if (OnlineExamProtocol.TryParseEntry(OnlineEntry, OnlineSite, out var address) && address != null) return OpenOnlineAsync(address);
+        if (OnlineExamProtocol.TryParseEntry(OnlineEntry, OnlineExamProtocol.DefaultSite, out var address) && address != null) return OpenOnlineAsync(address);
         OnlineError = "Mã hoặc địa chỉ kỳ thi không hợp lệ.";
         return Task.CompletedTask;
     }

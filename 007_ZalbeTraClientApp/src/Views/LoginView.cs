@@ -72,6 +72,10 @@ public sealed class LoginView : UserControl
         };
         FocusWhenShown(step1, code);
         FocusWhenShown(step2, password);
+        PropertyChanged += (_, e) =>
+        {
+            if (e.Property == Visual.IsVisibleProperty && IsVisible) Dispatcher.UIThread.Post(() => (step1.IsVisible ? code : password).Focus());
+        };
 
         Content = new Border
         {

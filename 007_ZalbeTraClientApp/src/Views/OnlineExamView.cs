@@ -51,6 +51,8 @@ public sealed class OnlineExamView : UserControl
             var mode = Unquote(await web.InvokeScript(
                 "(function(){var m=document.querySelector('meta[name=\"" + OnlineExamProtocol.LockMetaName + "\"]');return m?m.getAttribute('content')||'':'';})()"));
             var page = Uri.TryCreate(href, UriKind.Absolute, out var u) ? u : null;
+            // The error page of a blocked address is no exam page; the view goes back by itself.
+            if (page != null && !session.IsNavigationAllowed(page)) return;
             web.SetExamLock(OnlineExamProtocol.IsLockedPage(mode));
             vm.OnOnlinePageLoaded(page, mode);
         };

@@ -272,7 +272,6 @@ namespace ZalbeTra.Server.Core.WordImport.Wmf
             var m = Matrix;
             var pos = m.MapPoint(x, y);
             float size = Math.Max(1f, Math.Abs(_s.Font.Height * m.ScaleY) + Math.Abs(_s.Font.Height * m.SkewY));
-            if (_s.Font.Height < 0 || size < 1) size = Math.Max(1f, size);
             // A positive height is the cell height, a negative one the character height (cell ≈ 1.15 × em).
             if (_s.Font.Height > 0) size /= 1.15f;
             float? advance = dx is { Length: > 0 } ? dx.Sum() * Math.Abs(m.ScaleX) : null;
