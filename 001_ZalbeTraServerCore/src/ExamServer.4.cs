@@ -203,7 +203,7 @@ public sealed partial class ExamServer : IAsyncDisposable
                     {
                         // Conversion runs before the entry is created, so a conversion failure
                         // leaves no partial .docx in the archive.
-                        var docx = Export.HtmlToWordHelper.ToDocx(doc, false, false);
+                        var docx = Export.HtmlToWordHelper.ToDocx(Export.HtmlAssets.EmbedImages(doc, ExamDir), false, false);
                         using var es = archive.CreateEntry(entryName + ".docx", CompressionLevel.Optimal).Open();
                         es.Write(docx, 0, docx.Length);
                     }
