@@ -23,7 +23,7 @@ public sealed class LicenseDialog : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var head = new TextBlock { Text = "Bản quyền máy chủ thi" };
         head.Classes.Add("h2");
-        var machine = new SelectableTextBlock { Text = "Mã máy: " + LicenseService.Shared.MachineId };
+        var machine = new SelectableTextBlock { Text = "Mã máy: " + LicenseService.Shared.MachineId, TextWrapping = TextWrapping.Wrap };
         var activate = new Button { Content = "Kích hoạt mã" };
         activate.Classes.Add("primary");
         activate.Click += (_, _) =>

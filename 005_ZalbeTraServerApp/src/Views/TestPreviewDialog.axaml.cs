@@ -17,5 +17,7 @@ public partial class TestPreviewDialog : Window
         };
     }
 
+    private void OnClose(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Close();
+
     private void Show(TestPreviewDialogViewModel vm) => PreviewWeb.NavigateToString(vm.Html, vm.BaseUri);
 }
