@@ -36,7 +36,7 @@ public static class LicenseGate
         if (allowed) return true;
         if (owner is not null)
             await ConfirmDialog.NotifyAsync(owner, "Cần nâng cấp bản quyền",
-                $"“{feature}” không có trong gói hiện tại ({L.PlanName}).\n\nKích hoạt bản quyền ở Dashboard → Nâng cấp.", "Đã hiểu");
+                $"“{feature}” không có trong gói hiện tại ({L.PlanName}).\n\nKích hoạt bản quyền ở Dashboard (nút “Kích hoạt bản quyền”).", "Đã hiểu");
         return false;
     }
 }

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Data.Sqlite;
 using ZalbeTra.Client.Core;
 using ZalbeTra.Client.Core.Prefetch;
@@ -65,6 +66,11 @@ public class ServerHubTests
         var server = await ServerKit.StartAsync(db);
         await using (var hub = await ServerKit.ConnectAsync(server))
         {
+            Assert.Equal("pong", (await hub.PingAsync("M1"))!.Reply);
+            var clock = new TimeSyncClient(hub);
+            await clock.SyncAsync();
+            Assert.True(clock.IsSynced);
+            Assert.InRange((clock.EstimateServerUtcNow() - DateTime.UtcNow).TotalSeconds, -5, 5);
             Assert.True((await hub.LoginAsync("SV001", "", "M1"))!.Ok);
             var item = Assert.Single((await hub.GetMySubjectsAsync())!.Subjects);
             Assert.Equal((1, 1L, true), (item.SubjectId, item.CandidateId, item.Openable));
@@ -90,6 +96,8 @@ public class ServerHubTests
             Assert.True(result.Ok, result.Message);
             Assert.Equal((5d, 6d, 4), (result.Detail!.RawScore, result.Detail.RawMaxScore, result.Detail.AnsweredCount));
             Assert.Equal("closed", (await hub.SubmitAnswerBatchAsync([new(1, 2, "4", 99)]))!.Rejected);
+            for (var end = DateTime.UtcNow.AddSeconds(10); !server.State.Machines.Any(m => m.Report.MachineName == Environment.MachineName); await Task.Delay(50))
+                Assert.True(DateTime.UtcNow < end, "no machine report");
         }
         await server.DisposeAsync();
 
@@ -141,9 +149,45 @@ public class ServerHubTests
     }
 
     [Fact]
+    public async Task Exit_request_reaches_the_proctor_and_approval_releases_the_machine()
+    {
+        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        await using var hub = await ServerKit.ConnectAsync(server);
+        var approved = new TaskCompletionSource<string>();
+        hub.ExitApproved += m => approved.TrySetResult(m);
+        Assert.True((await hub.LoginAsync("SV001", "", "M1"))!.Ok);
+        Assert.True((await hub.JoinSubjectAsync(1, "M1"))!.Ok);
+        await hub.RequestExitAsync();
+        Assert.Equal("SV001", Assert.Single(server.ExitRequestsFor(1)).Sbd);
+        await hub.CancelExitAsync();
+        Assert.Empty(server.ExitRequestsFor(1));
+        await hub.RequestExitAsync();
+        await server.ApproveExitAsync(1);
+        Assert.NotEmpty(await approved.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Empty(server.ExitRequestsFor(1));
+        Assert.Equal("no-session", (await hub.SubmitAnswerBatchAsync([new(1, 2, "3", 1)]))!.Rejected);
+    }
+
+    [Fact]
+    public async Task Operate_console_sign_in_is_refused_on_the_free_tier()
+    {
+        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        await server.SetOperateEnabledAsync(true);
+        var op = new HubConnectionBuilder().WithUrl($"http://127.0.0.1:{server.Port}{OperateHub.Path}").Build();
+        await op.StartAsync();
+        var r = await op.InvokeAsync<ZalbeTra.Server.Core.Operate.OperateSignInResult>("SignIn", server.OperateChiefCode, "Giám thị");
+        await op.DisposeAsync();
+        Assert.False(r.Ok);
+        Assert.Contains("bản quyền", r.Message);
+    }
+
+    [Fact]
     public async Task Prefetch_hands_the_ticket_holder_the_subject_assets_encrypted_with_range()
     {
-        var db = await ServerKit.NewExamAsync("""UPDATE question SET html='Xem <img src="assets/img/map.png">' WHERE id=2;""");
+        var db = await ServerKit.NewExamAsync("""
+            UPDATE test SET subject_id=1;
+            UPDATE question SET html='Xem <img src="assets/img/map.png">' WHERE id=2;
+            """);
         var bytes = RandomNumberGenerator.GetBytes(100_000);
         Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(db)!, "assets", "img"));
         await File.WriteAllBytesAsync(Path.Combine(Path.GetDirectoryName(db)!, "assets", "img", "map.png"), bytes);
@@ -168,6 +212,29 @@ public class ServerHubTests
         req.Headers.Range = new(60_000, null);
         using var part = await http.SendAsync(req);
         Assert.Equal((System.Net.HttpStatusCode.PartialContent, 40_000L), (part.StatusCode, part.Content.Headers.ContentLength));
+    }
+
+    [Fact]
+    public async Task Practical_upload_lands_in_the_candidates_folder_only_for_its_file_question()
+    {
+        var db = await ServerKit.NewExamAsync("""
+            INSERT INTO question (id, type, html, score, allowed_choices, display_type) VALUES (6, 4, 'Nộp tệp', 2, 0, 5);
+            INSERT INTO test_question (test_id, question_id, display_index) VALUES (1, 6, 5);
+            """);
+        await using var server = await ServerKit.StartAsync(db);
+        await using var hub = await ServerKit.ConnectAsync(server);
+        Assert.True((await hub.LoginAsync("SV001", "", "M1"))!.Ok);
+        var practical = (await hub.JoinSubjectAsync(1, "M1"))!.Paper!.Practical!;
+        Assert.Equal(6, Assert.Single(practical.Folders).QuestionId);
+
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{server.Port}/practical/") };
+        Task<HttpResponseMessage> Post(string query) => http.PostAsync("file?" + query, new ByteArrayContent("xin chào"u8.ToArray()));
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await Post("qid=6&path=a.txt")).StatusCode);
+        http.DefaultRequestHeaders.Authorization = new("Bearer", practical.Token);
+        Assert.Contains("\"maxFileMb\":50", await http.GetStringAsync("config"));
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await Post("qid=2&path=a.txt")).StatusCode);
+        Assert.True((await Post("qid=6&path=../bai/a.txt")).IsSuccessStatusCode);
+        Assert.Equal(new PracticalFileDto("bai/a.txt", 9), Assert.Single(server.PracticalFilesFor(1, 1, 6)));
     }
 
     [Fact]

@@ -11,7 +11,7 @@ public abstract class CandidateTableSpec : TableReportSpec
         "<table style=\"width:100%\"><tr><td style=\"text-align:center;width:45%\">{ORG_PARENT}<br/><b>{ORG_NAME}</b></td>"
         + "<td style=\"text-align:center\"><b>{QUOC_HIEU}</b><br/><u>{QUOC_HIEU_2}</u></td></tr></table>"
         + "<h2 style=\"text-align:center;margin:12px 0 2px\">" + title + "</h2>"
-        + "<div style=\"text-align:center\">Môn: <b>{MON}</b> · {NHOM_LABEL}</div>";
+        + "<div style=\"text-align:center\">Môn: <b>{MON}</b></div><div style=\"text-align:center\">{NHOM_LABEL}</div>";
 
     public override IReadOnlyList<ReportVar> Variables { get; } = new[]
     {

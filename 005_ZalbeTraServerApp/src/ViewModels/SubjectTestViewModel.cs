@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalbeTra.Server.Core;
+using ZalbeTra.Server.Core.Persistence;
 
 namespace ZalbeTra.Server.App.ViewModels;
 
@@ -30,6 +31,17 @@ public sealed partial class SubjectTestViewModel : ViewModelBase
     public ImportTestDialogViewModel BuildImport(ImportSource source) => new(new ExamImportTarget(_state, SubjectId), source);
     public VariantsDialogViewModel BuildVariants(SubjectTestSummary t) => new(_state, t.TestId);
     public TestPreviewDialogViewModel BuildPreview(SubjectTestSummary t) => new(_state, t.TestId, t.TestId);
+    public ExamTestEditSource BuildEditSource(SubjectTestSummary t) => new(_state, t.TestId, t.Name);
+    public PartEditDialogViewModel BuildPartEdit(ImportPart part, int ordinal) =>
+        new(ordinal, part.Html ?? "", part.Score ?? "", _state.Server.Port, _state.Server.ExamBaseUri);
+
+    /// <summary>Lưu nội dung đề sau khi sửa các phần (đồng bộ mã đề con, báo máy đang thi).</summary>
+    public async Task SaveEditedAsync(ExamTestEditSource source)
+    {
+        try { Status = await source.SaveAsync("", source.Model, [], source.Model.Questions.Count); }
+        catch (Exception ex) { Status = "Lỗi lưu đề: " + ex.Message; }
+        Reload();
+    }
 
     [RelayCommand]
     private async Task Delete(SubjectTestSummary? t)

@@ -36,6 +36,24 @@ public partial class SubjectTestView : UserControl
         vm.Reload();
     }
 
+    /// <summary>Sửa lần lượt từng phần của đề (nội dung chung + điểm); đóng không lưu thì bỏ qua phần đó.</summary>
+    private async void OnEditParts(object? sender, RoutedEventArgs e)
+    {
+        if (Vm is not { } vm || (sender as Control)?.Tag is not SubjectTestSummary t || TopLevel.GetTopLevel(this) is not Window w) return;
+        using var source = vm.BuildEditSource(t);
+        if (source.Model.Parts.Count == 0) { vm.Status = $"Đề “{t.Name}” không chia phần."; return; }
+        var changed = false;
+        var n = 0;
+        foreach (var part in source.Model.Parts.OrderBy(p => p.DisplayIndex))
+        {
+            var dlg = vm.BuildPartEdit(part, ++n);
+            await new PartEditDialog { DataContext = dlg }.ShowDialog(w);
+            if (!dlg.Saved) continue;
+            part.Html = dlg.Html; part.Score = dlg.Score; changed = true;
+        }
+        if (changed) await vm.SaveEditedAsync(source);
+    }
+
     private async void OnPreview(object? sender, RoutedEventArgs e)
     {
         if (Vm is not { } vm || (sender as Control)?.Tag is not SubjectTestSummary t || TopLevel.GetTopLevel(this) is not Window w) return;

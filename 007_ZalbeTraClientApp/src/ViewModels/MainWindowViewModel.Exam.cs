@@ -254,7 +254,7 @@ public sealed partial class MainWindowViewModel
         }
         var left = deadline - ServerNow;
         TimeLeftText = Clock(left);
-        if (left <= TimeSpan.Zero && IsConnected) _ = SubmitNowAsync();
+        if (left <= TimeSpan.Zero && IsConnected && !IsConfirmOpen) _ = SubmitNowAsync();
     }
 
     // ─── Lockdown (kiosk subjects) ───

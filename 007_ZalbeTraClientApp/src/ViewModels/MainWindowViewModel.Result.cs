@@ -100,7 +100,7 @@ public sealed partial class MainWindowViewModel
 
         // More subjects to take: back to the list; all done: exit with a countdown.
         await RefreshSubjectsAsync();
-        var more = Subjects.Any(s => s.Openable && s.CandidateStatus != "Finished" && s.SubjectId != subjectId);
+        var more = Subjects.Any(s => s.CandidateStatus is not ("Finished" or "Suspension") && s.SubjectId != subjectId);
         ShowResultBack = more;
         ShowResultExit = !more;
         _resultExitLeft = 60;

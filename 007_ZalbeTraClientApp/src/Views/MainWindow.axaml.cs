@@ -32,5 +32,6 @@ public partial class MainWindow : Window
         WindowState = on ? WindowState.FullScreen : WindowState.Normal;
         Topmost = on;
         CaptureGuard.Set(this, on);
+        KioskKeyboard.Set(on);
     }
 }

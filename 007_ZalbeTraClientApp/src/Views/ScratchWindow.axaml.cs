@@ -34,8 +34,9 @@ public partial class ScratchWindow : Window
         btn.Classes.Add("sel");
     }
 
+    // Read from the sender: the markup's SelectedIndex raises this while SizeBox is still unset.
     private void OnSize(object? sender, SelectionChangedEventArgs e)
-        => _thickness = SizeBox.SelectedIndex switch { 0 => 1.5, 2 => 4.5, _ => 2.5 };
+        => _thickness = ((ComboBox)sender!).SelectedIndex switch { 0 => 1.5, 2 => 4.5, _ => 2.5 };
 
     private void OnEraser(object? sender, RoutedEventArgs e) => _eraser = EraserBtn.IsChecked == true;
 
