@@ -63,7 +63,7 @@ public class ServerHubTests
     public async Task Candidate_logs_in_joins_saves_submits_and_reads_result_stored_in_database()
     {
         var db = await ServerKit.NewExamAsync();
-        var server = await ServerKit.StartAsync(db);
+        await using var server = await ServerKit.StartAsync(db);
         await using (var hub = await ServerKit.ConnectAsync(server))
         {
             Assert.Equal("pong", (await hub.PingAsync("M1"))!.Reply);
@@ -99,7 +99,7 @@ public class ServerHubTests
             for (var end = DateTime.UtcNow.AddSeconds(10); !server.State.Machines.Any(m => m.Report.MachineName == Environment.MachineName); await Task.Delay(50))
                 Assert.True(DateTime.UtcNow < end, "no machine report");
         }
-        await server.DisposeAsync();
+        await server.DisposeAsync();                            // writes what is queued
 
         var cat = await ServerKit.CatalogAsync(db);
         var c = cat.CandidatesById[1];
@@ -110,6 +110,26 @@ public class ServerHubTests
         var saved = (await repo.GetAnswersForCandidatesAsync(new List<long> { 1 }))[1];
         Assert.Equal(new[] { 1, 2, 3, 4 }, saved.Keys.Order());
         Assert.Equal("3", saved[2]);
+    }
+
+    [Fact]
+    public async Task Server_restart_resumes_the_candidate_with_saved_answers()
+    {
+        var db = await ServerKit.NewExamAsync();
+        DateTime? started;
+        await using (var server = await ServerKit.StartAsync(db))
+        await using (var hub = await ServerKit.ConnectAsync(server))
+        {
+            Assert.True((await hub.LoginAsync("SV002", "", "M2"))!.Ok);
+            started = (await hub.JoinSubjectAsync(1, "M2"))!.Paper!.CandidateStartUtc;
+            Assert.Equal(2, (await hub.SubmitAnswerBatchAsync([new(2, 2, "4", 1), new(2, 4, "15", 2)]))!.Accepted);
+        }
+        await using var again = await ServerKit.StartAsync(db);
+        await using var back = await ServerKit.ConnectAsync(again);
+        Assert.True((await back.LoginAsync("SV002", "", "M2"))!.Ok);
+        var paper = (await back.JoinSubjectAsync(1, "M2"))!.Paper!;
+        Assert.Equal(started, paper.CandidateStartUtc);
+        Assert.Equal(new[] { (2, "4"), (4, "15") }, paper.SavedAnswers.Select(a => (a.QuestionId, a.AnswersText)).OrderBy(a => a.QuestionId));
     }
 
     [Fact]
@@ -241,7 +261,7 @@ public class ServerHubTests
     public async Task Offline_stsub_is_graded_once_and_a_file_sealed_elsewhere_is_refused()
     {
         var db = await ServerKit.NewExamAsync();
-        var server = await ServerKit.StartAsync(db);
+        await using var server = await ServerKit.StartAsync(db);
         var file = Path.Combine(server.ExamDir, "bai-thi-1-1" + OfflineSubmissionCodec.FileExtension);
         var key = ExportKeyProvider.LoadOrCreate(server.ExamDir).DeriveKey(1, 1, 1);
         var answers = new OfflinePayload([new OfflineAnswer(2, "3", 1), new OfflineAnswer(3, "6", 2), new OfflineAnswer(4, "", 3)]);
@@ -257,7 +277,7 @@ public class ServerHubTests
         var refused = await server.ImportStdFileAsync(foreign);
         Assert.False(refused.Ok);
         Assert.Equal("SV002", refused.Sbd);
-        await server.DisposeAsync();
+        await server.DisposeAsync();                            // writes what is queued
 
         var cat = await ServerKit.CatalogAsync(db);
         Assert.Equal(("Finished", 2d), (cat.CandidatesById[1].Status, cat.CandidatesById[1].RawScore));

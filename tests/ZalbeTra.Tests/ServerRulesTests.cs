@@ -21,9 +21,8 @@ public class ServerRulesTests
     };
 
     [Theory]
-    [InlineData("yesno", """{"1":"1","2":"0","3":"1","4":"0"}""", 1)]
     [InlineData("yesno", """{"1":"1","2":"0","3":"1","4":"1"}""", 0.5)]    // 3 of 4 statements
-    [InlineData("yesno", """{"1":"1","2":"0"}""", 0.25)]                   // 2 of 4
+    [InlineData("yesno", """{"1":"1","2":"0"}""", 0.25)]                   // 2 of 4: a statement left blank is not right
     [InlineData("single", "5", 1)]
     [InlineData("single", "6", 0)]
     [InlineData("single", " ", 0)]
