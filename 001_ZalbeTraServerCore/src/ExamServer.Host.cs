@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Hosting;
 using ZalbeTra.Server.Core.Discovery;
 using ZalbeTra.Server.Core.Offline;
 using ZalbeTra.Server.Core.Persistence;
@@ -56,6 +57,8 @@ public sealed partial class ExamServer
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = ExamDir });
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Any, port));
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        // The app that opens the exam owns the process: the web host must not take over Ctrl+C/SIGTERM.
+        builder.Services.AddSingleton<IHostLifetime, AppOwnedLifetime>();
         // Lô đáp án của một thí sinh có thể vượt 32 KB mặc định.
         builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 4 * 1024 * 1024);
         builder.Services.AddSingleton(this);
@@ -168,4 +171,11 @@ public sealed partial class ExamServer
         }
         return IPAddress.Loopback.ToString();
     }
+}
+
+/// <summary>Host lifetime that leaves process signals to the app hosting the exam server.</summary>
+sealed class AppOwnedLifetime : IHostLifetime
+{
+    public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

@@ -27,9 +27,9 @@ public partial class StudentAnalysisDialog : Window
     {
         if (Vm == null) return;
         PreviewWeb.NavigateToString(
-            "<!DOCTYPE html><html><body style=\"font:14px 'Segoe UI';padding:20px;color:#6B7280\">Đang phân tích…</body></html>");
+            "<!DOCTYPE html><html><body style=\"font:14px 'Segoe UI';padding:20px;color:#6B7280\">Đang phân tích…</body></html>", null);
         var html = await Vm.CompileAsync();
-        PreviewWeb.NavigateToString(LicenseGate.ApplyCopyGuard(html));
+        PreviewWeb.NavigateToString(LicenseGate.ApplyCopyGuard(html), null);
     }
 
     private async void OnRefresh(object? sender, RoutedEventArgs e) => await RefreshAsync();
