@@ -105,7 +105,8 @@ public static class ExamPackage
         examName,
         Subjects: c.Subjects.Values.Select(s => new PkgSubject(s.Id, s.Title, (byte)s.Time.Mode, s.Time.DurationSec, s.Time.ScheduledStartUtc?.ToString("o"), s.Time.ScheduledEndUtc?.ToString("o"), s.Status, s.Time.ExtraSeconds, s.LatestJoinUtc?.ToString("o"))).ToList(),
         Rooms: c.Rooms.Values.Select(r => new PkgRoom(r.Id, r.Name, r.Capacity, r.Password)).ToList(),
-        Tests: c.Tests.Values.Select(t => new PkgTest(t.TestId, t.QuestionIds.ToList())).ToList(),
+        Tests: c.Tests.Values.Select(t => new PkgTest(t.TestId, t.QuestionIds.ToList(), c.TestsBySubject.Where(kv => kv.Value.Contains(t.TestId)).Select(kv => (int?)kv.Key).FirstOrDefault(),
+            c.TestNames.GetValueOrDefault(t.TestId), c.TestParent.GetValueOrDefault(t.TestId))).ToList(),
         Questions: c.Questions.Values.Select(q => new PkgQuestion(q.Id, (byte)q.Type, q.Html, q.Score, q.AllowedChoices, q.ParentId, q.Answers.Select(a => new PkgAnswer(a.Id, a.Html, a.DisplayIndex, a.IsCorrected, a.IsFixed)).ToList())).ToList(),
         Candidates: c.CandidatesById.Values.Select(cd => new PkgCandidate(cd.Id, cd.Sbd, cd.FullName, cd.SubjectId, cd.TestId, cd.RoomId, cd.StudentId, cd.SlotId)).ToList(),
         Students: c.Students.Values.Select(st => new PkgStudent(st.Id, st.Code, st.FullName, st.Password, st.Birthday, st.Gender)).ToList());

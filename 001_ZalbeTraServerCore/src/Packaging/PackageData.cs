@@ -17,7 +17,8 @@ public sealed record PackageData(
 /// </summary>
 public sealed record PkgSubject(int Id, string Title, byte TimeMode, int DurationSec, string? Start, string? End, string Status, int ExtraSec = 0, string? LatestJoin = null);
 public sealed record PkgRoom(int Id, string Name, int Capacity, string? Password);
-public sealed record PkgTest(int Id, List<int> QuestionIds);
+/// <summary>SubjectId, Name and ParentId (a variant's root test) keep the test on its subject when restored.</summary>
+public sealed record PkgTest(int Id, List<int> QuestionIds, int? SubjectId = null, string? Name = null, int? ParentId = null);
 /// <summary>
 /// Type is the question type enum cast to a byte, and ParentId links a question to its parent.
 /// </summary>

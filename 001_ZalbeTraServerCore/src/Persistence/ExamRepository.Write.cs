@@ -86,6 +86,8 @@ INSERT INTO slot (id,name,slot_date,slot_time) VALUES (1,'Ca sáng',NULL,'08:00'
                     "INSERT INTO room (id,name,capacity,password) VALUES (@Id,@Name,@Capacity,@Password);", data.Rooms, tx);
                 await _writeConn.ExecuteAsync(
                     "INSERT INTO test (id,code) VALUES (@Id,'');", data.Tests, tx);
+                await _writeConn.ExecuteAsync(
+                    "UPDATE test SET subject_id=@SubjectId, name=@Name, parent_id=@ParentId WHERE id=@Id;", data.Tests, tx);
                 // Quan hệ N-N đề–câu, rồi câu hỏi.
                 var tqRows = data.Tests.SelectMany(t => t.QuestionIds.Select((qid, i) => new { TestId = t.Id, QuestionId = qid, DisplayIndex = i })).ToList();
                 await _writeConn.ExecuteAsync(

@@ -1,0 +1,246 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using Avalonia.Headless;
+using ZalbeTra.Client.App.ViewModels;
+using ZalbeTra.Client.Core.Online;
+using ZalbeTra.Server.Core;
+using ZalbeTra.Server.Core.Offline;
+using ZalbeTra.Shared.Offline;
+using ZalbeTra.Stubs;
+using Xunit;
+
+namespace ZalbeTra.Tests;
+
+/// <summary>The client app's view model on Avalonia's headless UI thread, against servers started in the test.</summary>
+public static class ClientAppKit
+{
+    /// <summary>The assembly's one headless session (its AvaloniaTestApplication if any, else an empty application).</summary>
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ClientAppKit).Assembly);
+
+    /// <summary>Runs a test body on the headless UI thread, where the view model posts its updates.</summary>
+    public static Task Ui(Func<Task> body) => Session.Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
+
+    /// <summary>The port the online-exam stand-in takes; exam codes resolve against it (ZALBETRA_ONLINE_SITE).</summary>
+    public static int SitePort;
+
+    /// <summary>
+    /// Before anything reads them: the client's local stores (answers, remembered server, client id, the user
+    /// certificate store) go to a fresh folder instead of the user's profile, discovery probes stay on this machine
+    /// and exam codes resolve against the stand-in site.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zt-home-" + Guid.NewGuid().ToString("N"))).FullName;
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("ZALBETRA_DISCOVERY_ADDRESS", "127.0.0.1");
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        SitePort = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        Environment.SetEnvironmentVariable("ZALBETRA_ONLINE_SITE", $"https://127.0.0.1:{SitePort}");
+    }
+
+    public static async Task Until(Func<bool> done, string what)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(20); !done(); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
+    }
+
+    /// <summary>Typed address, then both login steps, as the connect and login screens run them.</summary>
+    public static async Task<MainWindowViewModel> LoginAsync(ExamServer server, string code, string password)
+    {
+        var vm = new MainWindowViewModel { ManualAddress = $"127.0.0.1:{server.Port}" };
+        await vm.ConnectManualCommand.ExecuteAsync(null);
+        Assert.True(vm.IsLoginView, vm.ConnectError);
+        vm.LoginCode = code;
+        await vm.LookupCommand.ExecuteAsync(null);
+        vm.LoginPassword = password;
+        await vm.LoginCommand.ExecuteAsync(null);
+        Assert.True(vm.IsSubjectListView, vm.LoginError);
+        return vm;
+    }
+
+    public static void Answer(MainWindowViewModel vm, int q, string v) => vm.OnPageMessage(JsonSerializer.Serialize(new { q, v }));
+}
+
+/// <summary>
+/// The client's jobs through MainWindowViewModel. The view model scans for servers while its connect dialog is
+/// open (UDP to 127.0.0.1:45454), so these run one at a time with ClientCoreTests' discovery test.
+/// </summary>
+[Collection("Test collection for ZalbeTra.Tests.ClientCoreTests")]
+public class ClientAppTests
+{
+    [Fact]
+    public Task Connect_by_typed_address_then_login_refusals_and_the_subject_list() => ClientAppKit.Ui(async () =>
+    {
+        var db = await ServerKit.NewExamAsync("UPDATE student SET password='pw1' WHERE id=1;");
+        await using var server = await ServerKit.StartAsync(db);
+        using var vm = new MainWindowViewModel { ManualAddress = "127.0.0.1:1" };
+        await vm.ConnectManualCommand.ExecuteAsync(null);
+        Assert.Contains("từ chối kết nối", vm.ConnectError);
+        Assert.False(vm.IsLoginView);
+
+        vm.ManualAddress = $"127.0.0.1:{server.Port}";
+        await vm.ConnectManualCommand.ExecuteAsync(null);
+        Assert.True(vm.IsLoginView && vm.IsHubOk && !vm.IsConnectOpen, vm.ConnectError);
+
+        vm.LoginCode = "KHONGCO";
+        await vm.LookupCommand.ExecuteAsync(null);
+        Assert.False(vm.IsCodeChecked);
+        Assert.NotNull(vm.LoginError);
+        vm.LoginCode = "SV001";
+        await vm.LookupCommand.ExecuteAsync(null);
+        Assert.True(vm.IsCodeChecked, vm.LoginError);
+        Assert.False(string.IsNullOrEmpty(vm.LookedUpName));
+        vm.LoginPassword = "sai";
+        await vm.LoginCommand.ExecuteAsync(null);
+        Assert.False(vm.IsSubjectListView);
+        Assert.NotNull(vm.LoginError);
+        vm.LoginPassword = "pw1";
+        await vm.LoginCommand.ExecuteAsync(null);
+        Assert.True(vm.IsSubjectListView, vm.LoginError);
+        Assert.Equal((1, true), (Assert.Single(vm.Subjects).SubjectId, vm.Subjects[0].Openable));
+        Assert.NotNull(vm.CurrentUser);
+
+        vm.LogoutCommand.Execute(null);
+        Assert.True(vm.IsLoginView);
+        Assert.Empty(vm.Subjects);
+    });
+
+    [Fact]
+    public Task Waiting_room_opens_the_exam_when_the_proctor_starts_the_subject() => ClientAppKit.Ui(async () =>
+    {
+        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync("UPDATE subject SET status='Prepare' WHERE id=1;"));
+        using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
+        vm.Start();                                              // the one-second beat polls the waiting room
+        var item = Assert.Single(vm.Subjects);
+        Assert.False(item.Openable);
+        await vm.OpenSubjectCommand.ExecuteAsync(item);
+        Assert.True(vm.IsWaitingView);
+        Assert.Equal(item.Title, vm.WaitingTitle);
+        var gate = server.CanStartSubject(1);
+        Assert.True(gate.Allowed, gate.Reason);
+        server.StartSubject(1);
+        await ClientAppKit.Until(() => vm.IsExamView, "the exam after the subject started");
+        Assert.Equal(5, vm.Questions.Count);
+    });
+
+    [Fact]
+    public Task Page_answers_are_saved_then_submit_lists_the_unanswered_and_shows_the_servers_score() => ClientAppKit.Ui(async () =>
+    {
+        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
+        await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
+        Assert.True(vm.IsExamView, vm.SubjectsMessage);
+        Assert.Equal(new[] { 1, 2, 3, 4, 5 }, vm.Questions.Select(q => q.Id).Order());
+
+        ClientAppKit.Answer(vm, 1, """{"1":"1","2":"0"}""");    // the page's {q,v} messages, as the exam page posts them
+        ClientAppKit.Answer(vm, 2, "4");
+        ClientAppKit.Answer(vm, 2, "3");
+        ClientAppKit.Answer(vm, 3, "6,8");
+        ClientAppKit.Answer(vm, 4, """{"10":"15","11":"mười lăm"}""");
+        vm.OnPageMessage("""{"q":5,"f":true}""");
+        Assert.True(vm.Questions.Single(q => q.Id == 5).IsFlagged);
+
+        vm.SubmitCommand.Execute(null);
+        Assert.True(vm.IsConfirmOpen);
+        Assert.Equal(5, Assert.Single(vm.CheckIssues).Id);
+        await vm.ConfirmSubmitCommand.ExecuteAsync(null);
+        Assert.True(vm.IsResultView, vm.ConfirmMessage);
+        Assert.Equal((5d, 6d, 4), (vm.ResultDetail!.RawScore, vm.ResultDetail.RawMaxScore, vm.ResultDetail.AnsweredCount));
+        Assert.True(vm.ShowResultExit);
+    });
+
+    [Fact]
+    public Task Leave_by_the_proctors_approval_locks_the_machine() => ClientAppKit.Ui(async () =>
+    {
+        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
+        await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
+        await vm.LeaveTransferCommand.ExecuteAsync(null);
+        Assert.True(vm.IsLeaveOpen && vm.IsLeavePending, vm.LeaveError);
+        Assert.Equal("SV001", Assert.Single(server.ExitRequestsFor(1)).Sbd);
+        await server.ApproveExitAsync(1);
+        await ClientAppKit.Until(() => vm.MainIsLocked, "the approved exit");
+        Assert.True(vm.IsResultView && !vm.IsLeaveOpen);
+    });
+
+    [Fact]
+    public Task Offline_leave_with_the_release_pin_writes_an_stsub_the_exam_key_opens() => ClientAppKit.Ui(async () =>
+    {
+        var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        var (pin, dir) = (server.ReleasePin(1), server.ExamDir);
+        using var vm = await ClientAppKit.LoginAsync(server, "SV002", "");
+        await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
+        Assert.True(vm.IsExamView, vm.SubjectsMessage);
+        ClientAppKit.Answer(vm, 2, "3");
+        await server.DisposeAsync();                             // the server goes away mid-exam
+        await ClientAppKit.Until(() => !vm.IsConnected, "the lost connection");
+        ClientAppKit.Answer(vm, 3, "6");                         // kept on this machine
+
+        await vm.LeaveTransferCommand.ExecuteAsync(null);
+        Assert.True(vm.IsLeaveOffline);
+        vm.LeaveCode = "000000" == pin ? "111111" : "000000";
+        vm.LeaveSubmitCommand.Execute(null);
+        Assert.Equal("Mã giám thị không đúng.", vm.LeaveError);
+        vm.LeaveCode = pin;
+        vm.LeaveSubmitCommand.Execute(null);
+        Assert.True(vm.MainIsLocked, vm.LeaveError);
+        var file = Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "ZalbeTraExam"), "bai-thi-2-1" + OfflineSubmissionCodec.FileExtension).Single();
+        var payload = OfflineSubmissionCodec.Unpack(File.ReadAllBytes(file), ExportKeyProvider.LoadOrCreate(dir).DeriveKey(2, 1, 1), out var manifest);
+        Assert.Equal((2L, 1), (manifest.CandidateId, manifest.SubjectId));
+        Assert.Equal(new[] { (2, "3"), (3, "6") }, payload.Answers.Select(a => (a.QuestionId, a.AnswersText!)).OrderBy(a => a.QuestionId));
+    });
+
+    [Fact]
+    public Task Online_exam_opens_by_code_and_link_on_the_stand_in_site_and_leaves_only_with_the_exit_code() => ClientAppKit.Ui(async () =>
+    {
+        var pem = Path.Combine(Path.GetTempPath(), "zt-site-" + Guid.NewGuid().ToString("N") + ".pem");
+        await using var site = OnlineExamSite.Create(["--port", ClientAppKit.SitePort.ToString(), "--cert", pem, "--exit-code", "ab-12 cd"]);
+        await site.StartAsync();
+        using var trust = new X509Store(StoreName.Root, StoreLocation.CurrentUser);   // under the test's own HOME
+        trust.Open(OpenFlags.ReadWrite);
+        trust.Add(X509CertificateLoader.LoadCertificateFromFile(pem));
+        using var vm = new MainWindowViewModel { OnlineEntry = "12345" };
+        await vm.OpenOnlineCommand.ExecuteAsync(null);
+        Assert.NotNull(vm.OnlineError);
+
+        vm.OnlineEntry = "123456ab";
+        await vm.OpenOnlineCommand.ExecuteAsync(null);
+        Assert.True(vm.IsOnlineExamView, vm.OnlineError);
+        var s = vm.OnlineSession!;
+        Assert.Equal($"https://127.0.0.1:{ClientAppKit.SitePort}/exam/login/123456ab", s.StartAddress.ToString());
+        Assert.True(s.IsExamPage(s.StartAddress));
+        Assert.False(s.IsNavigationAllowed(new Uri("https://blocked.invalid/")));
+        using (var http = new HttpClient())                      // the site opens its page only with the app's header
+        {
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync(s.StartAddress)).StatusCode);
+            var req = new HttpRequestMessage(HttpMethod.Get, s.StartAddress);
+            req.Headers.Add(OnlineExamProtocol.HashHeader, s.RequestHeaderValue(s.StartAddress.ToString()));
+            Assert.Contains(OnlineExamProtocol.LockMetaName, await (await http.SendAsync(req)).EnsureSuccessStatusCode().Content.ReadAsStringAsync());
+        }
+
+        vm.OnOnlinePageLoaded(s.StartAddress, "exam");
+        Assert.True(vm.IsKiosk);
+        vm.ExitCommand.Execute(null);
+        Assert.True(vm.IsExitOpen);
+        vm.ExitCode = "ab12ce";
+        vm.ExitConfirmCommand.Execute(null);
+        Assert.Equal("Mã thoát không đúng.", vm.ExitError);
+        Assert.True(vm.IsOnlineExamView);
+        vm.ExitCode = "AB 12-CD";
+        vm.ExitConfirmCommand.Execute(null);
+        Assert.False(vm.IsOnlineExamView || vm.IsExitOpen || vm.IsKiosk);
+        Assert.True(vm.IsConnectOpen);
+
+        vm.OpenLink(OnlineExamProtocol.Scheme + "://online?url=" + Uri.EscapeDataString($"https://127.0.0.1:{ClientAppKit.SitePort}/exam/login/7654321x"));
+        await ClientAppKit.Until(() => vm.IsOnlineExamView, "the exam page of the handed-over link");
+        Assert.EndsWith("/exam/login/7654321x", vm.OnlineSession!.StartAddress.AbsolutePath);
+        trust.Remove(X509CertificateLoader.LoadCertificateFromFile(pem));
+    });
+}
