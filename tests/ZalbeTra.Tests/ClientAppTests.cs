@@ -115,16 +115,15 @@ public class ClientAppTests
     [Fact]
     public Task Waiting_room_opens_the_exam_when_the_proctor_starts_the_subject() => ClientAppKit.Ui(async () =>
     {
-        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync("UPDATE subject SET status='Prepare' WHERE id=1;"));
+        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync("UPDATE subject SET status='Prepare' WHERE id=1; UPDATE test SET subject_id=1;"));
         using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
-        vm.Start();                                              // the one-second beat polls the waiting room
         var item = Assert.Single(vm.Subjects);
         Assert.False(item.Openable);
         await vm.OpenSubjectCommand.ExecuteAsync(item);
         Assert.True(vm.IsWaitingView);
         Assert.Equal(item.Title, vm.WaitingTitle);
         var gate = server.CanStartSubject(1);
-        Assert.True(gate.Allowed, gate.Reason);
+        Assert.True(gate.Item1, gate.Item2);
         server.StartSubject(1);
         await ClientAppKit.Until(() => vm.IsExamView, "the exam after the subject started");
         Assert.Equal(5, vm.Questions.Count);
@@ -154,6 +153,28 @@ public class ClientAppTests
         Assert.True(vm.IsResultView, vm.ConfirmMessage);
         Assert.Equal((5d, 6d, 4), (vm.ResultDetail!.RawScore, vm.ResultDetail.RawMaxScore, vm.ResultDetail.AnsweredCount));
         Assert.True(vm.ShowResultExit);
+    });
+
+    [Fact]
+    public Task Answers_made_while_the_server_is_down_reach_it_after_the_reconnect_and_count() => ClientAppKit.Ui(async () =>
+    {
+        var db = await ServerKit.NewExamAsync();
+        var server = await ServerKit.StartAsync(db);
+        var port = server.Port;
+        using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
+        await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
+        ClientAppKit.Answer(vm, 2, "3");
+        await server.DisposeAsync();
+        await ClientAppKit.Until(() => !vm.IsConnected, "the lost connection");
+        ClientAppKit.Answer(vm, 3, "6,8");
+        await using var again = new ExamServer { ExamName = "Thi thử" };
+        await again.StartAsync(db, port);
+        await ClientAppKit.Until(() => vm.IsConnected, "the automatic reconnect");
+        vm.SubmitCommand.Execute(null);
+        for (var end = DateTime.UtcNow.AddSeconds(20); !vm.IsResultView && DateTime.UtcNow < end; await Task.Delay(300))
+            await vm.ConfirmSubmitCommand.ExecuteAsync(null);    // "try again in a moment" until the rejoin is through
+        Assert.True(vm.IsResultView, vm.ConfirmMessage);
+        Assert.Equal((3d, 2), (vm.ResultDetail!.RawScore, vm.ResultDetail.AnsweredCount));
     });
 
     [Fact]

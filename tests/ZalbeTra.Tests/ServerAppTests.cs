@@ -110,8 +110,8 @@ public class ServerAppTests : IClassFixture<ServerAppEnv>, IDisposable
     /// <summary>Answers question 1 right and question 2 wrong, then submits: 1 of 2.</summary>
     private static async Task SubmitHalfRightAsync(HubConnectionManager hub, ExamPaperDto paper)
     {
-        string Opt(int q, string html) => paper.Questions[q].Options.Single(o => o.Html!.Contains(html)).Id.ToString();
-        var ack = (await hub.SubmitAnswerBatchAsync([new(paper.CandidateId, paper.Questions[0].Id, Opt(0, "2"), 1), new(paper.CandidateId, paper.Questions[1].Id, Opt(1, "5"), 2)]))!;
+        var ack = (await hub.SubmitAnswerBatchAsync(paper.Questions.Select(q => new AnswerDto(paper.CandidateId, q.Id,
+            q.Options.Single(o => o.Html!.Contains(q.Html.Contains("1 + 1") ? "2" : "5")).Id.ToString(), q.Id)).ToList()))!;
         Assert.Equal(2, ack.Accepted);
         var submit = (await hub.SubmitExamAsync())!;
         Assert.Equal((true, 1d, 2d), (submit.Ok, submit.RawScore, submit.RawMax));
