@@ -81,19 +81,10 @@ public static class TestAssetScope
     private static void Rewrite(ImportTest test, Dictionary<string, string> map)
     {
         if (map.Count == 0) return;
-        string F(string? html) => string.IsNullOrEmpty(html) ? html! : AssetRef.Replace(html, m =>
+        TestImporter.RewriteHtml(test, html => string.IsNullOrEmpty(html) ? html! : AssetRef.Replace(html, m =>
             map.TryGetValue(Uri.UnescapeDataString(m.Groups["ref"].Value), out var to)
                 ? $"{m.Groups["attr"].Value}{m.Groups["eq"].Value}{m.Groups["q"].Value}assets/{string.Join('/', to.Split('/').Select(Uri.EscapeDataString))}{m.Groups["q"].Value}"
-                : m.Value);
-        void Walk(ImportQuestion q)
-        {
-            q.HtmlContent = F(q.HtmlContent);
-            q.Note = F(q.Note);
-            foreach (var a in q.Answers) { a.HtmlContent = F(a.HtmlContent); a.Note = F(a.Note); }
-            foreach (var c in q.InverseParent) Walk(c);
-        }
-        foreach (var q in test.Questions) Walk(q);
-        foreach (var p in test.Parts) p.Html = F(p.Html);
+                : m.Value));
     }
 
     private static IEnumerable<string> Htmls(ImportTest test)

@@ -121,9 +121,12 @@ public static class TestImporter
 
     /// <summary>Rewrite every src/href whose value <paramref name="map"/> knows (null = leave it).</summary>
     private static void RewriteRefs(ImportTest test, Func<string, string?> map)
+        => RewriteHtml(test, html => string.IsNullOrEmpty(html) ? html! : RefRx.Replace(html, m =>
+            map(m.Groups["v"].Value) is { } to ? $"{m.Groups["attr"].Value}{m.Groups["eq"].Value}{m.Groups["q"].Value}{to}{m.Groups["q"].Value}" : m.Value));
+
+    /// <summary>Pass every HTML of a test (questions, answers, notes, parts) through <paramref name="F"/>.</summary>
+    internal static void RewriteHtml(ImportTest test, Func<string?, string> F)
     {
-        string F(string? html) => string.IsNullOrEmpty(html) ? html! : RefRx.Replace(html, m =>
-            map(m.Groups["v"].Value) is { } to ? $"{m.Groups["attr"].Value}{m.Groups["eq"].Value}{m.Groups["q"].Value}{to}{m.Groups["q"].Value}" : m.Value);
         void Walk(ImportQuestion q)
         {
             q.HtmlContent = F(q.HtmlContent);
