@@ -132,6 +132,7 @@ public sealed partial class ExamServer : IAsyncDisposable
 					x.Score = score; x.RawScore = raw; x.RawMax = rawMax; x.Percent = percent;
 					x.FinishedUtc = finishedUtc;
 					x.Status = "Finished";
+					_queue?.TryEnqueue(new CandidateFinished(candidateId, score, finishedUtc, raw, rawMax, percent));
 				}))
 				State.NotifyFinalized(candidateId);
 		}

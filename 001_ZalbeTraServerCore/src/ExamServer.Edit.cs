@@ -71,6 +71,8 @@ public sealed partial class ExamServer
             var preview = YourAnswerPreview(q, number + 1, part?.Score);
             AppendPreview(sb, preview, q, ref number, answerKey);
         }
+        // Công thức TeX/MathML vẽ bằng MathJax của web máy chủ (editor/mathjax), như trang thi.
+        if (!string.IsNullOrEmpty(baseUrl)) sb.Append("<script async src=\"editor/mathjax/tex-mml-chtml.js\"></script>");
         if (scrollToOrdinal > 0)
             sb.Append("<script>var e=document.getElementById('q").Append(scrollToOrdinal).Append("');if(e)e.scrollIntoView();</script>");
         return sb.Append("</body></html>").ToString();

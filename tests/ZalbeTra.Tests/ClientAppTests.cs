@@ -51,6 +51,19 @@ public static class ClientAppKit
             Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
     }
 
+    /// <summary>
+    /// Stops an exam server off the UI thread: its shutdown blocks the calling thread while the clients close, and
+    /// the in-process client's continuations run on the UI thread, so from there it waits out Kestrel's 30 s grace.
+    /// </summary>
+    public static Task StopAsync(ExamServer server) => Task.Run(async () => await server.DisposeAsync());
+
+    public static IAsyncDisposable StopsOffUi(ExamServer server) => new Stopper(server);
+
+    private sealed class Stopper(ExamServer server) : IAsyncDisposable
+    {
+        public ValueTask DisposeAsync() => new(StopAsync(server));
+    }
+
     /// <summary>Typed address, then both login steps, as the connect and login screens run them.</summary>
     public static async Task<MainWindowViewModel> LoginAsync(ExamServer server, string code, string password)
     {
@@ -79,7 +92,8 @@ public class ClientAppTests
     public Task Connect_by_typed_address_then_login_refusals_and_the_subject_list() => ClientAppKit.Ui(async () =>
     {
         var db = await ServerKit.NewExamAsync("UPDATE student SET password='pw1' WHERE id=1;");
-        await using var server = await ServerKit.StartAsync(db);
+        var server = await ServerKit.StartAsync(db);
+        await using var stop = ClientAppKit.StopsOffUi(server);
         using var vm = new MainWindowViewModel { ManualAddress = "127.0.0.1:1" };
         await vm.ConnectManualCommand.ExecuteAsync(null);
         Assert.Contains("từ chối kết nối", vm.ConnectError);
@@ -115,7 +129,8 @@ public class ClientAppTests
     [Fact]
     public Task Waiting_room_opens_the_exam_when_the_proctor_starts_the_subject() => ClientAppKit.Ui(async () =>
     {
-        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync("UPDATE subject SET status='Prepare' WHERE id=1; UPDATE test SET subject_id=1;"));
+        var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync("UPDATE subject SET status='Prepare' WHERE id=1; UPDATE test SET subject_id=1;"));
+        await using var stop = ClientAppKit.StopsOffUi(server);
         using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
         var item = Assert.Single(vm.Subjects);
         Assert.False(item.Openable);
@@ -132,7 +147,8 @@ public class ClientAppTests
     [Fact]
     public Task Page_answers_are_saved_then_submit_lists_the_unanswered_and_shows_the_servers_score() => ClientAppKit.Ui(async () =>
     {
-        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        await using var stop = ClientAppKit.StopsOffUi(server);
         using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
         await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
         Assert.True(vm.IsExamView, vm.SubjectsMessage);
@@ -160,14 +176,16 @@ public class ClientAppTests
     {
         var db = await ServerKit.NewExamAsync();
         var server = await ServerKit.StartAsync(db);
+        await using var stop = ClientAppKit.StopsOffUi(server);
         var port = server.Port;
         using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
         await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
         ClientAppKit.Answer(vm, 2, "3");
-        await server.DisposeAsync();
+        await ClientAppKit.StopAsync(server);
         await ClientAppKit.Until(() => !vm.IsConnected, "the lost connection");
         ClientAppKit.Answer(vm, 3, "6,8");
-        await using var again = new ExamServer { ExamName = "Thi thử" };
+        var again = new ExamServer { ExamName = "Thi thử" };
+        await using var stopAgain = ClientAppKit.StopsOffUi(again);
         await again.StartAsync(db, port);
         await ClientAppKit.Until(() => vm.IsConnected, "the automatic reconnect");
         vm.SubmitCommand.Execute(null);
@@ -180,7 +198,8 @@ public class ClientAppTests
     [Fact]
     public Task Leave_by_the_proctors_approval_locks_the_machine() => ClientAppKit.Ui(async () =>
     {
-        await using var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        await using var stop = ClientAppKit.StopsOffUi(server);
         using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
         await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
         await vm.LeaveTransferCommand.ExecuteAsync(null);
@@ -195,12 +214,13 @@ public class ClientAppTests
     public Task Offline_leave_with_the_release_pin_writes_an_stsub_the_exam_key_opens() => ClientAppKit.Ui(async () =>
     {
         var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        await using var stop = ClientAppKit.StopsOffUi(server);
         var (pin, dir) = (server.ReleasePin(1), server.ExamDir);
         using var vm = await ClientAppKit.LoginAsync(server, "SV002", "");
         await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
         Assert.True(vm.IsExamView, vm.SubjectsMessage);
         ClientAppKit.Answer(vm, 2, "3");
-        await server.DisposeAsync();                             // the server goes away mid-exam
+        await ClientAppKit.StopAsync(server);                    // the server goes away mid-exam
         await ClientAppKit.Until(() => !vm.IsConnected, "the lost connection");
         ClientAppKit.Answer(vm, 3, "6");                         // kept on this machine
 
