@@ -7,6 +7,7 @@ using System.Net;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using ZalbeTra.Client.Core;
 using ZalbeTra.Client.Core.Lockdown;
 using ZalbeTra.Paper;
 using ZalbeTra.Shared;
@@ -23,6 +24,8 @@ public sealed partial class MainWindowViewModel
     private int _subjectId;
     private bool _submitted, _submitting;
     private LockdownMonitor? _monitor;
+    private PracticalFolderSync? _practical;
+    private DateTime _practicalNext;
     private List<IReadOnlyList<QuestionViewModel>> _pages = new();
 
     /// <summary>The top-level question view models of the open paper, numbered by leaf count.</summary>
@@ -129,6 +132,7 @@ public sealed partial class MainWindowViewModel
         _ = _prefetch.BeginAsync(_hub, new[] { sid });
         BuildPages(paper);
         StartExamGuards(paper);
+        StartPractical(paper);
         IsKiosk = paper.KioskMode;
         ShowScreen(Screen.Exam);
         ShowPage(0);
@@ -205,6 +209,8 @@ public sealed partial class MainWindowViewModel
             }
             else if (root.TryGetProperty("f", out var f))
                 leaf.IsFlagged = f.ValueKind == System.Text.Json.JsonValueKind.True;
+            else if (root.TryGetProperty("openFolder", out _) && _practical?.FolderOf(id) is { } dir)
+                OpenFolder(dir);
             else if (root.TryGetProperty("openFolder", out _) || root.TryGetProperty("rec", out _))
                 HubStatus = "Máy này chưa hỗ trợ thao tác này (nộp tệp / ghi âm).";
         }
@@ -247,6 +253,11 @@ public sealed partial class MainWindowViewModel
         var pending = _session.PendingCount;
         OfflineModeText = pending > 0 ? $"Còn {pending} đáp án chưa gửi" : IsConnected ? "Đã lưu" : "Đang lưu trên máy";
         if (_submitted) return;
+        if (_practical != null && DateTime.UtcNow >= _practicalNext)
+        {
+            _practicalNext = DateTime.UtcNow.AddSeconds(_practical.AutosaveSec);
+            _ = SyncPracticalAsync();
+        }
         if (SubjectClock.DeadlineUtc(_paper.Time, _paper.CandidateStartUtc) is not { } deadline)
         {
             TimeLeftText = "";
@@ -255,6 +266,56 @@ public sealed partial class MainWindowViewModel
         var left = deadline - ServerNow;
         TimeLeftText = Clock(left);
         if (left <= TimeSpan.Zero && IsConnected && !IsConfirmOpen) _ = SubmitNowAsync();
+    }
+
+    // ─── Practical (file-submission) questions ───
+
+    /// <summary>A folder per file question under the client's data folder, templates fetched once, then the first sync.</summary>
+    private void StartPractical(ExamPaperDto paper)
+    {
+        if (paper.Practical is null || _baseUrl is null) return;
+        var sync = _practical = new PracticalFolderSync(_baseUrl, paper.Practical, PracticalFolderSync.DefaultRoot(paper.CandidateId),
+            m => Post(() => HubStatus = m));
+        _practicalNext = DateTime.UtcNow.AddSeconds(sync.AutosaveSec);
+        _ = Task.Run(async () =>
+        {
+            try { await sync.PrepareAsync(); } catch (Exception ex) { Post(() => HubStatus = "Không tạo được thư mục làm bài: " + ex.Message); }
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(SyncPracticalAsync);
+        });
+    }
+
+    /// <summary>Send new or changed files; each file question's answer becomes {"count":n}.</summary>
+    private async Task SyncPracticalAsync()
+    {
+        if (_practical is not { } sync) return;
+        IReadOnlyDictionary<int, int> counts;
+        try { counts = await sync.SyncAsync(); }
+        catch (Exception ex)
+        {
+            if (_practical == sync) HubStatus = "Đồng bộ bài thực hành lỗi: " + ex.Message;
+            return;
+        }
+        if (_practical != sync || _submitted) return;
+        var local = _session.LocalAnswers();
+        foreach (var (id, n) in counts)
+        {
+            var text = $"{{\"count\":{n}}}";
+            if (Leaves().FirstOrDefault(x => x.Id == id) is not FileSubmissionQuestionViewModel fs) continue;
+            // Nothing here yet and nothing said before (a new machine): keep what the server holds.
+            if (local.TryGetValue(id, out var old) ? old == text : n == 0) continue;
+            fs.Restore(text);
+            _session.SetAnswer(id, text);
+        }
+    }
+
+    private void OpenFolder(string dir)
+    {
+        try
+        {
+            Directory.CreateDirectory(dir);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = dir, UseShellExecute = true });
+        }
+        catch (Exception ex) { HubStatus = $"Không mở được thư mục làm bài ({dir}): {ex.Message}"; }
     }
 
     // ─── Lockdown (kiosk subjects) ───
@@ -289,6 +350,8 @@ public sealed partial class MainWindowViewModel
     private void LeaveExamState()
     {
         StopExamGuards();
+        _practical?.Dispose();
+        _practical = null;
         foreach (var q in Questions) q.AnswerChanged -= OnAnswerChanged;
         Questions.Clear();
         _pages = new();
@@ -332,6 +395,7 @@ public sealed partial class MainWindowViewModel
         _submitting = true;
         try
         {
+            await SyncPracticalAsync();
             await _session.FlushAsync();
             if (_session.HasUnsentAnswers) await _session.ResyncAllAsync();
             if (_session.HasUnsentAnswers && _hub.IsConnected)
