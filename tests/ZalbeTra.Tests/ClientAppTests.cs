@@ -64,10 +64,11 @@ public static class ClientAppKit
         public ValueTask DisposeAsync() => new(StopAsync(server));
     }
 
-    /// <summary>Typed address, then both login steps, as the connect and login screens run them.</summary>
+    /// <summary>The app's start, the typed address, then both login steps, as the connect and login screens run them.</summary>
     public static async Task<MainWindowViewModel> LoginAsync(ExamServer server, string code, string password)
     {
         var vm = new MainWindowViewModel { ManualAddress = $"127.0.0.1:{server.Port}" };
+        vm.Start();                                              // as the app does once its window is up
         await vm.ConnectManualCommand.ExecuteAsync(null);
         Assert.True(vm.IsLoginView, vm.ConnectError);
         vm.LoginCode = code;
@@ -208,6 +209,24 @@ public class ClientAppTests
         await server.ApproveExitAsync(1);
         await ClientAppKit.Until(() => vm.MainIsLocked, "the approved exit");
         Assert.True(vm.IsResultView && !vm.IsLeaveOpen);
+    });
+
+    [Fact]
+    public Task Transfer_from_another_machine_waits_for_the_proctor_then_opens_the_exam_here() => ClientAppKit.Ui(async () =>
+    {
+        var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
+        await using var stop = ClientAppKit.StopsOffUi(server);
+        await using var first = await ServerKit.ConnectAsync(server);
+        first.ClientId = "first-machine";
+        Assert.True((await first.LoginAsync("SV001", "", "M1"))!.Ok);
+        Assert.True((await first.JoinSubjectAsync(1, "M1"))!.Ok);
+        using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
+        await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
+        Assert.True(vm.IsTransferOpen && !vm.IsExamView);
+        Assert.Single(server.SwitchRequestsFor(1));
+        await server.ApproveSwitchAsync(1);
+        await ClientAppKit.Until(() => vm.IsExamView && !vm.IsTransferOpen, "the exam on this machine after the approval");
+        Assert.Equal(5, vm.Questions.Count);
     });
 
     [Fact]
