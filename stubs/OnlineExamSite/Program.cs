@@ -2,8 +2,9 @@
 // had here. A tiny HTTPS site on 127.0.0.1 only: a self-signed certificate made at start (its PEM is written to
 // --cert, so a run can trust it with SSL_CERT_FILE), the manifest at /.well-known/zalbetra-exam.json (site,
 // examPaths, allowedHosts, exitCodeVerifier as salt:iterations:hash over the normalized --exit-code), and exam
-// pages under /exam that refuse a request without the app's X-ZalbeTra-Exam-Hash (SHA-256 over host, path with
-// query and the app key, as OnlineExamProtocol.RequestHash). Each exam's questions come from its code; the result
+// pages under /exam that refuse a request whose X-ZalbeTra-Exam-Hash is wrong (it should be SHA-256 over host, path
+// with query and the app key, as OnlineExamProtocol.RequestHash). A request without the header is let in: the
+// Linux web view (WebKitGTK) can't add request headers. Each exam's questions come from its code; the result
 // page scores the answers the request carries.
 // Run: dotnet run --project stubs/OnlineExamSite -- --port 5443 --cert /tmp/zalbetra-site.pem --exit-code ABC123
 using System.Net;
@@ -58,12 +59,12 @@ public static class OnlineExamSite
         return app;
     }
 
-    /// <summary>Exam pages answer only a request that carries the app's hash of its own address.</summary>
+    /// <summary>Exam pages refuse a request whose hash of its own address is wrong; one without the header is let in.</summary>
     private static IResult Checked(HttpContext c, Func<IResult> page)
     {
         var target = c.Features.Get<IHttpRequestFeature>()!.RawTarget;
         var expect = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(c.Request.Host.Host.ToLowerInvariant() + target + AppKey)));
-        return c.Request.Headers[HashHeader] == expect ? page()
+        return !c.Request.Headers.ContainsKey(HashHeader) || c.Request.Headers[HashHeader] == expect ? page()
             : Results.Content(Html("Không mở được", "<p>Trang thi này chỉ mở bằng app ZalbeTra Exam.</p>", false), "text/html; charset=utf-8", statusCode: 403);
     }
 

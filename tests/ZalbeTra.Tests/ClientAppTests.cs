@@ -277,9 +277,11 @@ public class ClientAppTests
         Assert.Equal($"https://127.0.0.1:{ClientAppKit.SitePort}/exam/login/123456ab", s.StartAddress.ToString());
         Assert.True(s.IsExamPage(s.StartAddress));
         Assert.False(s.IsNavigationAllowed(new Uri("https://blocked.invalid/")));
-        using (var http = new HttpClient())                      // the site opens its page only with the app's header
+        using (var http = new HttpClient())                      // the site refuses its page with a wrong hash only
         {
-            Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync(s.StartAddress)).StatusCode);
+            var wrong = new HttpRequestMessage(HttpMethod.Get, s.StartAddress);
+            wrong.Headers.Add(OnlineExamProtocol.HashHeader, s.RequestHeaderValue(s.StartAddress + "x"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(wrong)).StatusCode);
             var req = new HttpRequestMessage(HttpMethod.Get, s.StartAddress);
             req.Headers.Add(OnlineExamProtocol.HashHeader, s.RequestHeaderValue(s.StartAddress.ToString()));
             Assert.Contains(OnlineExamProtocol.LockMetaName, await (await http.SendAsync(req)).EnsureSuccessStatusCode().Content.ReadAsStringAsync());
