@@ -131,7 +131,7 @@ public static class CandidatePaperHtml
       + "i.width=src.width;i.height=src.height;c.parentNode.replaceChild(i,c);}catch(e){}});"
       + "try{if(window.MathJax&&MathJax.startup&&MathJax.startup.promise){await MathJax.startup.promise;"
       + "if(window.__stWord){Array.from(MathJax.startup.document.math).forEach(function(m){try{var n=m.typesetRoot;if(!n||!n.parentNode)return;var w=document.createElement('span');w.innerHTML=MathJax.startup.toMML(m.root);n.parentNode.replaceChild(w.firstElementChild||w,n);}catch(e){}});}}"
-      + "}}catch(e){}"
+      + "}catch(e){}"
       + "window.__stReady=true;})();});";
 
     /// <summary>Lấy HTML cuối cùng cho Word: bỏ script, base và các style khác <c>#st-css</c>.</summary>
