@@ -9,6 +9,7 @@ using ZalbeTra.Server.Core.Export;
 using ZalbeTra.Server.Core.FormatImport;
 using ZalbeTra.Server.Core.Library;
 using ZalbeTra.Server.Core.Persistence;
+using ZalbeTra.Server.App.ViewModels;
 using Xunit;
 using A = DocumentFormat.OpenXml.Drawing;
 using M = DocumentFormat.OpenXml.Math;
@@ -116,6 +117,22 @@ public class ImportJobTests : IDisposable
         Assert.Equal((id, "Đề thử", 8, 7.5), (row.Id, row.Name, row.QuestionCount, row.MaxScore));
         Assert.False(Directory.Exists(Path.GetDirectoryName(Path.Combine(store.LibRoot, img.Groups[1].Value))));
         Assert.Contains("assets/lib" + id + "/", (await store.LoadAsync(id))!.Questions[5].HtmlContent);
+    }
+
+    [Fact]
+    public async Task Import_dialog_keeps_the_saved_tests_pictures_when_it_loads_the_next_file()
+    {
+        var store = new LibraryTestStore(Path.Combine(_dir, "data.db"));
+        var dialog = new ImportTestDialogViewModel(new LibraryImportTarget(store, 0));
+        for (var i = 0; i < 2; i++)
+        {
+            await dialog.LoadFileAsync(ImportKit.SampleDocx(_dir));
+            await dialog.SaveCommand.ExecuteAsync(null);
+        }
+
+        var tests = await store.ListAsync();
+        Assert.Equal(2, tests.Count);
+        Assert.All(tests, t => Assert.Single(Directory.GetFiles(TestAssetScope.DirOf(store.LibRoot, LibraryTestStore.AssetScopeOf(t.Id)))));
     }
 
     [Fact]

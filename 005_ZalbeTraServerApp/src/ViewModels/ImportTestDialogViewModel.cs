@@ -194,6 +194,8 @@ public sealed partial class ImportTestDialogViewModel : ObservableObject
         try
         {
             int q = await _target.SaveAsync(_parsed, TestName.Trim());
+            // The saved test owns its assets now: a later load must not discard them.
+            _parsed = null;
             string durMsg = "";
             // SupportsDuration and ShowApplyDuration are checked again here, so a library target
             // never receives a duration, even when ApplyDuration is still true.

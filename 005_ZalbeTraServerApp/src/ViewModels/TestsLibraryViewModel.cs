@@ -28,7 +28,7 @@ public sealed partial class LibTestRow : ObservableObject
 }
 
 /// <summary>Thi thử một đề của thư viện: đề hiện như thí sinh thấy (không đáp án).</summary>
-public sealed record TrialExamViewModel(string Title, string Html);
+public sealed record TrialExamViewModel(string Title, string Html, string BaseUri);
 
 /// <summary>Trang "Đề thi (thư viện dùng chung)": tìm, nhập (Word / .tpk / QTI), sửa tên, thi thử, xuất .tpk, xóa.</summary>
 public sealed partial class TestsLibraryViewModel : ViewModelBase
@@ -72,7 +72,7 @@ public sealed partial class TestsLibraryViewModel : ViewModelBase
         if (test == null) { Status = "Không mở được đề “" + row.Name + "”."; return null; }
         var baseUri = new Uri(Path.GetFullPath(_store.LibRoot) + Path.DirectorySeparatorChar).AbsoluteUri;
         return new TrialExamViewModel("Thi thử · " + row.Name,
-            ExamServer.BuildTestPreviewHtml(test, baseUri, paperMode: false, answerKey: false, scrollToOrdinal: 0));
+            ExamServer.BuildTestPreviewHtml(test, baseUri, paperMode: false, answerKey: false, scrollToOrdinal: 0), baseUri);
     }
 
     [RelayCommand]

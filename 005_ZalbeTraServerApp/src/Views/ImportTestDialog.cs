@@ -193,7 +193,7 @@ public sealed class TrialExamDialog : Window
         {
             if (DataContext is not TrialExamViewModel vm) return;
             Title = vm.Title;
-            _web.NavigateToString(vm.Html, null);
+            _web.NavigateToString(vm.Html, new Uri(vm.BaseUri));
         };
     }
 }
