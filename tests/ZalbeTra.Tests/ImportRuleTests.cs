@@ -9,6 +9,7 @@ using ZalbeTra.Server.Core.Persistence;
 using ZalbeTra.Server.Core.WordImport;
 using Xunit;
 using static ZalbeTra.Tests.ImportKit;
+using M = DocumentFormat.OpenXml.Math;
 
 namespace ZalbeTra.Tests;
 
@@ -44,6 +45,18 @@ public class ImportRuleTests : IDisposable
         Assert.Equal(new[] { "01", "10", "011", "011", "11", "01" }, q.Select(Keys));
         Assert.Equal(new[] { "1|một", "2" }, q[4].Answers.Select(a => a.HtmlContent));
         Assert.Equal(("Câu đánh số tự động", "y"), (q[5].HtmlContent!.Replace("<p>", "").Replace("</p>", ""), q[5].Answers[1].HtmlContent));
+    }
+
+    [Fact]
+    public void Word_equation_fraction_keeps_a_several_token_term_in_one_row()
+    {
+        M.OfficeMath F(string num, string den) => new(new M.Fraction(new M.Numerator(new M.Run(new M.Text(num))), new M.Denominator(new M.Run(new M.Text(den)))));
+        var docx = Docx(Path.Combine(_dir, "frac.docx"), (_, body) => body.Append(new Paragraph(R("Câu 1: Tính "), F("mv", "2"), R(" và "), F("a+b", "c−1"))));
+
+        var html = FossWordConverter.Convert(docx, Path.Combine(_dir, "a"), "assets/a").Questions[0].HtmlContent;
+
+        Assert.Contains("<mfrac><mrow><mi>m</mi><mi>v</mi></mrow><mn>2</mn></mfrac>", html);
+        Assert.Contains("<mfrac><mrow><mi>a</mi><mo>+</mo><mi>b</mi></mrow><mrow><mi>c</mi><mo>−</mo><mn>1</mn></mrow></mfrac>", html);
     }
 
     [Fact]

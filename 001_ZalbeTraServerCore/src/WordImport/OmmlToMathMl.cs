@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using System.Xml.Linq;
 
 namespace ZalbeTra.Server.Core.WordImport;
@@ -20,7 +19,8 @@ internal static class OmmlToMathMl
 
     private static string Row(IEnumerable<XElement> items)
     {
-        var parts = items.Select(Node).Where(s => s.Length > 0).ToList();
+        // A run gives one token per letter/number/operator, so "mv" alone is two parts of an <mrow>.
+        var parts = items.SelectMany(e => e.Name == Mn + "r" ? Run(e) : [Node(e)]).Where(s => s.Length > 0).ToList();
         return parts.Count == 1 ? parts[0] : "<mrow>" + string.Concat(parts) + "</mrow>";
     }
 
@@ -29,7 +29,7 @@ internal static class OmmlToMathMl
         if (e.Name.Namespace != Mn) return "";
         switch (e.Name.LocalName)
         {
-            case "r": return Run(e);
+            case "r": return string.Concat(Run(e));
             case "f":
                 return Prop(e, "fPr", "type") == "lin"
                     ? $"<mrow>{Arg(e, "num")}<mo>/</mo>{Arg(e, "den")}</mrow>"
@@ -95,11 +95,11 @@ internal static class OmmlToMathMl
         }
     }
 
-    private static string Run(XElement r)
+    private static List<string> Run(XElement r)
     {
         var text = string.Concat(r.Elements(Mn + "t").Select(t => t.Value));
         bool plain = r.Element(Mn + "rPr")?.Element(Mn + "nor") != null || Val(r.Element(Mn + "rPr")?.Element(Mn + "sty")) == "p";
-        var sb = new StringBuilder();
+        var tokens = new List<string>();
         int i = 0;
         while (i < text.Length)
         {
@@ -109,7 +109,7 @@ internal static class OmmlToMathMl
             {
                 int s = i;
                 while (i < text.Length && (char.IsDigit(text[i]) || (text[i] is '.' or ',') && i + 1 < text.Length && char.IsDigit(text[i + 1]))) i++;
-                sb.Append("<mn>").Append(WebUtility.HtmlEncode(text[s..i])).Append("</mn>");
+                tokens.Add("<mn>" + WebUtility.HtmlEncode(text[s..i]) + "</mn>");
             }
             else if (char.IsLetter(c))
             {
@@ -117,12 +117,12 @@ internal static class OmmlToMathMl
                 {
                     int s = i;
                     while (i < text.Length && char.IsLetter(text[i])) i++;
-                    sb.Append("<mi mathvariant=\"normal\">").Append(WebUtility.HtmlEncode(text[s..i])).Append("</mi>");
+                    tokens.Add("<mi mathvariant=\"normal\">" + WebUtility.HtmlEncode(text[s..i]) + "</mi>");
                 }
-                else { sb.Append("<mi>").Append(WebUtility.HtmlEncode(c.ToString())).Append("</mi>"); i++; }
+                else { tokens.Add("<mi>" + WebUtility.HtmlEncode(c.ToString()) + "</mi>"); i++; }
             }
-            else { sb.Append(Mo(c.ToString())); i++; }
+            else { tokens.Add(Mo(c.ToString())); i++; }
         }
-        return sb.ToString();
+        return tokens;
     }
 }
