@@ -20,6 +20,8 @@ public sealed partial class CandidateRowViewModel : ObservableObject
         var (st, br) = Visual(d);
         StatusText = st;
         StatusBrush = br;
+        OnPropertyChanged(nameof(Sbd));
+        OnPropertyChanged(nameof(FullName));
         OnPropertyChanged(nameof(Progress));
         OnPropertyChanged(nameof(ScoreText));
         OnPropertyChanged(nameof(HasPenalty));

@@ -15,7 +15,7 @@ public sealed partial class StudentPwRow : ObservableObject
     public string Code { get; }
     public string? FullName { get; }
     public int SubjectCount { get; }
-    [ObservableProperty] private bool _hasPassword;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowSet)), NotifyPropertyChangedFor(nameof(ShowOnline))] private bool _hasPassword;
     /// <summary>Fixed at construction: selects which password action this row shows.</summary>
     public bool PasswordOnline { get; }
     /// <summary>

@@ -59,7 +59,7 @@ public sealed partial class SubjectDetailViewModel : ViewModelBase, IDisposable
             "schedule" => new SubjectScheduleViewModel(_state, SubjectId),
             "test" => new SubjectTestViewModel(_state, SubjectId),
             "seating" => new SubjectSeatingViewModel(_state, SubjectId),
-            "operate" => new SubjectOperateViewModel(_state, SubjectId),
+            "operate" => new SubjectOperateViewModel(_state, SubjectId, RefreshHeader),
             _ => new SubjectInfoViewModel(_state, SubjectId, RefreshHeader),
         };
     }

@@ -16,6 +16,7 @@ public sealed partial class SubjectOperateViewModel : ViewModelBase, IDisposable
 {
     private readonly AppState _state;
     private readonly DispatcherTimer _timer;
+    private readonly Action? _onChanged;
     private string? _filter;
     private string? _slot, _room;
     private string _sortKey = "Sbd";
@@ -73,10 +74,11 @@ public sealed partial class SubjectOperateViewModel : ViewModelBase, IDisposable
     /// <summary>Id của thí sinh đã nộp bài (cho in phiếu / xuất bài làm).</summary>
     public IReadOnlyList<long> FinishedIds { get; private set; } = Array.Empty<long>();
 
-    public SubjectOperateViewModel(AppState state, int subjectId)
+    public SubjectOperateViewModel(AppState state, int subjectId, Action? onChanged = null)
     {
         _state = state;
         SubjectId = subjectId;
+        _onChanged = onChanged;
         Refresh();
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
         _timer.Tick += (_, _) => Refresh();
@@ -95,6 +97,7 @@ public sealed partial class SubjectOperateViewModel : ViewModelBase, IDisposable
     /// <summary>Đọc lại ảnh chụp của máy chủ và đồng bộ mọi phần của trang tại chỗ.</summary>
     public void Refresh()
     {
+        _onChanged?.Invoke();
         var snap = _state.Snapshot();
         var subject = snap.Subjects.FirstOrDefault(s => s.Id == SubjectId);
         var all = snap.Candidates.Where(c => c.SubjectId == SubjectId).ToList();

@@ -53,6 +53,7 @@ public sealed partial class SubjectRowViewModel : ObservableObject
         (StatusText, StatusBrush) = Visual(d.Status);
         // Computed properties only refresh when named here, so a new one derived from Data must be
         // added to this list.
+        OnPropertyChanged(nameof(Title)); OnPropertyChanged(nameof(ModeText)); OnPropertyChanged(nameof(Total));
         OnPropertyChanged(nameof(DurationText)); OnPropertyChanged(nameof(Counts)); OnPropertyChanged(nameof(Finished)); OnPropertyChanged(nameof(Testing)); OnPropertyChanged(nameof(Disconnected)); OnPropertyChanged(nameof(HasDiscon));
         OnPropertyChanged(nameof(SubmitProgress)); OnPropertyChanged(nameof(SubmitText)); OnPropertyChanged(nameof(IsTesting)); OnPropertyChanged(nameof(CanStart)); OnPropertyChanged(nameof(NoTest));
         OnPropertyChanged(nameof(ShowStartBlock)); OnPropertyChanged(nameof(StartBlockReason));

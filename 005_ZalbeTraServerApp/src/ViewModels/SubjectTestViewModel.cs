@@ -24,7 +24,9 @@ public sealed partial class SubjectTestViewModel : ViewModelBase
     {
         Tests.Clear();
         foreach (var t in _state.Server.SubjectTests(SubjectId)) Tests.Add(t);
-        if (Tests.Count == 0) Status = "Môn chưa có đề. Thêm đề từ Thư viện đề thi.";
+        const string none = "Môn chưa có đề. Thêm đề từ Thư viện đề thi.";
+        if (Tests.Count == 0) Status = none;
+        else if (Status == none) Status = "";
     }
 
     public TestPickerDialogViewModel BuildPicker() => new(_state, SubjectId);
