@@ -80,7 +80,8 @@ public partial class ScratchWindow : Window
     {
         // Only a left-button drag extends the stroke.
         if (_current == null || !e.GetCurrentPoint(Board).Properties.IsLeftButtonPressed) return;
-        _current.Points.Add(e.GetPosition(Board));
+        // A new points list redraws the line; an added point alone is not redrawn.
+        _current.Points = new Points(_current.Points) { e.GetPosition(Board) };
     }
 
     private void OnPointerReleased(object? sender, PointerReleasedEventArgs e)
