@@ -69,15 +69,15 @@ public sealed partial class MainWindowViewModel
         {
             ShowChoiceEssaySplit = d.ChoiceTotal > 0 && d.EssayTotal > 0;
             ResultQuestions = d.Questions ?? (IReadOnlyList<ResultQuestionDto>)Array.Empty<ResultQuestionDto>();
-            ResultHeadlineScore = d.Score;
-            ResultRingPercent = d.MaxScore > 0 ? Pct(d.Score, d.MaxScore) : Math.Clamp(d.Percent, 0, 100);
+            ResultHeadlineScore = d.FinalScore;
+            ResultRingPercent = d.MaxScore > 0 ? Pct(d.FinalScore, d.MaxScore) : Math.Clamp(d.Percent, 0, 100);
             ResultRingPercentText = ResultRingPercent.ToString("0.#") + "%";
             ResultRawText = $"Điểm thô: {N(d.RawScore)} / {N(d.RawMaxScore)}";
             ShowPassFail = d.PassScore > 0;
             ResultPassed = d.IsPassed;
             ResultWrongPenaltyText = d.WrongDeduction > 0 ? $"Trừ {N(d.WrongDeduction)} điểm ({d.WrongCount} câu sai)" : "";
             HasResultPenalty = d.Penalty > 0;
-            ResultPenaltyText = HasResultPenalty ? $"Điểm trừ của giám thị: {N(d.Penalty)}" : "";
+            ResultPenaltyText = HasResultPenalty ? $"Điểm trừ của giám thị: {N(d.Penalty)}%" : "";
             ChoiceAnsweredText = $"{d.ChoiceAnswered}/{d.ChoiceTotal} câu";
             ChoiceScoreText = $"{N(d.ChoiceEarned)} / {N(d.ChoiceMax)}";
             ChoicePercent = Pct(d.ChoiceEarned, d.ChoiceMax);
