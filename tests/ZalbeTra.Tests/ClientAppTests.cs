@@ -241,6 +241,9 @@ public class ClientAppTests
         ClientAppKit.Answer(vm, 2, "3");
         await ClientAppKit.StopAsync(server);                    // the server goes away mid-exam
         await ClientAppKit.Until(() => !vm.IsConnected, "the lost connection");
+        vm.ChangeServerCommand.Execute(null);                    // "Đổi máy chủ" while the server is down, and back
+        vm.CloseConnectDialogCommand.Execute(null);
+        Assert.True(vm.IsExamView && !vm.IsConnectOpen);
         ClientAppKit.Answer(vm, 3, "6");                         // kept on this machine
 
         await vm.LeaveTransferCommand.ExecuteAsync(null);

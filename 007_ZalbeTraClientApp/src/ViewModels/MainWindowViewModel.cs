@@ -177,10 +177,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
     [RelayCommand] private void ChooseOnlineEntry() => ShowOnlineEntry = true;
     [RelayCommand] private void ToggleManualEntry() => ShowManualEntry = !ShowManualEntry;
 
+    /// <summary>Once a server was reached the overlay closes, connected or not: the exam behind it goes on offline.</summary>
     [RelayCommand]
     private void CloseConnectDialog()
     {
-        if (IsConnected) IsConnectOpen = false;
+        if (_baseUrl != null) IsConnectOpen = false;
     }
 
     [RelayCommand]
