@@ -435,14 +435,16 @@ public sealed class ExamHub : Hub
         try
         {
             long lastSeq = 0;
+            var applied = 0;
             foreach (var a in answers)
             {
                 var cid = passed ? candidateId : a.CandidateId;
                 var (seq, changed) = _state.UpsertAnswer(cid, a.QuestionId, a.AnswersText, a.ClientSeq);
                 lastSeq = seq;
+                if (changed) applied++;
                 n += EnqueueAnswer(cid, a, changed);
             }
-            return Task.FromResult(new BatchAck(lastSeq, answers.Count, 0, null));
+            return Task.FromResult(new BatchAck(lastSeq, applied, 0, null));
         }
         finally { _queue.Release(need - n); }
     }

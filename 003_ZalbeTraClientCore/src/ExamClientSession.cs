@@ -32,7 +32,7 @@ public sealed class ExamClientSession : IDisposable
 
     // candidateId ĐƯỢC đổi giữa lượt thi — mọi thao tác sau Begin
     // mới nói về lượt thi mới.
-    public void Begin(long candidateId, int attempt = 1)
+    public void Begin(long candidateId, int attempt = 1, long seqFloor = 0)
     {
         // This is set first, so every later call in this class acts on the new candidate.
         _candidateId = candidateId;
@@ -46,10 +46,11 @@ public sealed class ExamClientSession : IDisposable
         _store.SetAttempt(candidateId, attempt);
 
         var all = _store.GetAll(candidateId);
-        // The sequence resumes from the highest stored value. If the stored maximum is 42, the
-        // next SetAnswer uses 43, so edits made after a restart still rank above answers already
-        // sent.
-        _clientSeq = all.Count > 0 ? all.Max(a => a.ClientSeq) : 0;
+        // The sequence resumes from the highest stored value, and never below seqFloor. If the
+        // stored maximum is 42, the next SetAnswer uses 43, so edits made after a restart still
+        // rank above answers already sent; a floor that rises with time (the app passes the
+        // server's clock in ticks) ranks them above what another machine sent before a transfer.
+        _clientSeq = Math.Max(seqFloor, all.Count > 0 ? all.Max(a => a.ClientSeq) : 0);
     }
 
     // Khôi phục đáp án local của thí sinh hiện tại — UI render ngay, không chờ server.

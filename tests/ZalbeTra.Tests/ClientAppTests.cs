@@ -8,6 +8,8 @@ using ZalbeTra.Client.App.ViewModels;
 using ZalbeTra.Client.Core.Online;
 using ZalbeTra.Server.Core;
 using ZalbeTra.Server.Core.Offline;
+using ZalbeTra.Server.Core.Persistence;
+using ZalbeTra.Shared.Exam;
 using ZalbeTra.Shared.Offline;
 using ZalbeTra.Stubs;
 using Xunit;
@@ -227,6 +229,37 @@ public class ClientAppTests
         await server.ApproveSwitchAsync(1);
         await ClientAppKit.Until(() => vm.IsExamView && !vm.IsTransferOpen, "the exam on this machine after the approval");
         Assert.Equal(5, vm.Questions.Count);
+    });
+
+    [Fact]
+    public Task After_an_approved_leave_the_edits_of_the_next_machine_replace_the_first_machines_answers() => ClientAppKit.Ui(async () =>
+    {
+        var db = await ServerKit.NewExamAsync("""
+            INSERT INTO question (id, type, html, score, allowed_choices) VALUES (6, 4, 'Trình bày', 2, 0);
+            INSERT INTO test_question (test_id, question_id, display_index) VALUES (1, 6, 5);
+            """);
+        var server = await ServerKit.StartAsync(db);
+        await using var stop = ClientAppKit.StopsOffUi(server);
+        await using (var first = await ServerKit.ConnectAsync(server))
+        {
+            first.ClientId = "first-machine";
+            Assert.True((await first.LoginAsync("SV001", "", "M1"))!.Ok);
+            Assert.True((await first.JoinSubjectAsync(1, "M1"))!.Ok);
+            List<AnswerDto> sent = [new(1, 2, "4", 3), new(1, 6, "<p>A</p>", 4)];   // its counter at 3 and 4
+            Assert.Equal(2, (await first.SubmitAnswerBatchAsync(sent))!.Accepted);
+            Assert.Equal(0, (await first.SubmitAnswerBatchAsync(sent))!.Accepted);  // a resend changes nothing
+            await server.ApproveExitAsync(1);
+        }
+        using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
+        await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
+        Assert.True(vm.IsExamView, vm.SubjectsMessage);
+        ClientAppKit.Answer(vm, 2, "5");
+        ClientAppKit.Answer(vm, 6, "<p>B</p>");
+        await ClientAppKit.Until(() => server.State.GetAnswers(1).GetValueOrDefault(6) == "<p>B</p>", "this machine's answers on the server");
+        await ClientAppKit.StopAsync(server);                    // writes what is queued
+        using var repo = new ExamRepository(db);
+        await repo.InitializeAsync();
+        Assert.Equal(("5", "<p>B</p>"), ((await repo.GetAnswerAsync(1, 2))!.Value.answersText, (await repo.GetAnswerAsync(1, 6))!.Value.answersText));
     });
 
     [Fact]

@@ -114,7 +114,7 @@ public sealed partial class MainWindowViewModel
         _paper = paper;
         _subjectId = sid;
         _submitted = false;
-        _session.Begin(paper.CandidateId, paper.Attempt);
+        _session.Begin(paper.CandidateId, paper.Attempt, ServerNow.Ticks);
         ExamTitle = paper.SubjectTitle;
         var number = 1;
         foreach (var dto in paper.Questions)
