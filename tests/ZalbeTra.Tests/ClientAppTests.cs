@@ -323,6 +323,9 @@ public class ClientAppTests
 
         vm.OnOnlinePageLoaded(s.StartAddress, "exam");
         Assert.True(vm.IsKiosk);
+        var link = OnlineExamProtocol.Scheme + "://online?url=" + Uri.EscapeDataString($"https://127.0.0.1:{ClientAppKit.SitePort}/exam/login/7654321x");
+        vm.OpenLink(link);                                       // handed over by a second start: the locked exam stays
+        Assert.True(vm.OnlineSession == s && !vm.IsConnectOpen);
         vm.ExitCommand.Execute(null);
         Assert.True(vm.IsExitOpen);
         vm.ExitCode = "ab12ce";
@@ -334,7 +337,7 @@ public class ClientAppTests
         Assert.False(vm.IsOnlineExamView || vm.IsExitOpen || vm.IsKiosk);
         Assert.True(vm.IsConnectOpen);
 
-        vm.OpenLink(OnlineExamProtocol.Scheme + "://online?url=" + Uri.EscapeDataString($"https://127.0.0.1:{ClientAppKit.SitePort}/exam/login/7654321x"));
+        vm.OpenLink(link);
         await ClientAppKit.Until(() => vm.IsOnlineExamView, "the exam page of the handed-over link");
         Assert.EndsWith("/exam/login/7654321x", vm.OnlineSession!.StartAddress.AbsolutePath);
         trust.Remove(X509CertificateLoader.LoadCertificateFromFile(pem));

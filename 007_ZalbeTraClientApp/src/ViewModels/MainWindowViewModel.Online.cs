@@ -40,10 +40,10 @@ public sealed partial class MainWindowViewModel
         return Task.CompletedTask;
     }
 
-    /// <summary>A zalbetra-exam: link from the command line or from a later start of the app.</summary>
+    /// <summary>A zalbetra-exam: link from the command line or from a later start of the app; ignored while the online page is locked.</summary>
     public void OpenLink(string link)
     {
-        if (!OnlineExamProtocol.TryParseDeepLink(link, out var address) || address is null) return;
+        if (_onlinePageLocked || !OnlineExamProtocol.TryParseDeepLink(link, out var address) || address is null) return;
         IsConnectOpen = true;
         ShowOnlineEntry = true;
         OnlineEntry = address.ToString();
