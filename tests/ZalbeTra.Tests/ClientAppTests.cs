@@ -8,6 +8,8 @@ using ZalbeTra.Client.App.ViewModels;
 using ZalbeTra.Client.Core.Online;
 using ZalbeTra.Server.Core;
 using ZalbeTra.Server.Core.Offline;
+using ZalbeTra.Server.Core.Persistence;
+using ZalbeTra.Shared.Exam;
 using ZalbeTra.Shared.Offline;
 using ZalbeTra.Stubs;
 using Xunit;
@@ -230,6 +232,37 @@ public class ClientAppTests
     });
 
     [Fact]
+    public Task After_an_approved_leave_the_edits_of_the_next_machine_replace_the_first_machines_answers() => ClientAppKit.Ui(async () =>
+    {
+        var db = await ServerKit.NewExamAsync("""
+            INSERT INTO question (id, type, html, score, allowed_choices) VALUES (6, 4, 'Trình bày', 2, 0);
+            INSERT INTO test_question (test_id, question_id, display_index) VALUES (1, 6, 5);
+            """);
+        var server = await ServerKit.StartAsync(db);
+        await using var stop = ClientAppKit.StopsOffUi(server);
+        await using (var first = await ServerKit.ConnectAsync(server))
+        {
+            first.ClientId = "first-machine";
+            Assert.True((await first.LoginAsync("SV001", "", "M1"))!.Ok);
+            Assert.True((await first.JoinSubjectAsync(1, "M1"))!.Ok);
+            List<AnswerDto> sent = [new(1, 2, "4", 3), new(1, 6, "<p>A</p>", 4)];   // its counter at 3 and 4
+            Assert.Equal(2, (await first.SubmitAnswerBatchAsync(sent))!.Accepted);
+            Assert.Equal(0, (await first.SubmitAnswerBatchAsync(sent))!.Accepted);  // a resend changes nothing
+            await server.ApproveExitAsync(1);
+        }
+        using var vm = await ClientAppKit.LoginAsync(server, "SV001", "");
+        await vm.OpenSubjectCommand.ExecuteAsync(vm.Subjects.Single());
+        Assert.True(vm.IsExamView, vm.SubjectsMessage);
+        ClientAppKit.Answer(vm, 2, "5");
+        ClientAppKit.Answer(vm, 6, "<p>B</p>");
+        await ClientAppKit.Until(() => server.State.GetAnswers(1).GetValueOrDefault(6) == "<p>B</p>", "this machine's answers on the server");
+        await ClientAppKit.StopAsync(server);                    // writes what is queued
+        using var repo = new ExamRepository(db);
+        await repo.InitializeAsync();
+        Assert.Equal(("5", "<p>B</p>"), ((await repo.GetAnswerAsync(1, 2))!.Value.answersText, (await repo.GetAnswerAsync(1, 6))!.Value.answersText));
+    });
+
+    [Fact]
     public Task Offline_leave_with_the_release_pin_writes_an_stsub_the_exam_key_opens() => ClientAppKit.Ui(async () =>
     {
         var server = await ServerKit.StartAsync(await ServerKit.NewExamAsync());
@@ -241,6 +274,9 @@ public class ClientAppTests
         ClientAppKit.Answer(vm, 2, "3");
         await ClientAppKit.StopAsync(server);                    // the server goes away mid-exam
         await ClientAppKit.Until(() => !vm.IsConnected, "the lost connection");
+        vm.ChangeServerCommand.Execute(null);                    // "Đổi máy chủ" while the server is down, and back
+        vm.CloseConnectDialogCommand.Execute(null);
+        Assert.True(vm.IsExamView && !vm.IsConnectOpen);
         ClientAppKit.Answer(vm, 3, "6");                         // kept on this machine
 
         await vm.LeaveTransferCommand.ExecuteAsync(null);
@@ -289,6 +325,9 @@ public class ClientAppTests
 
         vm.OnOnlinePageLoaded(s.StartAddress, "exam");
         Assert.True(vm.IsKiosk);
+        var link = OnlineExamProtocol.Scheme + "://online?url=" + Uri.EscapeDataString($"https://127.0.0.1:{ClientAppKit.SitePort}/exam/login/7654321x");
+        vm.OpenLink(link);                                       // handed over by a second start: the locked exam stays
+        Assert.True(vm.OnlineSession == s && !vm.IsConnectOpen);
         vm.ExitCommand.Execute(null);
         Assert.True(vm.IsExitOpen);
         vm.ExitCode = "ab12ce";
@@ -300,7 +339,7 @@ public class ClientAppTests
         Assert.False(vm.IsOnlineExamView || vm.IsExitOpen || vm.IsKiosk);
         Assert.True(vm.IsConnectOpen);
 
-        vm.OpenLink(OnlineExamProtocol.Scheme + "://online?url=" + Uri.EscapeDataString($"https://127.0.0.1:{ClientAppKit.SitePort}/exam/login/7654321x"));
+        vm.OpenLink(link);
         await ClientAppKit.Until(() => vm.IsOnlineExamView, "the exam page of the handed-over link");
         Assert.EndsWith("/exam/login/7654321x", vm.OnlineSession!.StartAddress.AbsolutePath);
         trust.Remove(X509CertificateLoader.LoadCertificateFromFile(pem));
