@@ -64,6 +64,17 @@ public class ServerRulesTests
     }
 
     [Fact]
+    public async Task A_blank_part_time_leaves_that_part_on_the_default_and_later_parts_in_place()
+    {
+        var cat = await ServerKit.CatalogAsync(await ServerKit.NewExamAsync("""
+            UPDATE question SET question_group = CASE id WHEN 1 THEN 'A' WHEN 2 THEN 'B' ELSE 'C' END;
+            UPDATE test SET timing_scope = 1, part_times = '600,,300' WHERE id = 1;
+            """));
+        var parts = cat.BuildDisplay(cat.Subjects[1], cat.CandidatesById[1]).Parts;
+        Assert.Equal([600, 1800 / 3, 300], parts.Select(p => p.DurationSec));
+    }
+
+    [Fact]
     public async Task Queue_writes_answers_by_client_seq_and_turns_away_answers_when_full()
     {
         using var repo = new ExamRepository(await ServerKit.NewExamAsync());

@@ -358,7 +358,7 @@ public sealed class ExamCatalog
         for (int i = 0; i < parts.Count; i++)
         {
             // An authored entry counts only when it is positive. So a CSV of "600,,0,abc" parses
-            // to [600,0,0], only part 1 gets 600 s, and parts beyond the list's length fall back
+            // to [600,0,0,0], only part 1 gets 600 s, and parts beyond the list's length fall back
             // to perPartSec.
             int sec = authored is not null && i < authored.Length && authored[i] > 0
                 ? authored[i] : perPartSec;
@@ -387,8 +387,8 @@ public sealed class ExamCatalog
     private static int[]? ParseSecCsv(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return null;
-        // Empty tokens are removed, so "600,,300" yields two entries and 300 shifts to part 2.
-        var toks = s.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // Empty tokens are kept as 0, so "600,,300" yields three entries and part 2 uses the default.
+        var toks = s.Split(',', StringSplitOptions.TrimEntries);
         var arr = new int[toks.Length];
         // A token that fails to parse leaves 0 in its slot rather than being dropped, so the
         // positions stay aligned with the part index.
