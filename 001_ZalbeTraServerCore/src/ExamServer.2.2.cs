@@ -372,9 +372,12 @@ public sealed partial class ExamServer : IAsyncDisposable
         if (_catalog is null) return;
         foreach (long id in ids)
         {
-            // Only the in-memory status changes; unknown ids are skipped.
+            // The status changes in RAM and is queued for storage; unknown ids are skipped.
             if (_catalog.CandidatesById.TryGetValue(id, out var c))
+            {
                 c.Status = "Absent";
+                _queue?.TryEnqueue(new CandidatePenaltyUpdated(id, c.Penalty, c.PenaltyReason, c.Status));
+            }
         }
     }
 

@@ -318,7 +318,10 @@ public sealed partial class ExamServer : IAsyncDisposable
 		if (_catalog == null) return;
 		foreach (var id in ids)
 			if (_catalog.CandidatesById.TryGetValue(id, out var c))
+			{
 				c.Status = "Absent";
+				_queue?.TryEnqueue(new CandidatePenaltyUpdated(id, c.Penalty, c.PenaltyReason, c.Status, false, null, null, null, null, null));
+			}
 	}
 
 	/// <summary>Nhập thí sinh từ Excel: cột 0 = số báo danh, cột 1 = họ tên.</summary>
