@@ -304,7 +304,7 @@ public sealed partial class ExamServer : IAsyncDisposable
 	/// <summary>Từ chối yêu cầu đổi máy — ghi nhận từ chối theo máy xin.</summary>
 	public void RejectSwitch(long candidateId)
 	{
-		State.TryGetSwitchRequest(candidateId, out var sw);
+		if (!State.TryGetSwitchRequest(candidateId, out var sw)) return;
 		// The denial is recorded against the requesting client id, ToClientId, not against the
 		// candidate as a whole.
 		State.MarkSwitchDenied(candidateId, sw.ToClientId);
