@@ -270,7 +270,7 @@ public sealed partial class ExamServer : IAsyncDisposable
         }
         var cohort = new Dictionary<string, double>();
         // Example for the cohort percentage: 30 correct out of 40 graded gives 75.
-        foreach (var p in partOrder) cohort[p] = cohortTotal.GetValueOrDefault(p) > 0 ? cohortCorrect[p] * 100.0 / cohortTotal[p] : 0;
+        foreach (var p in partOrder) cohort[p] = cohortTotal.GetValueOrDefault(p) > 0 ? cohortCorrect.GetValueOrDefault(p) * 100.0 / cohortTotal[p] : 0;
         // Candidates with no score sort as 0, which puts them last.
         rows = rows.OrderByDescending(r => r.Score ?? 0).ToList();
         return new StudentAnalysisDto(subj?.Title ?? "", finished.Count, partOrder, cohort, rows);

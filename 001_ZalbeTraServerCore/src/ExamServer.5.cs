@@ -70,7 +70,7 @@ public sealed partial class ExamServer : IAsyncDisposable
         }
         var cohortPercent = new Dictionary<string, double>();
         foreach (var part in partOrder)
-            cohortPercent[part] = cohortTotal.GetValueOrDefault(part) > 0 ? cohortCorrect[part] * 100d / cohortTotal[part] : 0d;
+            cohortPercent[part] = cohortTotal.GetValueOrDefault(part) > 0 ? cohortCorrect.GetValueOrDefault(part) * 100d / cohortTotal[part] : 0d;
         // A missing score sorts as 0. The sort is stable, so equal scores keep catalog order.
         rows = rows.OrderByDescending(r => r.Score ?? 0).ToList();
         return new StudentAnalysisDto(subj?.Title ?? "", finished.Count, partOrder, cohortPercent, rows);

@@ -349,6 +349,22 @@ public class ServerAppJobsTests : IClassFixture<ServerAppEnv>
         Assert.Contains($"<tr><td>P2{td}3{td}2{td}0.5</td></tr>", html);
     });
 
+    /// <summary>L6 sat test 3: question 2 and question 8 of part "Phần 2", which no one got right.</summary>
+    [Fact]
+    public Task Analyses_hold_when_candidates_sat_other_questions_and_no_one_got_a_part_right() => Ui(async () =>
+    {
+        await using var state = await OpenAsync(StatsSql + """
+            INSERT INTO test (id, code, subject_id, name) VALUES (3, 'B02', 2, 'Đề C');
+            INSERT INTO question (id, type, html, score, allowed_choices, question_group) VALUES (8, 1, 'Câu tám', 1, 0, 'Phần 2');
+            INSERT INTO answer (id, question_id, html, display_index, is_corrected) VALUES (18, 8, 'a', 0, 1), (19, 8, 'b', 1, 0);
+            INSERT INTO test_question (test_id, question_id, display_index) VALUES (3, 2, 0), (3, 8, 1);
+            INSERT INTO candidate (id, sbd, full_name, subject_id, test_id, status, total_score, raw_score, raw_max, room_id) VALUES (16, 'L6', 'Hà', 2, 3, 'Finished', 1, 1, 2, 2);
+            INSERT INTO candidate_answer (candidate_id, question_id, answers_text, client_seq, answered_utc) VALUES (16, 2, '3', 1, '2026-01-01'), (16, 8, '19', 2, '2026-01-01');
+            """);
+        Assert.Equal(4, (await state.Server.BuildExamAnalysisAsync(2))!.QuestionCount);
+        Assert.Equal(0, (await state.Server.BuildStudentAnalysisAsync(2))!.CohortPercent["Phần 2"]);
+    });
+
     [Fact]
     public Task Candidate_list_prints_a_page_per_room_with_its_own_count_and_score_sheet_marks_pass_and_fail() => Ui(async () =>
     {
