@@ -134,9 +134,9 @@ public sealed partial class ExamServer : IAsyncDisposable
         var relIndex = new Dictionary<int, int>(relItems.Count);
         for (var i = 0; i < relItems.Count; i++) relIndex[relItems[i]] = i;
         List<double[]> MatrixOf(IEnumerable<CandidateRecord> cs) =>
-            cs.Select(c => relItems.Select(id => perCand[c.Id][id].Score).ToArray()).ToList();
+            cs.Select(c => relItems.Select(id => perCand[c.Id].GetValueOrDefault(id)?.Score ?? 0d).ToArray()).ToList();
         List<double[]> MatrixCorrect(IEnumerable<CandidateRecord> cs) =>
-            cs.Select(c => relItems.Select(id => perCand[c.Id][id].Correct ? 1d : 0d).ToArray()).ToList();
+            cs.Select(c => relItems.Select(id => perCand[c.Id].GetValueOrDefault(id)?.Correct == true ? 1d : 0d).ToArray()).ToList();
         var rel = CttStatistics.Reliability(MatrixOf(finished), relItems.Count);
         // KR-20 is alpha computed on 0/1 correctness instead of partial scores.
         var kr20 = CttStatistics.Reliability(MatrixCorrect(finished), relItems.Count).Alpha;
@@ -307,7 +307,11 @@ public sealed partial class ExamServer : IAsyncDisposable
         s.Time = s.Time with { ExtraSeconds = s.Time.ExtraSeconds + seconds };
         _queue?.TryEnqueue(new SubjectUpdated(subjectId, s.Status, s.Time.ExtraSeconds, s.LatestJoinUtc));
         if (_hubContext != null)
+        {
             await _hubContext.Clients.Group(SubjectGroup(subjectId)).SendAsync("TimeAdjusted", s.Time);
+            foreach (var c in _catalog.CandidatesById.Values.Where(c => c.SubjectId == subjectId && c.ExtraSeconds != 0).ToList())
+                await _hubContext.Clients.Group(CandidateGroup(c.Id)).SendAsync("TimeAdjusted", CombinedTime(s, c));
+        }
         State.Log($"Cộng {seconds / 60.0:F0} phút cho MÔN '{s.Title}' (extra={s.Time.ExtraSeconds}s).");
     }
 

@@ -369,7 +369,12 @@ public sealed partial class ExamServer : IAsyncDisposable
         _queue?.TryEnqueue(new SubjectUpdated(subjectId, s.Status, s.Time.ExtraSeconds, s.LatestJoinUtc));
         // Every kiosk of the subject gets the new time.
         if (_hubContext != null)
+        {
             await _hubContext.Clients.Group(SubjectGroup(subjectId)).SendAsync("TimeAdjusted", s.Time);
+            // A candidate with extra time of its own then gets the subject time plus that extra.
+            foreach (var c in cat.CandidatesById.Values.Where(c => c.SubjectId == subjectId && c.ExtraSeconds != 0).ToList())
+                await _hubContext.Clients.Group(CandidateGroup(c.Id)).SendAsync("TimeAdjusted", CombinedTime(s, c));
+        }
         // 90 s logs as "2" minutes, because F0 rounds 1.5 up.
         State.Log($"Cộng {seconds / 60.0:F0} phút cho MÔN '{s.Title}' (extra={s.Time.ExtraSeconds}s).");
     }
