@@ -87,33 +87,36 @@ public sealed partial class ExamServer : IAsyncDisposable
             await SendCandidateCommandAsync(candidateId, "Suspended", reason);
             return;
         }
-        // The penalty becomes MaxWrongPenaltyEvery, which the log line reports as a 100%
-        // deduction; a blank reason keeps any earlier PenaltyReason.
-        cand.Penalty = MaxWrongPenaltyEvery;
-        if (!string.IsNullOrWhiteSpace(reason)) cand.PenaltyReason = reason.Trim();
-        cand.Status = "Suspension";
-        var subject = _catalog.SubjectFor(cand);
-        if (subject is not null)
+        lock (State.FinalizeGate)
         {
-            // The answers given so far are graded, so the stored raw, percent and converted scores
-            // reflect completed work.
-            var (raw, max) = GradeCurrent(cand);
-            cand.RawScore = raw;
-            cand.RawMax = max;
-            cand.Percent = ScoreFormula.Percent(raw, max);
-            cand.Score = ScoreFormula.Converted(raw, max, subject);
-            // An earlier finish time is kept; only a missing one is set to now.
-            cand.FinishedUtc ??= DateTime.UtcNow;
-            // With _queue null the update stays in memory only.
-            _queue?.TryEnqueue(new CandidatePenaltyUpdated(candidateId, MaxWrongPenaltyEvery, cand.PenaltyReason, "Suspension", true,
-                cand.Score, raw, max, cand.Percent, cand.FinishedUtc));
-        }
-        else
-        {
-            // Without a subject no score can be converted, so only penalty, reason and status are
-            // queued, and the score fields are null.
-            _queue?.TryEnqueue(new CandidatePenaltyUpdated(candidateId, MaxWrongPenaltyEvery, cand.PenaltyReason, "Suspension", false,
-                null, null, null, null, null));
+            // The penalty becomes MaxWrongPenaltyEvery, which the log line reports as a 100%
+            // deduction; a blank reason keeps any earlier PenaltyReason.
+            cand.Penalty = MaxWrongPenaltyEvery;
+            if (!string.IsNullOrWhiteSpace(reason)) cand.PenaltyReason = reason.Trim();
+            cand.Status = "Suspension";
+            var subject = _catalog.SubjectFor(cand);
+            if (subject is not null)
+            {
+                // The answers given so far are graded, so the stored raw, percent and converted scores
+                // reflect completed work.
+                var (raw, max) = GradeCurrent(cand);
+                cand.RawScore = raw;
+                cand.RawMax = max;
+                cand.Percent = ScoreFormula.Percent(raw, max);
+                cand.Score = ScoreFormula.Converted(raw, max, subject);
+                // An earlier finish time is kept; only a missing one is set to now.
+                cand.FinishedUtc ??= DateTime.UtcNow;
+                // With _queue null the update stays in memory only.
+                _queue?.TryEnqueue(new CandidatePenaltyUpdated(candidateId, MaxWrongPenaltyEvery, cand.PenaltyReason, "Suspension", true,
+                    cand.Score, raw, max, cand.Percent, cand.FinishedUtc));
+            }
+            else
+            {
+                // Without a subject no score can be converted, so only penalty, reason and status are
+                // queued, and the score fields are null.
+                _queue?.TryEnqueue(new CandidatePenaltyUpdated(candidateId, MaxWrongPenaltyEvery, cand.PenaltyReason, "Suspension", false,
+                    null, null, null, null, null));
+            }
         }
         await SendCandidateCommandAsync(candidateId, "Suspended", reason);
         await NotifyMySubjectsChangedAsync(candidateId);
