@@ -231,10 +231,10 @@ public sealed partial class ExamServer : IAsyncDisposable
         var relIndex = new Dictionary<int, int>(relItems.Count);
         for (var i = 0; i < relItems.Count; i++) relIndex[relItems[i]] = i;
         var rel = CttStatistics.Reliability(
-            finished.Select(c => relItems.Select(rid => perCand[c.Id][rid].PartFrac).ToArray()).ToList(), relItems.Count);
+            finished.Select(c => relItems.Select(rid => perCand[c.Id].TryGetValue(rid, out var it) ? it.PartFrac : 0.0).ToArray()).ToList(), relItems.Count);
         // KR-20 over the dichotomous (correct / not correct) matrix.
         var kr20 = CttStatistics.Reliability(
-            finished.Select(c => relItems.Select(rid => perCand[c.Id][rid].Correct ? 1.0 : 0.0).ToArray()).ToList(), relItems.Count).Alpha;
+            finished.Select(c => relItems.Select(rid => perCand[c.Id].TryGetValue(rid, out var it) && it.Correct ? 1.0 : 0.0).ToArray()).ToList(), relItems.Count).Alpha;
         // SEM = SD·√(1−α), e.g. SD 2 and α 0.75 give 1.0. The clamp keeps the root defined if α
         // exceeds 1.
         var sem = rel.Alpha.HasValue ? rel.TotalSd * Math.Sqrt(Math.Max(0, 1 - rel.Alpha.Value)) : (double?)null;
