@@ -626,6 +626,8 @@ internal sealed class EpkPlanBuilder
             return;
         }
 
+        foreach (var q in nodes) UseKeyOrderForArrange(q);
+
         int tid = ++_tid;
         // Same question set, so the variant shares the root's media scope. ByEntry then reuses
         // already copied files instead of copying them again.
