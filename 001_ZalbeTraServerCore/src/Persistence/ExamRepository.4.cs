@@ -176,8 +176,9 @@ public sealed partial class ExamRepository : IDisposable
     {
         await using var read = new SqliteConnection(_connectionString);
         await read.OpenAsync(ct);
-        return await read.QueryFirstOrDefaultAsync<(string, double?)>(
-            "SELECT status, total_score FROM candidate WHERE id=@id;", new { id = candidateId });
+        return (await read.QueryAsync<(string, double?)>(
+            "SELECT status, total_score FROM candidate WHERE id=@id;", new { id = candidateId }))
+            .Select(r => ((string, double?)?)r).FirstOrDefault();
     }
 
     public async Task UpsertAnswersAsync(IReadOnlyList<AnswerUpserted> batch, CancellationToken ct = default)
@@ -233,9 +234,10 @@ public sealed partial class ExamRepository : IDisposable
     {
         await using var read = new SqliteConnection(_connectionString);
         await read.OpenAsync(ct);
-        return await read.QueryFirstOrDefaultAsync<(string, long)>(
+        return (await read.QueryAsync<(string, long)>(
             "SELECT answers_text, client_seq FROM candidate_answer WHERE candidate_id=@c AND question_id=@q;",
-            new { c = candidateId, q = questionId });
+            new { c = candidateId, q = questionId }))
+            .Select(r => ((string, long)?)r).FirstOrDefault();
     }
 
     /// <summary>Dữ liệu mẫu nếu DB rỗng (để demo client). No-op nếu đã có môn.</summary>
