@@ -297,8 +297,8 @@ namespace ZalbeTra.Server.Core.Persistence
         {
             using (await WriteLockAsync(ct)) {
             await using var c = await OpenAsync(ct);
-            // Schedule and test_slot rows go first, then the slot they reference.
-            await c.ExecuteAsync("DELETE FROM schedule WHERE slot_id=@id; DELETE FROM test_slot WHERE slot_id=@id; DELETE FROM slot WHERE id=@id;", new { id });
+            // Candidates are unlinked and schedule and test_slot rows go first, then the slot they reference.
+            await c.ExecuteAsync("UPDATE candidate SET slot_id=NULL WHERE slot_id=@id; DELETE FROM schedule WHERE slot_id=@id; DELETE FROM test_slot WHERE slot_id=@id; DELETE FROM slot WHERE id=@id;", new { id });
             }
         }
     }
