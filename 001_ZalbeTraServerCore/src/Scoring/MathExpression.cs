@@ -77,8 +77,9 @@ public static class MathExpression
             return false;
         }
 
-        // Each run of 3+ letters must be made entirely of function names back to back, e.g.
-        // "sincos" passes and "abc" fails. This keeps plain words from being graded as math.
+        // Each run of 3+ letters must be made of function names back to back, optionally ending in
+        // one variable letter, e.g. "sincos" and "sinx" pass and "abc" fails. This keeps plain
+        // words from being graded as math.
         foreach (Match run in LetterRun.Matches(text))
         {
             var s = run.Value.ToLowerInvariant();
@@ -89,6 +90,11 @@ public static class MathExpression
                     string.CompareOrdinal(s, i, x, 0, x.Length) == 0);
                 if (fn == null)
                 {
+                    if (i == s.Length - 1)
+                    {
+                        break;
+                    }
+
                     return false;
                 }
 
