@@ -18,6 +18,7 @@ public class ServerRulesTests
         ["single"] = new(2, QuestionType.SingleChoice, "", 1, 0, null, [A(5, true), A(6, false)]),
         ["multi"] = new(3, QuestionType.MultipleChoices, "", 2, 0, null, [A(7, true), A(8, false), A(9, true)]),
         ["fill"] = new(4, QuestionType.FillText, "", 2, 0, null, [A(10, true, "Hà Nội|Ha Noi"), A(11, true, "3.14", """{"tol":0.01}""")]),
+        ["fixed fill"] = new(5, QuestionType.FillText, "", 2, 0, null, [A(10, true, "Hà Nội|Ha Noi"), A(11, true, "3.14", """{"tol":0.01}""")], Mixable: false),
     };
 
     [Theory]
@@ -32,7 +33,8 @@ public class ServerRulesTests
     [InlineData("multi", "7,7", 1)]                                        // a repeated pick counts once
     [InlineData("fill", """{"10":"ha  noi","11":"3.145"}""", 2)]           // variants, case, spacing, tolerance
     [InlineData("fill", """{"10":"Huế","11":"3.2"}""", 0)]
-    [InlineData("fill", """{"11":"Hà Nội"}""", 0)]                         // an answer counts only in its own blank
+    [InlineData("fill", """{"11":"Hà Nội"}""", 1)]                         // a mixable question takes an answer in any blank
+    [InlineData("fixed fill", """{"11":"Hà Nội"}""", 0)]                   // a fixed one only in its own blank
     [InlineData("fill", "Hà Nội", 1)]                                      // old plain text: first blank
     public void Grade_scores_each_question_type(string question, string answer, double expected)
         => Assert.Equal(expected, ScoringService.Grade(Questions[question], answer), 6);

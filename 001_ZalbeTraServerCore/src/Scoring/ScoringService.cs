@@ -402,7 +402,7 @@ public static class ScoringService
             var typed = FillMatching.FillCompareText(FillMatching.FillPlainText(typed0));
             if (typed.Length == 0) continue;
             var hit = acceptable.FirstOrDefault(x =>
-                (q.Mixable ? x.AnswerId == aid : !matched.Contains(x.AnswerId))
+                (q.Mixable ? !matched.Contains(x.AnswerId) : x.AnswerId == aid)
                 && FillMatching.FillMatches(x.Text, x.Options, typed));
             if (hit == null) continue;
             matched.Add(hit.AnswerId);
