@@ -2125,8 +2125,8 @@ namespace ZalbeTra.Server.Core.WordImport
             float o2 = x2 * x2 + y2 * y2;
             float o3 = x3 * x3 + y3 * y3;
 
-            float centerX = (d * (o1 - o2) - b * (o2 - o3)) / e;
-            float centerY = (a * (o2 - o3) - c * (o1 - o2)) / e;
+            float centerX = (d * (o2 - o1) - b * (o3 - o2)) / e;
+            float centerY = (a * (o3 - o2) - c * (o2 - o1)) / e;
 
             float radius = (float)Math.Sqrt(((x1 - centerX) * (x1 - centerX)) + ((y1 - centerY) * (y1 - centerY)));
             return new CircleFit()
@@ -2623,8 +2623,8 @@ namespace ZalbeTra.Server.Core.WordImport
         }
 
         /// <summary>
-        /// dx is added to the right edge instead of subtracted, so the top-right vertex lies
-        /// outside the rect.
+        /// The top edge starts dx in from the left and the bottom edge ends dx short of the
+        /// right, so the vertices stay inside the rect.
         /// </summary>
         private void DrawDataFlow(Gdi.Graphics g, Gdi.Pen pen, Gdi.RectangleF rect)
         {
@@ -2633,9 +2633,9 @@ namespace ZalbeTra.Server.Core.WordImport
             {
                 path.StartFigure();
                 // 绘制梯形
-                path.AddLine(rect.X + dx, rect.Y, rect.Right + dx, rect.Y);
-                path.AddLine(rect.Right + dx, rect.Y, rect.Right, rect.Bottom);
-                path.AddLine(rect.Right, rect.Bottom, rect.X, rect.Bottom);
+                path.AddLine(rect.X + dx, rect.Y, rect.Right, rect.Y);
+                path.AddLine(rect.Right, rect.Y, rect.Right - dx, rect.Bottom);
+                path.AddLine(rect.Right - dx, rect.Bottom, rect.X, rect.Bottom);
                 path.AddLine(rect.X, rect.Bottom, rect.X + dx, rect.Y);
                 path.CloseFigure(); // 闭合形状
                 g.DrawPath(pen, path);
