@@ -249,7 +249,8 @@ public sealed class LocalAssetServer : IDisposable
 
         // The cap is checked before the add, so the total can overshoot 64 MiB by up to one 8 MiB
         // entry. A missing Content-Length counts as too large.
-        var cacheEligible = IsCacheable(pathOnly) && !ranged && resp.StatusCode == HttpStatusCode.OK &&
+        var cacheEligible = IsCacheable(pathOnly) && !ranged && req.Method == HttpMethod.Get &&
+            resp.StatusCode == HttpStatusCode.OK &&
             (resp.Content.Headers.ContentLength ?? long.MaxValue) <= MaxCacheEntryBytes &&
             Interlocked.Read(ref _proxyCacheBytes) < MaxCacheTotalBytes;
         if (cacheEligible)
