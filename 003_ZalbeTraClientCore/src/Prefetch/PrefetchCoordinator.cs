@@ -106,7 +106,10 @@ public sealed class PrefetchCoordinator : IDisposable
         if (_local is null || string.IsNullOrEmpty(_ticket)) return;
         // A push whose version matches the known manifest is ignored. The check is repeated under
         // the gate in RunAllAsync because a concurrent round may finish first.
-        if (_manifests.TryGetValue(subjectId, out var known) && known.Version == version) return;
+        lock (_manifests)
+        {
+            if (_manifests.TryGetValue(subjectId, out var known) && known.Version == version) return;
+        }
 
         var ticket = _ticket!;
         // Without _cts, the pushed round cannot be cancelled by Stop.
@@ -136,16 +139,19 @@ public sealed class PrefetchCoordinator : IDisposable
                 await gate.WaitAsync(ct);
                 try
                 {
-                    if (expectedVersion is not null && _manifests.TryGetValue(subjectId, out var known) &&
-                        known.Version == expectedVersion)
-                        continue;
+                    lock (_manifests)
+                    {
+                        if (expectedVersion is not null && _manifests.TryGetValue(subjectId, out var known) &&
+                            known.Version == expectedVersion)
+                            continue;
+                    }
                     var result = await dl.RunAsync(subjectId, jitter, ct);
                     // Only the first subject waits the jitter delay; later subjects in the same
                     // round start immediately.
                     jitter = TimeSpan.Zero; // chỉ trễ vòng đầu; các môn sau không cần lại jitter
                     var manifest = await dl.FetchManifestAsync(subjectId, ct);
                     if (manifest is null) continue;
-                    _manifests[subjectId] = manifest;
+                    lock (_manifests) _manifests[subjectId] = manifest;
                     _local?.SetManifest(manifest);
                     // Progress is reported only when the manifest lists files. Percent is rounded,
                     // e.g. 99.5 becomes 100 under banker's rounding.
@@ -185,7 +191,7 @@ public sealed class PrefetchCoordinator : IDisposable
         _cts = null;
         _local?.Dispose();
         _local = null;
-        _manifests.Clear();
+        lock (_manifests) _manifests.Clear();
         _ticket = null;
         // Clearing the ticket makes OnManifestChanged a no-op until BeginAsync succeeds again.
         _store.Reset();
