@@ -98,10 +98,10 @@ public sealed partial class SubjectScheduleViewModel : ViewModelBase
     {
         var map = new System.Collections.Generic.List<(int, int?, string?)>();
         // This rebuilds the whole mapping from the rows on screen, and rows without a positive
-        // room id are left out. When slots exist, a room with no ticked slot adds nothing.
+        // room id are left out. When slots exist, a room with no ticked slot adds one slotless entry.
         foreach (var r in Rooms.Where(r => r.ExamRoomId > 0))
         {
-            if (!HasSlots) map.Add((r.ExamRoomId, null, null));
+            if (!HasSlots || !r.Slots.Any(s => s.IsChecked)) map.Add((r.ExamRoomId, null, null));
             else foreach (var s in r.Slots.Where(s => s.IsChecked)) map.Add((r.ExamRoomId, s.SlotId, null));
         }
         await _state.Server.SaveSubjectSchedulesAsync(_subjectId, map);
