@@ -110,6 +110,10 @@ public sealed partial class SubjectSeatingViewModel : ViewModelBase
             // Reloading applies the new grid. The room passed in is then detached.
             Load();
         }
+        catch (Exception ex)
+        {
+            Status = "Lỗi lưu lưới: " + ex.Message;
+        }
         finally
         {
             Busy = false;
