@@ -149,11 +149,18 @@ public sealed partial class VariantsDialogViewModel : ObservableObject
             r.IsEditing = false;
             return;
         }
-        await _state.Server.RenameTestAsync(r.TestId, name);
-        Changed = true;
-        r.IsEditing = false;
-        Load();
-        Status = $"Đã đổi tên mã đề thành “{name}”.";
+        try
+        {
+            await _state.Server.RenameTestAsync(r.TestId, name);
+            Changed = true;
+            r.IsEditing = false;
+            Load();
+            Status = $"Đã đổi tên mã đề thành “{name}”.";
+        }
+        catch (Exception ex)
+        {
+            Status = "Lỗi đổi tên: " + ex.Message;
+        }
     }
 
     [RelayCommand]
