@@ -76,6 +76,7 @@ public sealed partial class WebOperateDialogViewModel : ViewModelBase, IDisposab
     {
         await _state.Server.RotateOperateCodesAsync();
         Reload();
+        OnPropertyChanged(nameof(ChiefLink));
     }
 
     private void Reload()
