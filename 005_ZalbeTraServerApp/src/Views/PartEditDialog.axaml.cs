@@ -16,6 +16,8 @@ public partial class PartEditDialog : Window
 
     private PartEditDialogViewModel? Vm => DataContext as PartEditDialogViewModel;
 
+    private System.Threading.Tasks.TaskCompletionSource<bool>? _flushReply;
+
     protected override void OnLoaded(RoutedEventArgs e)
     {
         base.OnLoaded(e);
@@ -36,7 +38,13 @@ public partial class PartEditDialog : Window
             {
                 using var doc = JsonDocument.Parse(json);
                 // Bodies that aren't JSON or lack "html" are ignored.
-                if (doc.RootElement.TryGetProperty("html", out var h)) Vm.Html = h.GetString() ?? "";
+                if (doc.RootElement.TryGetProperty("html", out var h))
+                {
+                    Vm.Html = h.GetString() ?? "";
+                    var reply = _flushReply;
+                    _flushReply = null;
+                    reply?.TrySetResult(true);
+                }
             }
             catch { }
         });
@@ -44,11 +52,17 @@ public partial class PartEditDialog : Window
 
     private async System.Threading.Tasks.Task FlushAsync()
     {
+        var reply = _flushReply ??= new System.Threading.Tasks.TaskCompletionSource<bool>(
+            System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
         try { EditorWeb.InvokeScript("window.__flush&&window.__flush()"); }
-        catch { }
-        // Fixed wait so the editor's reply can arrive through OnEditorMessage and update Vm.Html;
-        // nothing else waits for it.
-        await System.Threading.Tasks.Task.Delay(120);
+        catch
+        {
+            if (_flushReply == reply) _flushReply = null;
+            reply.TrySetResult(false);
+        }
+        // Wait until the editor's reply arrives through OnEditorMessage and updates Vm.Html, or at
+        // most 5 s when the editor never answers.
+        await System.Threading.Tasks.Task.WhenAny(reply.Task, System.Threading.Tasks.Task.Delay(5000));
     }
 
     private async void OnSave(object? sender, RoutedEventArgs e)
