@@ -354,9 +354,9 @@ public sealed class WebHost : Border, IWebHost
             settings.Orientation = landscape ? CoreWebView2PrintOrientation.Landscape : CoreWebView2PrintOrientation.Portrait;
             settings.MediaSize = CoreWebView2PrintMediaSize.Custom;
             // Millimetres divided by 25.4 give inches: 210 mm is about 8.27 in and 297 mm about
-            // 11.69 in; landscape swaps the two.
-            settings.PageWidth = (landscape ? 297d : 210d) / 25.4;
-            settings.PageHeight = (landscape ? 210d : 297d) / 25.4;
+            // 11.69 in; Orientation alone rotates the page for landscape.
+            settings.PageWidth = 210d / 25.4;
+            settings.PageHeight = 297d / 25.4;
 
             return await core.PrintAsync(settings) switch
             {
