@@ -9,7 +9,7 @@ using ZalbeTra.Server.Core;
 namespace ZalbeTra.Server.App.ViewModels;
 
 /// <summary>
-/// "Quản lý mã đề" — an xếp mã đề của một đề (ZalbeTra/ADR-0005). The root test
+/// "Quản lý mã đề" — an xếp mã đề của một đề. The root test
 /// plus every variant: rename, delete (if no attempts), and generate more
 /// shuffled copies. Preview opens the reader on a chosen variant.
 /// </summary>

@@ -9,7 +9,7 @@ using ZalbeTra.Server.Core.Operate;
 namespace ZalbeTra.Server.App.ViewModels;
 
 /// <summary>
-/// Web điều hành (M4) dialog (ADR-0003 Step 4) — the console manages the
+/// Web điều hành dialog — the console manages the
 /// /operate web console directly, no browser needed: the addresses and codes,
 /// the on/off switch, rotating the codes, and who's logged in (polled while
 /// open).

@@ -99,7 +99,7 @@ public partial class TestsLibraryView : UserControl
     }
 
     // Ba cổng vào của Thư viện vào đúng Phần cần nhập, cùng một cổng nhập ấy —
-    // nguồn khác nhau không được ép phải đi qua nhau (B4).
+    // nguồn khác nhau không được ép phải đi qua nhau.
     private void OnImportWord(object? sender, RoutedEventArgs e)
         => _ = OpenImportAsync(ImportSource.Word);
 

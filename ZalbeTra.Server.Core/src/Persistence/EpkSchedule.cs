@@ -4,10 +4,10 @@ using Microsoft.Data.Sqlite;
 namespace ZalbeTra.Server.Core.Persistence;
 
 /// <summary>Hàng EPK_Schedules đã resolve SubjectId/RoomId + always-on (SlotId null) gắn deploy này
-/// (PLATFORM §7/§9; D5 — client tải date-agnostic, ca gắn muộn ⇒ tải bổ sung).</summary>
+/// (client tải date-agnostic, ca gắn muộn ⇒ tải bổ sung).</summary>
 public sealed record EpkScheduleRow(int Id, int SubjectId, int RoomId, int? SlotId, string Password);
 
-/// <summary>Hàng EPK_Tests (subtest ⟹ cha bị cắt — PLATFORM §9.4).</summary>
+/// <summary>Hàng EPK_Tests (subtest ⟹ cha bị cắt).</summary>
 public sealed record EpkTestRow(int Id, int SubjectId, string Code, string Name, int? ParentId, string AssetScope, int TimingScope, string PartTimes, int QuestionSec);
 
 /// <summary>Liên kết test ↔ câu hỏi (do "tách xuống" — QuestionText/Answer nằm ở TestMix.Question của thí sinh).</summary>

@@ -7,7 +7,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace ZalbeTra.Server.Core.Persistence;
 
-// 성적표 구조(score_sheet_structure.md §8)에 따른 .xlsx 출력 계층.
+// 성적표 구조에 따른 .xlsx 출력 계층.
 //
 // 논리층과 표현층을 시트 단위로 분리한다.
 //  - ExcelReportSheet : 서식이 제거된 행 배열(논리). 배점 산출 입력(Entry) 포함.
@@ -35,7 +35,7 @@ public sealed record ExcelReportSheet(
 //  - AutoRaw     : CN090 자동채점 raw 점수 (미채점이면 null)
 //  - RawMax      : 자동문항 raw 배점만의 합 (수기문항 배점 제외)
 //  - Manual      : CN090 수기 raw 점수. 형상은 문항행 bridge
-//                  StorageKind(점수/정오/체크)와 1:1 대응 (contract §8.3)
+//                  StorageKind(점수/정오/체크)와 1:1 대응
 //  - Questions   : 문항(순서, 배점). 배점 합 = CN060 allocated_score 합
 //
 // 최종 배점·반올림 규칙·합격점은 채점 주관, 총점·합격여부는

@@ -59,7 +59,7 @@ public static class ScoringService
 
     /// <summary>
     /// GIẢI THÍCH cho cách trừ điểm câu sai — hiển thị cho thí sinh để khỏi thắc mắc
-    /// (nhận xét §21: thí sinh không hiểu tại sao bị trừ điểm). Trả null nếu không trừ.
+    /// (thí sinh không hiểu tại sao bị trừ điểm). Trả null nếu không trừ.
     /// </summary>
     public static string WrongPenaltyNote(SubjectRecord subject)
     {
@@ -194,7 +194,7 @@ public static class ScoringService
     /// Điểm tối đa của một câu, kể cả tỉ lệ bản chấm.  Dùng trên màn tiến độ
     /// để cột Max khớp với tiêu đề "Tổng điểm tối đa".  KHÔNG dùng giá trị lưu
     /// <see cref="QuestionRecord.MaxScore"/>: nó là điểm gốc của câu, bỏ qua
-    /// bản chấm (báo cáo §24w.4.27).
+    /// bản chấm.
     /// </summary>
     public static double MaxScore(QuestionRecord q, string partScore = null) =>
         MaxScore(q.Type, q.Score, partScore);
@@ -226,7 +226,7 @@ public static class ScoringService
                        .Select(t => t.Replace(',', '.')).ToArray();
 
     /// <summary>
-    /// Chuẩn hoá text bản điểm để LƯU vào DB (nhận xét §22 phần 3): các mục cách nhau
+    /// Chuẩn hoá text bản điểm để LƯU vào DB: các mục cách nhau
     /// bằng một dấu cách, dấu phẩy thập phân đổi thành dấu chấm.
     /// </summary>
     public static string NormalizePartScore(string partScore)
@@ -347,7 +347,7 @@ public static class ScoringService
         if (string.IsNullOrWhiteSpace(partScore))
             return q.Score * fraction; // không cấu hình bản chấm: giữ hành vi chuẩn
 
-        // Thang cấu hình (§22a): thang có đủ mức cho số ý của nhóm thì tra thẳng theo
+        // Thang cấu hình: thang có đủ mức cho số ý của nhóm thì tra thẳng theo
         // số ý đúng; thang có nhiều mức nhưng không khớp số ý thì quy về tỉ lệ.
         var rules = ScoreRules(partScore);
         var kMax = rules.Length - 1;
