@@ -43,8 +43,8 @@ public static class StudentAnalysisReport
           .Append("</style></head><body><div class=\"page\">");
 
         // Đầu trang — trường, tên báo cáo, môn thi, ngày in
-        sb.Append("<div class=\"hd\">").Append(logo).Append("<div class=\"org\">").Append(dnu(org.Name)).Append("</div>")
-          .Append("<div class=\"t\">PHÂN TÍCH THÍ SINH — ").Append(dnu(data.SubjectTitle)).Append("</div>")
+        sb.Append("<div class=\"hd\">").Append(logo).Append("<div class=\"org\">").Append(Encode(org.Name)).Append("</div>")
+          .Append("<div class=\"t\">PHÂN TÍCH THÍ SINH — ").Append(Encode(data.SubjectTitle)).Append("</div>")
           .Append("<div class=\"sub\">Ngày in: ").Append(now.ToString("dd/MM/yyyy")).Append(" · Đã nộp: ").Append(data.FinishedCount).Append(" thí sinh</div></div>");
 
         // Tóm tắt: TB cả lớp theo từng phần — cho thí sinh so sánh với mặt bằng chung
@@ -54,29 +54,29 @@ public static class StudentAnalysisReport
             foreach (var p in data.PartNames)
             {
                 var tb = data.CohortPercent.TryGetValue(p, out var v) ? v : 0;
-                sb.Append("<span class=\"b\">").Append(dnu(p)).Append(": <b>").Append(dnv(tb)).Append("%</b></span>");
+                sb.Append("<span class=\"b\">").Append(Encode(p)).Append(": <b>").Append(WholeNumber(tb)).Append("%</b></span>");
             }
             sb.Append("</div>");
         }
 
         foreach (var st in data.Students)
         {
-            sb.Append("<div class=\"st\"><div class=\"sh\"><span class=\"nm\">").Append(dnu(st.FullName)).Append("</span> <span class=\"id\">")
-              .Append(dnu(st.Sbd)).Append("</span>").Append("<span class=\"sc\">").Append(st.Score?.ToString("0.##", CultureInfo.InvariantCulture) ?? "—").Append(" đ</span></div>");
+            sb.Append("<div class=\"st\"><div class=\"sh\"><span class=\"nm\">").Append(Encode(st.FullName)).Append("</span> <span class=\"id\">")
+              .Append(Encode(st.Sbd)).Append("</span>").Append("<span class=\"sc\">").Append(st.Score?.ToString("0.##", CultureInfo.InvariantCulture) ?? "—").Append(" đ</span></div>");
             // Các phần trả lời — thanh tỉ lệ, màu theo mức đạt (≥75 tốt · ≥50 khá · dưới 50 cần ôn)
             sb.Append("<div class=\"parts\">");
             foreach (var pp in st.Parts)
-                sb.Append("<div class=\"p ").Append(dnw(pp.Percent)).Append("\">")
-                  .Append("<span class=\"lbl\">").Append(dnu(pp.Part)).Append("</span>")
+                sb.Append("<div class=\"p ").Append(BandClass(pp.Percent)).Append("\">")
+                  .Append("<span class=\"lbl\">").Append(Encode(pp.Part)).Append("</span>")
                   .Append("<span class=\"frac\">").Append(pp.Correct).Append('/').Append(pp.Total).Append("</span>")
-                  .Append("<span class=\"bar\"><span style=\"width:").Append(dnv(pp.Percent)).Append("%\"></span></span>")
-                  .Append("<span class=\"pct\">").Append(dnv(pp.Percent)).Append("%</span></div>");
+                  .Append("<span class=\"bar\"><span style=\"width:").Append(WholeNumber(pp.Percent)).Append("%\"></span></span>")
+                  .Append("<span class=\"pct\">").Append(WholeNumber(pp.Percent)).Append("%</span></div>");
             sb.Append("</div>");
             // Phát hiện — phần mạnh/yếu, thời gian làm, số lần đổi đáp án, bỏ trống
             sb.Append("<div class=\"meta\">");
-            if (!string.IsNullOrEmpty(st.StrongPart)) sb.Append("<span class=\"tag\">Mạnh: <b>").Append(dnu(st.StrongPart)).Append("</b></span>");
-            if (!string.IsNullOrEmpty(st.WeakPart)) sb.Append("<span class=\"tag\">Yếu: <span class=\"w\">").Append(dnu(st.WeakPart)).Append("</span></span>");
-            sb.Append("<span class=\"tag\">⏱ Thời gian làm bài: ").Append(st.DurationSec is int sec ? dnx(sec) : "—").Append("</span>");
+            if (!string.IsNullOrEmpty(st.StrongPart)) sb.Append("<span class=\"tag\">Mạnh: <b>").Append(Encode(st.StrongPart)).Append("</b></span>");
+            if (!string.IsNullOrEmpty(st.WeakPart)) sb.Append("<span class=\"tag\">Yếu: <span class=\"w\">").Append(Encode(st.WeakPart)).Append("</span></span>");
+            sb.Append("<span class=\"tag\">⏱ Thời gian làm bài: ").Append(st.DurationSec is int sec ? FormatDuration(sec) : "—").Append("</span>");
             sb.Append("<span class=\"tag\">Số lần đổi đáp án: ").Append(st.TotalChanges).Append("</span>");
             if (st.Blank > 0) sb.Append("<span class=\"tag\">Bỏ trống: ").Append(st.Blank).Append(" câu</span>");
             sb.Append("</div></div>");
@@ -85,9 +85,9 @@ public static class StudentAnalysisReport
         return sb.ToString();
     }
 
-    internal static string dnu(string? s) => WebUtility.HtmlEncode(s ?? "");
-    internal static string dnv(double v) => v.ToString("0", CultureInfo.InvariantCulture);
+    internal static string Encode(string? s) => WebUtility.HtmlEncode(s ?? "");
+    internal static string WholeNumber(double v) => v.ToString("0", CultureInfo.InvariantCulture);
     // Ngưỡng phân loại: ≥75% tốt (xanh) · 50–74% khá (vàng) · dưới 50% cần ôn (đỏ)
-    internal static string dnw(double p) => p < 50 ? "bad" : p < 75 ? "warn" : "ok";
-    internal static string dnx(int sec) => sec / 60 > 0 ? $"{sec / 60} phút {sec % 60:00} giây" : $"{sec % 60} giây";
+    internal static string BandClass(double p) => p < 50 ? "bad" : p < 75 ? "warn" : "ok";
+    internal static string FormatDuration(int sec) => sec / 60 > 0 ? $"{sec / 60} phút {sec % 60:00} giây" : $"{sec % 60} giây";
 }

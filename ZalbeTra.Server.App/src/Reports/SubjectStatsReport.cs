@@ -49,13 +49,13 @@ public static class SubjectStatsReport
           .Append(".bar{height:12px;background:#EEF1F5;border-radius:6px;overflow:hidden;margin-top:4px}.bar>span{display:block;height:100%;background:#1565C0}")
           .Append("h3{margin:18px 0 6px}table{width:100%;border-collapse:collapse}th,td{border:1px solid #888;padding:5px 8px}th{background:#f0f2f5}")
           .Append("</style></head><body>");
-        sb.Append("<div class=\"hd\">").Append(logo).Append("<div class=\"org\">").Append(dnz(org.Name)).Append("</div>")
-          .Append("<div class=\"t\">THỐNG KÊ MÔN THI — ").Append(dnz(title)).Append("</div>")
+        sb.Append("<div class=\"hd\">").Append(logo).Append("<div class=\"org\">").Append(Encode(org.Name)).Append("</div>")
+          .Append("<div class=\"t\">THỐNG KÊ MÔN THI — ").Append(Encode(title)).Append("</div>")
           .Append("<div>Ngày in: ").Append(now.ToString("dd/MM/yyyy")).Append("</div></div>");
 
         // Các ô số liệu
         sb.Append("<div class=\"stats\">");
-        void Stat(string n, string l = "") => sb.Append("<div class=\"stat\"><div class=\"n\">").Append(dnz(n)).Append("</div><div class=\"l\">").Append(dnz(l)).Append("</div></div>");
+        void Stat(string n, string l = "") => sb.Append("<div class=\"stat\"><div class=\"n\">").Append(Encode(n)).Append("</div><div class=\"l\">").Append(Encode(l)).Append("</div></div>");
         Stat(total.ToString()); Stat(finished.ToString()); Stat(testing.ToString()); Stat(notJoined.ToString());
         Stat(avg); Stat(mx + " / " + mn, "Cao nhất / Thấp nhất"); Stat(pass > 0 ? Num(pass) : "—", "Điểm đạt"); Stat(passRate);
         sb.Append("</div>");
@@ -89,17 +89,17 @@ public static class SubjectStatsReport
             foreach (var g in rooms)
             {
                 var rs = DashboardScores.FinalScores(g);
-                sb.Append("<tr><td>").Append(dnz(g.Key)).Append("</td><td style=\"text-align:center\">").Append(g.Count())
+                sb.Append("<tr><td>").Append(Encode(g.Key)).Append("</td><td style=\"text-align:center\">").Append(g.Count())
                   .Append("</td><td style=\"text-align:center\">").Append(g.Count(c => c.Status == "Finished")).Append("</td><td style=\"text-align:center\">")
                   .Append(rs.Count > 0 ? Num(rs.Average()) : "—").Append("</td></tr>");
             }
             sb.Append("</tbody></table>");
         }
-        if (!string.IsNullOrWhiteSpace(org.Footer)) sb.Append("<div style=\"margin-top:18px;color:#6B7280\">").Append(dnz(org.Footer)).Append("</div>");
+        if (!string.IsNullOrWhiteSpace(org.Footer)) sb.Append("<div style=\"margin-top:18px;color:#6B7280\">").Append(Encode(org.Footer)).Append("</div>");
         sb.Append("</body></html>");
         return sb.ToString();
     }
 
     private static string F(double d) => d.ToString("0.#", CultureInfo.InvariantCulture);
-    internal static string dnz(string? s) => WebUtility.HtmlEncode(s ?? "");
+    internal static string Encode(string? s) => WebUtility.HtmlEncode(s ?? "");
 }

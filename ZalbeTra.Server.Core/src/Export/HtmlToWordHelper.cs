@@ -1477,9 +1477,9 @@ public static partial class HtmlToWordHelper
             return "";
         var sb = new StringBuilder();
         // At most 20 whole em spaces are emitted, whatever the width.
-        var em3 = (int)Math.Min(em, 20);
-        sb.Append('\u2003', em3);
-        var rem = em - em3;
+        var wholeEms = (int)Math.Min(em, 20);
+        sb.Append('\u2003', wholeEms);
+        var rem = em - wholeEms;
         // The remainder picks the nearest narrower Unicode space: en (0.5), three-per-em (0.33),
         // four-per-em (0.25), thin, then hair; below 0.05 nothing is added.
         if (rem >= 0.40) sb.Append('\u2002');

@@ -71,19 +71,19 @@ ORDER BY code, c.subject_id;");
     {
         // Checkpoint the WAL on graceful exit so the DB is self-contained in its single
         // file for backup/move-to-USB. Best-effort: never let this block shutdown.
-        var wroteOk = false;
+        var gateTaken = false;
         // Wait(0) returns at once. If a write holds the gate, the checkpoint is skipped rather
         // than waited for.
-        try { wroteOk = _writeGate.Wait(0); } catch { }
+        try { gateTaken = _writeGate.Wait(0); } catch { }
         try
         {
-            if (wroteOk && _writeConn is { State: System.Data.ConnectionState.Open } cp)
+            if (gateTaken && _writeConn is { State: System.Data.ConnectionState.Open } cp)
                 _ = cp.Execute("PRAGMA wal_checkpoint(TRUNCATE);");
         }
         catch { }
         finally
         {
-            if (wroteOk) { try { _writeGate.Release(); } catch { } }
+            if (gateTaken) { try { _writeGate.Release(); } catch { } }
         }
         try { _writeConn?.Dispose(); } catch { }
         _writeConn = null;

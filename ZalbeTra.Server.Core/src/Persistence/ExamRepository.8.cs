@@ -54,13 +54,13 @@ public sealed partial class ExamRepository : IDisposable
             var a = rootAns[i];
             var pa = (int)a.id;
             var ph = (string)a.html; var iscorr = (long)a.is_corrected; var isfix = (long)a.is_fixed;
-            double sc = a.score != null ? (double)a.score : 0; var an2 = (string)a.note; var fo = (string)a.fill_options;
+            double sc = a.score != null ? (double)a.score : 0; var note = (string)a.note; var fo = (string)a.fill_options;
             if (bySource.TryGetValue(pa, out var m))
             {
                 varIds[i] = m.id;
                 await c.ExecuteAsync(
                     @"UPDATE answer SET html=@h, is_corrected=@c, is_fixed=@f, score=@sc, note=@note, fill_options=@fo WHERE id=@id;",
-                    new { id = m.id, h = ph, c = iscorr, f = isfix, sc, note = an2, fo }, tx);
+                    new { id = m.id, h = ph, c = iscorr, f = isfix, sc, note, fo }, tx);
             }
             else
             {
@@ -68,7 +68,7 @@ public sealed partial class ExamRepository : IDisposable
                 varIds[i] = nextAid();
                 await c.ExecuteAsync(
                     @"INSERT INTO answer(id,question_id,html,display_index,is_corrected,is_fixed,score,note,source_answer_id,fill_options) VALUES(@id,@q,@h,0,@c,@f,@sc,@note,@src,@fo);",
-                    new { id = varIds[i], q = varQid, h = ph, c = iscorr, f = isfix, sc, note = an2, src = pa, fo }, tx);
+                    new { id = varIds[i], q = varQid, h = ph, c = iscorr, f = isfix, sc, note, src = pa, fo }, tx);
             }
         }
 

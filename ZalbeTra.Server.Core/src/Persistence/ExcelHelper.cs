@@ -302,12 +302,12 @@ public static class ExcelHelper
         // typed 0 still counts as a score.
         ws.Cell(r, c++).FormulaA1 =
             $"IF(AND({A(c0)}=\"\"{rawRangeBlank}),\"\",SUM({A(c0)}{rawRangeArg}))";
-        var raw100 = row?.RawMax ?? 0;
+        var rawMax = row?.RawMax ?? 0;
         // The raw total is scaled to the exam scale only when both maxima are positive. For
         // example, raw 30 out of 40 on a 10-point scale gives 30/40*10 = 7.5. Otherwise the raw
         // total is used unchanged.
-        var scoreExpr = entry.MaxScore > 0 && raw100 > 0
-            ? $"{A(c - 1)}/{N(raw100)}*{N(entry.MaxScore)}"
+        var scoreExpr = entry.MaxScore > 0 && rawMax > 0
+            ? $"{A(c - 1)}/{N(rawMax)}*{N(entry.MaxScore)}"
             : A(c - 1);
         var gross = ws.Cell(r, c++);
         // The gross score refers back to the total two columns to its left and stays blank while
