@@ -75,7 +75,7 @@ public sealed partial class ExamServer : IAsyncDisposable
             // A negative leaf max becomes 0, so scores are clamped to [0, max]. For example, 12
             // with max 10 is stored as 10, and -1 as 0. A null score clears the mark.
             var max = Math.Max(0d, _catalog.LeafMaxScore(c.TestId, leaf.Item1));
-            accepted.Add((candidateId, question, score.HasValue ? Math.Clamp(score.Value, 0d, max) : (double?)null));
+            accepted.Add((candidateId, question, score.HasValue ? Math.Clamp(score.Value, 0d, max) : null));
         }
 
         // The repository is written before the in-memory cache. If the save throws, the cache and

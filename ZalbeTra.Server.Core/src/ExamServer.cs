@@ -259,9 +259,9 @@ public sealed partial class ExamServer : IAsyncDisposable
             // Upper minus lower proportion correct, in −1..1. For example, 6/8 − 2/8 = 0.5.
             var idx = FractionWhere(top, rid, it => it.Correct) - FractionWhere(bottom, rid, it => it.Correct);
             // This correlates the item score with a total that includes the item itself.
-            double? rpb = a.Scored ? CttStatistics.Pearson(cand.Select(c => perCand[c.Id][rid].Score).ToList(), totalScores) : (double?)null;
+            double? rpb = a.Scored ? CttStatistics.Pearson(cand.Select(c => perCand[c.Id][rid].Score).ToList(), totalScores) : null;
             // Only scored items have an alpha-if-deleted value.
-            double? delta = relIndex.TryGetValue(rid, out var ri) ? rel.AlphaIfDeleted[ri] : (double?)null;
+            double? delta = relIndex.TryGetValue(rid, out var ri) ? rel.AlphaIfDeleted[ri] : null;
 
             // Mean number of answer changes per candidate.
             double clicks = 0; int nClicks = 0;
@@ -281,7 +281,7 @@ public sealed partial class ExamServer : IAsyncDisposable
                     var optPct = a.Examinees > 0 ? count * 100.0 / a.Examinees : 0;
                     var optTop = FractionWhere(top, rid, it => it.Chosen.Contains(o.Id)) * 100.0;
                     var optBot = FractionWhere(bottom, rid, it => it.Chosen.Contains(o.Id)) * 100.0;
-                    double? optR = a.Scored ? CttStatistics.Pearson(cand.Select(c => perCand[c.Id][rid].Chosen.Contains(o.Id) ? 1.0 : 0.0).ToList(), totalScores) : (double?)null;
+                    double? optR = a.Scored ? CttStatistics.Pearson(cand.Select(c => perCand[c.Id][rid].Chosen.Contains(o.Id) ? 1.0 : 0.0).ToList(), totalScores) : null;
                     // Unscored items and true/false items never get an option issue.
                     var issue = a.Scored && q.Type != QuestionType.YesNo ? CttStatistics.OptionIssue(o.IsCorrected, optPct, optR, a.Examinees) : null;
                     // Letters follow display order, not option id.

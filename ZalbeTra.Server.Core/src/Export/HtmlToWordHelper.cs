@@ -863,7 +863,7 @@ public static partial class HtmlToWordHelper
                     continue;
 
                 var factor = (double)maxCx / cx;
-                extent.Cx = (long)maxCx;
+                extent.Cx = maxCx;
                 extent.Cy = Math.Max(1L, (long)Math.Round(cy * factor));
 
                 // The graphic transform extents are scaled too, otherwise the picture would keep
@@ -1109,7 +1109,7 @@ public static partial class HtmlToWordHelper
     private static int? Twip(string? s)
         => int.TryParse(s, out var v)
             ? v
-            : (int?)null;
+            : null;
 
     private static int ParagraphIndent(Paragraph? p)
     {

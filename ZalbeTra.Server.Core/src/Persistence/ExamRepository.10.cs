@@ -73,7 +73,7 @@ public sealed partial class ExamRepository : IDisposable
                 new
                 {
                     id = nextAid(),
-                    q = (int)newQid,
+                    q = newQid,
                     h = (string)ans[i].html,
                     d = target[i],
                     c = (long)ans[i].is_corrected,

@@ -78,7 +78,7 @@ public sealed partial class ExamRepository : IDisposable
         // Otherwise PlaceAnswers builds the slots from each answer's fixed flag and its previous
         // slot, which is null for answers inserted above.
         var target = sharedOrder != null && sharedOrder.Length == an ? sharedOrder
-            : PlaceAnswers(aLocked, rootAns.Select(a => (int?)(bySource.TryGetValue((int)a.id, out var ma) ? ma.disp : (int?)null)).ToList(), answersShuffled, rnd);
+            : PlaceAnswers(aLocked, rootAns.Select(a => bySource.TryGetValue((int)a.id, out var ma) ? ma.disp : (int?)null).ToList(), answersShuffled, rnd);
         for (int i = 0; i < an; i++)
             await c.ExecuteAsync(@"UPDATE answer SET display_index=@d WHERE id=@id;", new { id = varIds[i], d = target[i] }, tx);
 

@@ -120,7 +120,7 @@ public sealed partial class ExamRepository
 
                 await c.ExecuteAsync(
                     "INSERT INTO test_question(test_id,question_id,display_index) VALUES(@t,@q,@d);",
-                    new { t = newTestId, q = (int)clone, d = di++ }, tx);
+                    new { t = newTestId, q = clone, d = di++ }, tx);
             }
 
             results.Add((newTestId, code));

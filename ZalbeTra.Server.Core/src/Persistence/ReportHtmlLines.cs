@@ -116,7 +116,7 @@ internal static class ReportHtmlLines
             foreach (var child in td.ChildNodes) Walk(child, Apply(td, ParseStyle(td.GetAttribute("style")), parent), tb);
             tb.FlushBlock();
             // Single-part lines are kept as they are; longer lines drop their empty parts.
-            grid.Add(inner.SelectMany(l => l.Count == 1 ? (IEnumerable<ReportPart?>)l : l.Where(p => p != null)).ToList());
+            grid.Add(inner.SelectMany(l => l.Count == 1 ? l : l.Where(p => p != null)).ToList());
         }
         if (grid.Count == 0) return;
         int rows = grid.Max(c => c.Count);

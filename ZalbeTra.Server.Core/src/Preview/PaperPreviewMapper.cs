@@ -52,7 +52,7 @@ public static class PaperPreviewMapper
         var children = q.InverseParent.Count == 0
             ? null
             : q.InverseParent.Select((c, i) => ToDto(c, id * 1000 + i + 1)).ToList();
-        return new QuestionDto(id, (QuestionType)q.QuestionType, q.HtmlContent, (double)q.Score, (int)q.AllowedChoices,
-            answers, children, q.Code, (int)q.DisplayType, q.ChildCols, q.QuestionGroup);
+        return new QuestionDto(id, (QuestionType)q.QuestionType, q.HtmlContent, (double)q.Score, q.AllowedChoices,
+            answers, children, q.Code, q.DisplayType, q.ChildCols, q.QuestionGroup);
     }
 }
