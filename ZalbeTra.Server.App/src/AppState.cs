@@ -14,7 +14,7 @@ namespace ZalbeTra.Server.App;
 public sealed class AppState : IAsyncDisposable
 {
     /// <summary>Cổng web của máy chủ thi: biến môi trường ZALBETRA_PORT, mặc định 5000.</summary>
-    public static int DefaultPort => int.TryParse(Environment.GetEnvironmentVariable("ZALBETRA_PORT"), out var p) && p > 0 ? p : 5000;
+    public static int DefaultPort => int.TryParse(Environment.GetEnvironmentVariable("ZALBETRA_PORT"), out var p) && p > 0 ? p : ExamServer.DefaultPort;
 
     public AppContext Context { get; }
     public ExamEntry Entry { get; }

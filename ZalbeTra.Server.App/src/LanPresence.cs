@@ -50,6 +50,6 @@ internal static class LanPresence
         var ip = LanAddress.GetLocalIPv4();
         if (exam is not null)
             return new ServerOffer(Environment.MachineName, ip, exam.Port, exam.ExamName, "1", true);
-        return new ServerOffer(Environment.MachineName, ip, 5000, "", "1", false);
+        return new ServerOffer(Environment.MachineName, ip, ExamServer.DefaultPort, "", "1", false);
     }
 }

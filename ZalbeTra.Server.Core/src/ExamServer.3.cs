@@ -273,7 +273,7 @@ public sealed partial class ExamServer : IAsyncDisposable
     {
         // Only 8-character codes can match. Anything else is rejected before any comparison, and
         // the throttle still counts it as a failure.
-        if (code.Length != 8) return null;
+        if (code.Length != Operate.OperateCodes.Length) return null;
         if (SameCode(code, OperateChiefCode))
             return new Operate.OperatorIdentity(Operate.OperatorRole.Chief, null, "", name);
         Operate.OperatorIdentity? result = null;
