@@ -863,7 +863,7 @@ public static partial class HtmlToWordHelper
                     continue;
 
                 var factor = (double)maxCx / cx;
-                extent.Cx = (long)maxCx;
+                extent.Cx = maxCx;
                 extent.Cy = Math.Max(1L, (long)Math.Round(cy * factor));
 
                 // The graphic transform extents are scaled too, otherwise the picture would keep
@@ -1109,7 +1109,7 @@ public static partial class HtmlToWordHelper
     private static int? Twip(string? s)
         => int.TryParse(s, out var v)
             ? v
-            : (int?)null;
+            : null;
 
     private static int ParagraphIndent(Paragraph? p)
     {
@@ -1477,9 +1477,9 @@ public static partial class HtmlToWordHelper
             return "";
         var sb = new StringBuilder();
         // At most 20 whole em spaces are emitted, whatever the width.
-        var em3 = (int)Math.Min(em, 20);
-        sb.Append('\u2003', em3);
-        var rem = em - em3;
+        var wholeEms = (int)Math.Min(em, 20);
+        sb.Append('\u2003', wholeEms);
+        var rem = em - wholeEms;
         // The remainder picks the nearest narrower Unicode space: en (0.5), three-per-em (0.33),
         // four-per-em (0.25), thin, then hair; below 0.05 nothing is added.
         if (rem >= 0.40) sb.Append('\u2002');

@@ -54,13 +54,13 @@ public sealed partial class ExamRepository : IDisposable
             var a = rootAns[i];
             var pa = (int)a.id;
             var ph = (string)a.html; var iscorr = (long)a.is_corrected; var isfix = (long)a.is_fixed;
-            double sc = a.score != null ? (double)a.score : 0; var an2 = (string)a.note; var fo = (string)a.fill_options;
+            double sc = a.score != null ? (double)a.score : 0; var note = (string)a.note; var fo = (string)a.fill_options;
             if (bySource.TryGetValue(pa, out var m))
             {
                 varIds[i] = m.id;
                 await c.ExecuteAsync(
                     @"UPDATE answer SET html=@h, is_corrected=@c, is_fixed=@f, score=@sc, note=@note, fill_options=@fo WHERE id=@id;",
-                    new { id = m.id, h = ph, c = iscorr, f = isfix, sc, note = an2, fo }, tx);
+                    new { id = m.id, h = ph, c = iscorr, f = isfix, sc, note, fo }, tx);
             }
             else
             {
@@ -68,7 +68,7 @@ public sealed partial class ExamRepository : IDisposable
                 varIds[i] = nextAid();
                 await c.ExecuteAsync(
                     @"INSERT INTO answer(id,question_id,html,display_index,is_corrected,is_fixed,score,note,source_answer_id,fill_options) VALUES(@id,@q,@h,0,@c,@f,@sc,@note,@src,@fo);",
-                    new { id = varIds[i], q = varQid, h = ph, c = iscorr, f = isfix, sc, note = an2, src = pa, fo }, tx);
+                    new { id = varIds[i], q = varQid, h = ph, c = iscorr, f = isfix, sc, note, src = pa, fo }, tx);
             }
         }
 
@@ -78,7 +78,7 @@ public sealed partial class ExamRepository : IDisposable
         // Otherwise PlaceAnswers builds the slots from each answer's fixed flag and its previous
         // slot, which is null for answers inserted above.
         var target = sharedOrder != null && sharedOrder.Length == an ? sharedOrder
-            : PlaceAnswers(aLocked, rootAns.Select(a => (int?)(bySource.TryGetValue((int)a.id, out var ma) ? ma.disp : (int?)null)).ToList(), answersShuffled, rnd);
+            : PlaceAnswers(aLocked, rootAns.Select(a => bySource.TryGetValue((int)a.id, out var ma) ? ma.disp : (int?)null).ToList(), answersShuffled, rnd);
         for (int i = 0; i < an; i++)
             await c.ExecuteAsync(@"UPDATE answer SET display_index=@d WHERE id=@id;", new { id = varIds[i], d = target[i] }, tx);
 
