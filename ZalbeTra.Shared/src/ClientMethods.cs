@@ -26,6 +26,6 @@ public static class ClientMethods
     public const string AssetManifestChanged = "AssetManifestChanged";
 
     /// <summary>Danh sách KT thí sinh được thấy (link / phòng đồng sở hữu) vừa đổi —
-    /// gửi riêng cho từng cổng thí sinh để tự tải lại, không kéo tay (v2.32).</summary>
+    /// gửi riêng cho từng cổng thí sinh để tự tải lại, không kéo tay.</summary>
     public const string MySubjectsChanged = "MySubjectsChanged";
 }

@@ -1,7 +1,7 @@
 namespace ZalbeTra.Shared;
 
 /// <summary>
-/// Chuỗi lỗi server trả về khi thí sinh dán đúng link rồi bấm VÀO THI (v2.16).
+/// Chuỗi lỗi server trả về khi thí sinh dán đúng link rồi bấm VÀO THI.
 /// Client (MainViewModel.TryJoinByLinkAsync) nhận diện để hiển thị lời trấn an
 /// thay vì thông báo lỗi nghiêm trọng:
 ///  - <see cref="SwitchPending"/>: link khác KT cũ, nhưng có PHÒNG KT ĐANG CHẠY

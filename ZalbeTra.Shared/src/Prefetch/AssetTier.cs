@@ -1,7 +1,7 @@
 namespace ZalbeTra.Shared.Prefetch;
 
 /// <summary>
-/// Tech-spec §3.2.1: 3 tầng cho admin tick trước khi mở KT.
+/// 3 tầng cho admin tick trước khi mở KT.
 /// ⚠ Tầng Media stream theo byte — tổng dung lượng media KHÔNG bị chặn; Image/Other
 /// vẫn vào SQLite BLOB.
 /// </summary>

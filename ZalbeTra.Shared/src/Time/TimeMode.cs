@@ -1,7 +1,7 @@
 namespace ZalbeTra.Shared.Time;
 
 /// <summary>
-/// Chế độ giờ thi / lịch nộp (tech-spec §7.1-bis) — Scheduled không còn.
+/// Chế độ giờ thi / lịch nộp — Scheduled không còn.
 /// </summary>
 public enum TimeMode : byte
 {
