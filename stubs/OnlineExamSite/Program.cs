@@ -1,4 +1,4 @@
-// Stand-in for the external online-exam site that the client's online exam opens (003 Online/*), which can't be
+// Stand-in for the external online-exam site that the client's online exam opens (ZalbeTra.Client.Core/src/Online), which can't be
 // had here. A tiny HTTPS site on 127.0.0.1 only: a self-signed certificate made at start (its PEM is written to
 // --cert, so a run can trust it with SSL_CERT_FILE), the manifest at /.well-known/zalbetra-exam.json (site,
 // examPaths, allowedHosts, exitCodeVerifier as salt:iterations:hash over the normalized --exit-code), and exam
