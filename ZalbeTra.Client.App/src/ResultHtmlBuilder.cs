@@ -114,8 +114,8 @@ public static class ResultHtmlBuilder
           .Append(ringColor).Append(' ')
           .Append(pctTxt).Append("%, #e2e8f0 ").Append(pctTxt).Append("%)\">");
         sb.Append("<div class=\"result-score-ring-inner\">");
-        sb.Append("<div class=\"result-score-ring-value\">").Append(Inv(vm.ResultHeadlineScore)).Append("</div>");
-        sb.Append("<div class=\"result-score-ring-max\">/ ").Append(Inv(d.MaxScore)).Append("</div>");
+        sb.Append("<div class=\"result-score-ring-value\">").Append(Number(vm.ResultHeadlineScore)).Append("</div>");
+        sb.Append("<div class=\"result-score-ring-max\">/ ").Append(Number(d.MaxScore)).Append("</div>");
         sb.Append("</div></div>"); // ring-inner / ring
 
         // Meta row
@@ -162,7 +162,7 @@ public static class ResultHtmlBuilder
         // count.
         var skipped = Math.Max(0, d.TotalCount - d.AnsweredCount);
         sb.Append("<div class=\"result-stats-row\">");
-        AppendStat(sb, "raw", "award", "Điểm thô", Inv(d.RawScore), " / " + Inv(d.RawMaxScore));
+        AppendStat(sb, "raw", "award", "Điểm thô", Number(d.RawScore), " / " + Number(d.RawMaxScore));
         // ToString without a culture is used here; integers format without group separators, so
         // the culture does not change the output.
         AppendStat(sb, "answered", "check-square", "Đã làm", d.AnsweredCount.ToString(), " / " + d.TotalCount);
@@ -279,8 +279,8 @@ public static class ResultHtmlBuilder
             sb.Append("<tr><td class=\"text-muted\">").Append(i + 1).Append("</td>")
               .Append("<td>").Append(Enc(PartLabel(p.Name, i))).Append("</td>")
               .Append("<td class=\"text-end text-muted\">").Append(p.CorrectCount).Append('/').Append(p.QuestionCount).Append("</td>")
-              .Append("<td class=\"text-end fw-semibold\">").Append(Inv(p.EarnedScore)).Append("</td>")
-              .Append("<td class=\"text-end text-muted\">").Append(Inv(p.MaxScore)).Append("</td>")
+              .Append("<td class=\"text-end fw-semibold\">").Append(Number(p.EarnedScore)).Append("</td>")
+              .Append("<td class=\"text-end text-muted\">").Append(Number(p.MaxScore)).Append("</td>")
               .Append("<td>");
             AppendBar(sb, pct);
             sb.Append("</td></tr>");
@@ -341,7 +341,7 @@ public static class ResultHtmlBuilder
           .Append(Enc(q.YourAnswer)).Append("\">")
           .Append(string.IsNullOrWhiteSpace(q.YourAnswer) ? "—" : Enc(q.YourAnswer))
           .Append("</span>");
-        sb.Append("<span class=\"result-question-score\">").Append(Inv(q.Score)).Append("</span>");
+        sb.Append("<span class=\"result-question-score\">").Append(Number(q.Score)).Append("</span>");
         sb.Append("</div>");
     }
 
@@ -393,7 +393,7 @@ public static class ResultHtmlBuilder
         if (!isParent && !q.Graded)
             sb.Append("<span class=\"pill man\">Chấm tay</span>");
         sb.Append("<span class=\"result-qs-score ").Append(sc).Append("\">")
-          .Append(Inv(q.Score)).Append(" / ").Append(Inv(q.MaxScore)).Append(" đ</span>");
+          .Append(Number(q.Score)).Append(" / ").Append(Number(q.MaxScore)).Append(" đ</span>");
         sb.Append("</div>");
 
         // The question HTML is appended without encoding so its markup and formulas render; only
@@ -439,7 +439,7 @@ public static class ResultHtmlBuilder
     /// <summary>
     /// Numbers are formatted by PointsText.Number, so all score text on the page shares one format.
     /// </summary>
-    private static string Inv(double v) => PointsText.Number(v);
+    private static string Number(double v) => PointsText.Number(v);
 
     /// <summary>
     /// Inline Lucide-style SVG icon. Stroke uses currentColor so callers can
