@@ -25,7 +25,7 @@ public static class QuestionHtmlBuilder
 
     /// <summary>One page holding one or more questions (a host page groups adjacent questions so they
     /// read as a single Word-style scrolling exam sheet).</summary>
-    public static string BuildMany(IReadOnlyList<QuestionViewModel> qs, double fontSize, string? baseUrl = null, bool showNumber = true, int imeMode = 0, IReadOnlyDictionary<int, string>? grByQid = null)
+    public static string BuildMany(IReadOnlyList<QuestionViewModel> qs, double fontSize, string? baseUrl = null, bool showNumber = true, int imeMode = 0, IReadOnlyDictionary<int, string>? partHeaders = null)
     {
         // The editor and IME checks also look at a paragraph's children, so a page whose only
         // essay or text box sits inside a paragraph still loads the right scripts.
@@ -37,8 +37,8 @@ public static class QuestionHtmlBuilder
         {
             // Part/section group header(s) for this question's part — own box above the question card
             // (kept out of the qblock so the two are visually separate).
-            if (grByQid is not null && grByQid.TryGetValue(q.Id, out var gr) && !string.IsNullOrWhiteSpace(gr))
-                sb.Append("<div class=\"partgr\">").Append(gr).Append("</div>");
+            if (partHeaders is not null && partHeaders.TryGetValue(q.Id, out var header) && !string.IsNullOrWhiteSpace(header))
+                sb.Append("<div class=\"partgr\">").Append(header).Append("</div>");
             // The id "q{Id}" is the first selector __scrollToQ tries when jumping to a question.
             sb.Append("<div class=\"qblock\" id=\"q").Append(q.Id).Append("\">");
             if (showNumber) // real exam (sẽ thi) only; the practice/exam preview keeps its own “Câu N” header.
