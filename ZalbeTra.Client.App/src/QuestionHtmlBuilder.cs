@@ -213,7 +213,7 @@ public static class QuestionHtmlBuilder
         {
             // DisplayType 9 on a paragraph renders its children as one grid of rows × shared
             // option columns instead of the usual text-plus-children layout.
-            if (p.Type == QuestionType.Paragraph && p.DisplayType == 9)
+            if (p.Type == QuestionType.Paragraph && p.DisplayType == QDisplay.ParagraphGrid)
             {
                 if (!string.IsNullOrEmpty(p.Html)) sb.Append("<div class=\"stem\">").Append(p.Html).Append("</div>");
                 RenderGrid(sb, p);                              // lưới (các ý × phương án)
@@ -228,7 +228,7 @@ public static class QuestionHtmlBuilder
         }
         // Two-column layout (stem left, options right) applies only to single or multiple choice
         // with DisplayType 1; every other type stacks stem above controls.
-        bool split = q.DisplayType == 1 && q is SingleChoiceQuestionViewModel or MultipleChoiceQuestionViewModel;
+        bool split = q.DisplayType == QDisplay.ChoiceLeftRight && q is SingleChoiceQuestionViewModel or MultipleChoiceQuestionViewModel;
         if (split)
         {
             sb.Append("<div class=\"lr\"><div class=\"lr-q\">").Append(q.Html ?? "").Append("</div><div class=\"lr-a\">");
@@ -516,8 +516,8 @@ public static class QuestionHtmlBuilder
         // The option list and A/B/C letters come from the first child; the JS later picks each
         // child's answer by position, so every child's options must be in the same order.
         var opts = OptionsOf(p.Children.FirstOrDefault());
-        if (p.DisplayType == 8) RenderMatchingDrag(sb, p, opts);
-        else if (p.DisplayType == 6) RenderMatchingConnect(sb, p, opts);
+        if (p.DisplayType == QDisplay.MatchingDrag) RenderMatchingDrag(sb, p, opts);
+        else if (p.DisplayType == QDisplay.MatchingWire) RenderMatchingConnect(sb, p, opts);
         else RenderMatchingCheckbox(sb, p, opts);
     }
 

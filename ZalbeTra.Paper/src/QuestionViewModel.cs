@@ -113,14 +113,14 @@ public abstract partial class QuestionViewModel : ObservableObject
 
         // File submission, audio recording and paragraph arranging have
         // their own VMs.
-        if (q.Type == QuestionType.Essay && q.DisplayType == 5)
+        if (q.Type == QuestionType.Essay && q.DisplayType == QDisplay.EssayFile)
             return new FileSubmissionQuestionViewModel(number, q);
         // DisplayType checks must come before the Type switch, otherwise these cases would fall
         // into FillText or MultipleChoice.
-        if (q.Type == QuestionType.Essay && q.DisplayType == 2)
+        if (q.Type == QuestionType.Essay && q.DisplayType == QDisplay.EssayAudio)
             return new AudioRecordingQuestionViewModel(number, q);
         if (q.Type == QuestionType.MultipleChoices
-            && q.DisplayType == 7)
+            && q.DisplayType == QDisplay.Arrange)
             return new ArrangeQuestionViewModel(number, q);
 
         // Any Type not listed, including future values, falls back to single choice.
