@@ -13,7 +13,7 @@ public static class ServerAddress
     public static bool TryParse(string? input, out string host, out int port)
     {
         host = "";
-        port = 5000;
+        port = NetworkDefaults.Port;
         var s = new string((input ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray());
         foreach (var scheme in new[] { "http://", "https://" })
             if (s.StartsWith(scheme, StringComparison.OrdinalIgnoreCase)) s = s[scheme.Length..];
@@ -38,7 +38,7 @@ public static class ServerAddress
     /// This is the inverse of TryParse: the default port 5000 is omitted, so Format then TryParse
     /// round-trips.
     /// </summary>
-    public static string Format(string host, int port) => port == 5000 ? host : $"{host}:{port}";
+    public static string Format(string host, int port) => port == NetworkDefaults.Port ? host : $"{host}:{port}";
 
     /// <summary>Phân loại nguyên nhân thất bại của một cú ping để báo người dùng đúng chỗ.</summary>
     public static ConnectFailure Classify(Exception ex)

@@ -25,7 +25,7 @@ public sealed class ServerDiscoveryClient
         udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
 
         var targets = BroadcastAddresses()
-            .Select(a => new IPEndPoint(a, 45454))
+            .Select(a => new IPEndPoint(a, DiscoveryProtocol.Port))
             .ToList();
         var discover = DiscoveryProtocol.EncodeDiscover();
 
