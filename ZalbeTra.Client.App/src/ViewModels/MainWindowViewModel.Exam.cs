@@ -170,7 +170,7 @@ public sealed partial class MainWindowViewModel
         switch (paper.Display?.Mode)
         {
             case ExamDisplayMode.ByQuestion or ExamDisplayMode.ByQuestionTimed:
-                _pages.AddRange(all.Select(q => (IReadOnlyList<QuestionViewModel>)new[] { q }));
+                _pages.AddRange(all.Select(q => new[] { q }));
                 break;
             case ExamDisplayMode.ByPart or ExamDisplayMode.ByPartTimed when parts.Count > 0:
                 foreach (var part in parts)

@@ -68,7 +68,7 @@ public sealed partial class MainWindowViewModel
         if (d is not null)
         {
             ShowChoiceEssaySplit = d.ChoiceTotal > 0 && d.EssayTotal > 0;
-            ResultQuestions = d.Questions ?? (IReadOnlyList<ResultQuestionDto>)Array.Empty<ResultQuestionDto>();
+            ResultQuestions = d.Questions ?? Array.Empty<ResultQuestionDto>();
             ResultHeadlineScore = d.FinalScore;
             ResultRingPercent = d.MaxScore > 0 ? Pct(d.FinalScore, d.MaxScore) : Math.Clamp(d.Percent, 0, 100);
             ResultRingPercentText = ResultRingPercent.ToString("0.#") + "%";
