@@ -15,9 +15,7 @@ public static class ClientIdentity
     {
         if (_cached != null) return _cached;
 
-        var id = ReadMachineGuid() ?? ReadOrCreateFileId();
-        _cached = id;
-        return id;
+        return _cached = ReadMachineGuid() ?? ReadOrCreateFileId();
     }
 
     // HKLM\SOFTWARE\Microsoft\Cryptography\MachineGuid
