@@ -12,7 +12,7 @@ namespace ZalbeTra.Server.Core.Preview;
 /// Minimal loopback HTTP server that feeds the paper preview page.
 ///
 /// It serves the preview folder over http on 127.0.0.1 with permissive CORS, and accepts
-/// asset uploads from the preview's editor.
+/// asset uploads from the preview's editor, that is from pages of its own origin only.
 ///
 /// Built on HttpListener with manual routing.
 ///
@@ -84,7 +84,7 @@ public sealed class PaperPreviewHost : IDisposable
                 // The continue still runs the finally, so OPTIONS and POST responses are closed
                 // too. Requests are awaited one at a time, so a long upload delays every other
                 // request.
-                if (ctx.Request.HttpMethod == "OPTIONS") { AnswerPreflight(ctx); continue; }
+                if (ctx.Request.HttpMethod == "OPTIONS") { AnswerPreflight(ctx, BaseUrl); continue; }
                 if (ctx.Request.HttpMethod == "POST") { await UploadAsync(ctx); continue; }
                 Serve(ctx);
             }
@@ -99,21 +99,30 @@ public sealed class PaperPreviewHost : IDisposable
         }
     }
 
-    /// <summary>Answers a CORS preflight, including the Access-Control-Allow-Private-Network
-    /// header that lets a browser page call this loopback server.</summary>
-    private static void AnswerPreflight(HttpListenerContext ctx)
+    /// <summary>Answers a CORS preflight from this server's own origin, including the
+    /// Access-Control-Allow-Private-Network header that lets such a page call this loopback
+    /// server. Any other origin is refused.</summary>
+    private static void AnswerPreflight(HttpListenerContext ctx, string? baseUrl)
     {
-        ctx.Response.Headers["Access-Control-Allow-Origin"] = "*";
+        if (!IsOwnOrigin(ctx, baseUrl)) { ctx.Response.StatusCode = 403; return; }
+        ctx.Response.Headers["Access-Control-Allow-Origin"] = baseUrl!.TrimEnd('/');
         ctx.Response.Headers["Access-Control-Allow-Methods"] = "POST, GET, OPTIONS";
         ctx.Response.Headers["Access-Control-Allow-Headers"] = "*";
         ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
         ctx.Response.StatusCode = 204;
     }
 
+    /// <summary>True when the request carries no Origin header or the origin of
+    /// <paramref name="baseUrl"/>, as the editor's own page does.</summary>
+    private static bool IsOwnOrigin(HttpListenerContext ctx, string? baseUrl) =>
+        ctx.Request.Headers["Origin"] is not { } origin
+        || (baseUrl != null && origin.Equals(baseUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+
     /// <summary>Receives one or more files (multipart, one field each), writes them into
     /// [AssetRootDir]\assets\[UploadScope]\, and answers with their paper-root-relative
     /// "assets/&lt;scope>/&lt;file>" URLs as one JSON array in the same order they came in.
-    /// Empty files are dropped. A bad request is refused before anything is written.</summary>
+    /// Empty files are dropped. A bad request, or one from another origin, is refused before
+    /// anything is written.</summary>
     private async Task UploadAsync(HttpListenerContext ctx)
     {
         var path = ctx.Request.Url?.AbsolutePath ?? "";
@@ -124,6 +133,11 @@ public sealed class PaperPreviewHost : IDisposable
             string.IsNullOrEmpty(scope) || AssetRootDir == null)
         {
             ctx.Response.StatusCode = 404;
+            return;
+        }
+        if (!IsOwnOrigin(ctx, BaseUrl))
+        {
+            ctx.Response.StatusCode = 403;
             return;
         }
         if (!MediaTypeHeaderValue.TryParse(ctx.Request.ContentType ?? "", out var contentType) ||
