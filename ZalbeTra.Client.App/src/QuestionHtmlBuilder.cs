@@ -292,6 +292,9 @@ public static class QuestionHtmlBuilder
             if (string.IsNullOrEmpty(ch.Code)) return false;
             // Yes/no and essay children keep their own answer layout and never inline.
             if (ch.Type is QuestionType.YesNo or QuestionType.Essay) return false;
+            // Only children that get an inline control (fill-text, single choice) can sit in a
+            // blank; any other child keeps its own controls in the standard layout.
+            if (ch is not (FillTextQuestionViewModel or SingleChoiceQuestionViewModel)) return false;
             // A child with its own stem text is not a bare blank.
             if (!string.IsNullOrWhiteSpace(StripTags(ch.Html ?? ""))) return false;
             // Every child must have a "(code)" blank in the passage; if even one is missing the

@@ -109,6 +109,19 @@ public class ClientCorePaperTests
     }
 
     [Fact]
+    public void Paragraph_inlines_its_blanks_only_when_every_child_gets_an_inline_control()
+    {
+        static QuestionDto Blank(int id, QuestionType type, string code) =>
+            new(id, type, "", 1, 2, new[] { new AnswerOptionDto(id * 10, "X", 0), new AnswerOptionDto(id * 10 + 1, "Y", 1) }, null, code, 0, 1, null);
+        static string Page(params QuestionDto[] children) => ZalbeTra.Client.App.QuestionHtmlBuilder.Build(
+            QuestionViewModel.Create(1, new QuestionDto(5, QuestionType.Paragraph, "<p>Một (a) hai (b).</p>", 1, 1, Array.Empty<AnswerOptionDto>(), children, null, 0, 1, null)), 16);
+
+        Assert.Contains("class=\"sel-inline\" data-q=\"7\"", Page(Blank(6, QuestionType.FillText, "a"), Blank(7, QuestionType.SingleChoice, "b")));
+        var withMulti = Page(Blank(6, QuestionType.FillText, "a"), Blank(7, QuestionType.MultipleChoices, "b"));
+        Assert.Contains("type=\"checkbox\" name=\"q7\" data-q=\"7\" value=\"71\"", withMulti);
+    }
+
+    [Fact]
     public void SoftCaret_script_is_embedded()
     {
         Assert.StartsWith("<script>", SoftCaret.ScriptTag);
