@@ -117,6 +117,15 @@ public class ImportJobTests : IDisposable
         Assert.Equal((id, "Đề thử", 8, 7.5), (row.Id, row.Name, row.QuestionCount, row.MaxScore));
         Assert.False(Directory.Exists(Path.GetDirectoryName(Path.Combine(store.LibRoot, img.Groups[1].Value))));
         Assert.Contains("assets/lib" + id + "/", (await store.LoadAsync(id))!.Questions[5].HtmlContent);
+
+        // A drawn arrow left at Word's default look (no adjust values) is drawn as a picture too.
+        var arrow = new Run(new Drawing(new DocumentFormat.OpenXml.Drawing.Wordprocessing.Inline(
+            new DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent { Cx = 40 * 9525, Cy = 30 * 9525 },
+            new A.Graphic(new A.GraphicData(new DocumentFormat.OpenXml.Office2010.Word.DrawingShape.WordprocessingShape(
+                new DocumentFormat.OpenXml.Office2010.Word.DrawingShape.ShapeProperties(new A.PresetGeometry(new A.AdjustValueList()) { Preset = A.ShapeTypeValues.RightArrow })))))));
+        var shaped = await store.ParseWordAsync(ImportKit.Docx(Path.Combine(_dir, "arrow.docx"), (_, body) =>
+            body.Append(new Paragraph(ImportKit.R("Câu 1: Hình nào? "), arrow), ImportKit.P("*A. X\tB. Y"))));
+        Assert.Contains("<img src=\"assets/imp_", Assert.Single(shaped.Questions).HtmlContent);
     }
 
     [Fact]

@@ -647,7 +647,8 @@ public static class FossWordConverter
                 xfrm?.HorizontalFlip?.Value == true ? 1 : 0, xfrm?.VerticalFlip?.Value == true ? 1 : 0 };
             foreach (var gd in d.Descendants<DocumentFormat.OpenXml.Drawing.ShapeGuide>().Take(5))
                 if (gd.Formula?.Value is { } f && f.StartsWith("val ") && float.TryParse(f[4..], NumberStyles.Float, CultureInfo.InvariantCulture, out var v)) data.Add(v);
-            if (data.Count == 9) data.Add(type is MsoAutoShapeType.RoundRect ? 16667 : 25000);
+            // Adjust values the shape leaves out (an empty avLst) take a default, as the shapes read up to five.
+            while (data.Count < 14) data.Add(type is MsoAutoShapeType.RoundRect ? 16667 : 25000);
             try
             {
                 using var bmp = new SKBitmap(w + (int)(2 * lw) + 2, h + (int)(2 * lw) + 2);
