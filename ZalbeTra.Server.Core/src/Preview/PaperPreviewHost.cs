@@ -105,7 +105,7 @@ public sealed class PaperPreviewHost : IDisposable
     private static void AnswerPreflight(HttpListenerContext ctx, string? baseUrl)
     {
         if (!IsOwnOrigin(ctx, baseUrl)) { ctx.Response.StatusCode = 403; return; }
-        ctx.Response.Headers["Access-Control-Allow-Origin"] = baseUrl!.TrimEnd('/');
+        ctx.Response.Headers["Access-Control-Allow-Origin"] = "*";
         ctx.Response.Headers["Access-Control-Allow-Methods"] = "POST, GET, OPTIONS";
         ctx.Response.Headers["Access-Control-Allow-Headers"] = "*";
         ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
